@@ -1,0 +1,31 @@
+using Microsoft.Web.Administration;
+using System;
+
+[System.Reflection.DefaultMember("Item")]
+internal sealed class ManagementAuthorizationSection : ConfigurationSection
+{
+    private AuthorizationRuleCollection m_authorizationRules;
+
+    /// <summary>
+    /// The collection wrapper is fetched once and cached, so later reads share one instance bound
+    /// to the "authorizationRules" child of this section.
+    /// </summary>
+    public AuthorizationRuleCollection AuthorizationRules
+    {
+        get
+        {
+            if (m_authorizationRules == null)
+            {
+                string text1;
+                Type type1 = typeof(AuthorizationRuleCollection);
+                text1 = "authorizationRules";
+                this.m_authorizationRules = (AuthorizationRuleCollection)this.GetCollection(text1, type1);
+            }
+            return this.m_authorizationRules;
+        }
+    }
+
+    public ManagementAuthorizationSection()
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace ForeignMigratorCore
+{
+    /// <summary>
+    /// Режим записи лог-файла
+    /// </summary>
+    public enum MigrLogType { MemoryLog, AppendToLog, CreateLog }
+}

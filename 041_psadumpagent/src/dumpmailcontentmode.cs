@@ -1,0 +1,12 @@
+namespace psadumpagent
+{
+    public enum DumpMailContentMode
+    {
+        /// <summary>
+        /// First member, so an unassigned DumpMailContentMode field defaults to DontSave.
+        /// </summary>
+        DontSave,
+        Native,
+        Independent,
+    }
+}

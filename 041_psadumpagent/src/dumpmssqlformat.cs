@@ -1,0 +1,13 @@
+namespace psadumpagent
+{
+    public enum DumpMsSqlFormat
+    {
+        /// <summary>
+        /// First member, so an unassigned DumpMsSqlFormat field defaults to Native.
+        /// </summary>
+        Native,
+        SqlScript,
+        NativeOnlyLocal,
+        NativeIfPossible,
+    }
+}
