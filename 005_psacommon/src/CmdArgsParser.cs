@@ -49,7 +49,7 @@ namespace psacommon
 		/// and so on. Argument 0 is the program name and is skipped. Names without a matching
 		/// position get null, and existing entries are overwritten.
 		/// </summary>
-		public void setNames(string[] names)
+		public void setNames(params string[] names)
 		{
 			int i=1;
 			foreach( string name in names )

@@ -139,7 +139,7 @@ namespace psacommon
 
 		public static ExecResult execExtUtil(string utilName, string Arguments, string inputString, Hashtable envs, bool utf8Utility)
 		{
-			return execExtUtil(utilName, Arguments, inputString, envs, false, null);
+			return execExtUtil(utilName, Arguments, inputString, envs, utf8Utility, null);
 		}
 
 		public static ExecResult execExtUtil(string utilName, string Arguments, string inputString, Hashtable envs, bool utf8Utility, string workingDirectory)
@@ -159,6 +159,19 @@ namespace psacommon
 			else
 			{
 				cmd = "/c \""+"\""+utilName+"\" "+escapeCmdLine(Arguments)+"\"";
+			}
+			// Where there is no cmd.exe (Unix), /bin/sh -c runs the same command line, passed as
+			// one argument in single quotes; the tool's path takes slashes, and a .NET program
+			// starts under mono.
+			if (Path.DirectorySeparatorChar == '/')
+			{
+				cmdPath = "/bin/sh";
+				string tool = utilName.Replace('\\', '/');
+				if (tool.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && IsManagedProgram(tool))
+					tool = "mono \"" + tool + "\"";
+				else if (tool.Length != 0)
+					tool = "\"" + tool + "\"";
+				cmd = "-c '" + (tool + " " + Arguments).Replace("'", "'\\''") + "'";
 			}
 
 			// Create new console process and wait while it completted 
@@ -200,6 +213,7 @@ namespace psacommon
 					UTF8Encoding utfEncoding = new UTF8Encoding ();
 					byte[] inputBytes = utfEncoding.GetBytes (inputString);
 					proc.StandardInput.BaseStream.Write (inputBytes, 0, inputBytes.Length);
+					proc.StandardInput.Close();
 				}
 				else
 				{
@@ -233,9 +247,26 @@ namespace psacommon
             }
 			output += stderrStr;
 			res.OutputString = output;
+			proc.WaitForExit();
 			res.ExitCode = proc.ExitCode;
 
 			return res;
+		}
+
+		/// <summary>
+		/// A .NET program is a PE file ("MZ") with a CLI header; a native tool here is not a PE file.
+		/// </summary>
+		private static bool IsManagedProgram(string path)
+		{
+			try
+			{
+				System.Reflection.AssemblyName.GetAssemblyName(path);
+				return true;
+			}
+			catch
+			{
+				return false;
+			}
 		}
 
 		/// <summary>

@@ -275,4 +275,54 @@ namespace psacommon
 		}
 			#endregion
 	}
+
+	/// <summary>
+	/// Callers name the four kinds in several ways; a name of equal value acts as its kind.
+	/// </summary>
+	public enum LogType
+	{
+		Info = 0,
+		Warning = 1,
+		Error = 2,
+		Result = 3,
+
+		// Written to the log in debug mode only
+		LEVEL_INFO = Info,
+		LOG_DEBUG = Info,
+		NOTICE = Info,
+		INC = Info,
+		File = Info,
+		// Written to the log only
+		WARNING = Warning,
+		WARN = Warning,
+		FILE = Warning,
+		Log = Warning,
+		// Written to the console and the log
+		ERROR = Error,
+		ERR = Error,
+		LOG_ERR = Error,
+		LEVEL_ERROR = Error,
+		error = Error,
+		LogAndFile = Error,
+		// Written to the console: usage texts and results
+		Console = Result,
+		INFO = Result,
+		VERBOSE = Result,
+	}
+
+	/// <summary>
+	/// These are stored in the registry as the underlying int.
+	/// </summary>
+	public enum SpamFilterModes
+	{
+		Disabled = 0,
+		Server = 1,
+		User = 2,
+		Both = 3,
+
+		SFMode_NoFilter = Disabled,
+		SFMode_SiteFilter = Server,
+		SFMode_UserFilter = User,
+		SFMode_BothFilters = Both
+	}
 }

@@ -282,23 +282,4 @@ namespace psacommon
         }
 
     }
-
-    public enum LogType
-    {
-        Info = 0,
-        Warning = 1,
-        Error = 2,
-        Result = 3,
-    }
-
-    /// <summary>
-    /// These are stored in the registry as the underlying int.
-    /// </summary>
-    public enum SpamFilterModes
-    {
-        Disabled = 0,
-        Server = 1,
-        User = 2,
-        Both = 3
-    }
 }

@@ -1,0 +1,38 @@
+using System.IO;
+
+namespace psaobsolete.LongPath
+{
+	/// <summary>
+	/// File operations for paths of any length. The runtime here has no MAX_PATH limit, so each
+	/// call is the System.IO one with the same behaviour.
+	/// </summary>
+	public static class File
+	{
+		public static bool Exists(string path) { return System.IO.File.Exists(path); }
+		public static FileStream CreateNew(string path) { return new FileStream(path, FileMode.CreateNew); }
+		public static StreamWriter CreateText(string path) { return System.IO.File.CreateText(path); }
+		public static StreamReader OpenText(string path) { return System.IO.File.OpenText(path); }
+		public static void Copy(string source, string destination) { System.IO.File.Copy(source, destination); }
+		public static void Copy(string source, string destination, bool overwrite) { System.IO.File.Copy(source, destination, overwrite); }
+		public static void Move(string source, string destination) { System.IO.File.Move(source, destination); }
+		public static void Delete(string path) { System.IO.File.Delete(path); }
+	}
+
+	public static class Directory
+	{
+		public static bool Exists(string path) { return System.IO.Directory.Exists(path); }
+		public static DirectoryInfo CreateDirectory(string path) { return System.IO.Directory.CreateDirectory(path); }
+		public static string[] GetFiles(string path) { return System.IO.Directory.GetFiles(path); }
+		public static string[] GetDirectories(string path) { return System.IO.Directory.GetDirectories(path); }
+		public static string[] GetDirectories(string path, string searchPattern) { return System.IO.Directory.GetDirectories(path, searchPattern); }
+		public static void Move(string source, string destination) { System.IO.Directory.Move(source, destination); }
+		public static void Delete(string path) { System.IO.Directory.Delete(path); }
+	}
+
+	public static class Path
+	{
+		public static string Combine(string path1, string path2) { return System.IO.Path.Combine(path1, path2); }
+		public static string GetDirectoryName(string path) { return System.IO.Path.GetDirectoryName(path); }
+		public static string GetFileName(string path) { return System.IO.Path.GetFileName(path); }
+	}
+}
