@@ -508,8 +508,7 @@ namespace SimpleProvHelper
             {
                 zones.Clear();
             }
-            // zones is null after this, and CurrentZones is reloaded lazily on next use.
-            zones = null;
+            // zones is empty after this, and CurrentZones is reloaded lazily on next use.
             if (currentzones != null)
             {
                 currentzones.Clear();
