@@ -98,7 +98,7 @@ namespace welratix.ip.device {
 					finally
 					{
 						// The policy is released even when the loop returns early.
-						Marshal.ReleaseComObject(policy);
+						if (Marshal.IsComObject(policy)) Marshal.ReleaseComObject(policy);
 					}
 				}
 				set
@@ -157,7 +157,7 @@ namespace welratix.ip.device {
 					}
 					finally
 					{
-						Marshal.ReleaseComObject(policy);
+						if (Marshal.IsComObject(policy)) Marshal.ReleaseComObject(policy);
 					}
 				}
 			}
@@ -215,7 +215,7 @@ namespace welratix.ip.device {
                             mode.Add(CreateFrom(rule));
                         }
                     }
-                    Marshal.ReleaseComObject(policy);
+                    if (Marshal.IsComObject(policy)) Marshal.ReleaseComObject(policy);
 
                     // The ICMP settings are read through winfwmng, which goes through the retry
                     // workaround on each access.
@@ -463,7 +463,7 @@ namespace welratix.ip.device {
 
                 private static void init()
                 {
-                    Type objectType = Type.GetTypeFromProgID("HNetCfg.FwMgr");
+                    Type objectType = typeof(NetFwTypeLib.NetFwMgr);
 
                     object obj = Activator.CreateInstance(objectType);
                     winfwmgr = (NetFwTypeLib.INetFwMgr)obj;
@@ -476,10 +476,10 @@ namespace welratix.ip.device {
                 {
                     NetFwProfile = null;
 
-                    Marshal.ReleaseComObject(NetFwPolicy2);
+                    if (Marshal.IsComObject(NetFwPolicy2)) Marshal.ReleaseComObject(NetFwPolicy2);
                     NetFwPolicy2 = null;
 
-                    Marshal.ReleaseComObject(winfwmgr);
+                    if (Marshal.IsComObject(winfwmgr)) Marshal.ReleaseComObject(winfwmgr);
                     winfwmgr = null;
                 }
 

@@ -6,6 +6,7 @@ namespace welratix.ip.device
 {
     public enum ICFRuleProfile
     {
+        DOMAIN = Domain, PRIVATE = Private, PUBLIC = Public,
         /// <summary>
         /// Values are single bits so profiles can be combined with bitwise OR; All sets every
         /// non-sign bit, so it covers any profile bit.
@@ -20,6 +21,7 @@ namespace welratix.ip.device
     }
     public enum ICFRuleAction
     {
+        BLOCK = Block, ALLOW = Allow,
         Block = 0, Allow = 1, Max = 2
     }
     public interface ICFRuleVisitor
@@ -38,7 +40,8 @@ namespace welratix.ip.device
     }
     public enum IPVersion : byte
     {
-        V4, V6, ANY
+        V4, V6, ANY,
+        Ipv4 = V4
     }
     public enum NatProtocol : byte
     {
