@@ -63,6 +63,28 @@ namespace PsaFactory
                 return m_db;
             }
         }
+
+        //-----------------------------------------------------------------------//
+        /// <summary>
+        /// Returns the version of the installed panel, its component "psa".
+        /// </summary>
+        public string BuildVersion
+        {
+            get { return ComponentVersionInfo("psa"); }
+        }
+
+        //-----------------------------------------------------------------------//
+        /// <summary>
+        /// Returns whether SpamAssassin is installed: its installer key names its folder.
+        /// </summary>
+        public bool IsSpamAssassinInstalled
+        {
+            get
+            {
+                using (var key = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32).OpenSubKey(@"SOFTWARE\ZALNOTOR\Installer\SpamAssassin"))
+                    return key != null && key.GetValue("INSTALLDIR") != null;
+            }
+        }
         #endregion
 
         #region ctor and dtor

@@ -15,7 +15,7 @@ namespace pmm_back_compat_common
 	{
 		/// <summary>
 		/// Reads the selection and storage settings from a config file. Each domain or client
-		/// listed there is appended to the current lists, and m_all is left as it was.
+		/// listed there is appended to the current lists, which makes the backup a selective one.
 		/// </summary>
 		public void ParseConfigFile(string config_file)
 		{
@@ -82,7 +82,7 @@ namespace pmm_back_compat_common
 			    {
 			        if (domain.HasAttribute("name"))
 			        {
-			            m_domains.Add(domain.Attributes["name"].Value);
+			            AddDomain(domain.Attributes["name"].Value);
 			        }
                 }
 			}
@@ -94,7 +94,7 @@ namespace pmm_back_compat_common
                 {
                     if (client.HasAttribute("name"))
                     {
-                        m_clients.Add(client.Attributes["name"].Value);
+                        AddClient(client.Attributes["name"].Value);
                     }
                 }
 			}
