@@ -334,6 +334,19 @@ namespace ixvarel
 				args = "/c \"" + escapeCmdLine(Arguments) + "\"";
 			else
 			    args = "/c \""+  "\"" + utilName + "\" " + escapeCmdLine(Arguments) + "\"";
+			// Where there is no cmd.exe (Unix), /bin/sh -c runs the same command line, passed as
+			// one argument in single quotes; the tool's path takes slashes, and a .NET program
+			// starts under mono.
+			if (System.IO.Path.DirectorySeparatorChar == '/')
+			{
+				cmd = "/bin/sh";
+				string tool = string.IsNullOrWhiteSpace(utilName) ? "" : utilName.Replace('\\', '/');
+				if (tool.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && IsManagedProgram(tool))
+					tool = "mono \"" + tool + "\"";
+				else if (tool.Length != 0)
+					tool = "\"" + tool + "\"";
+				args = "-c '" + (tool + " " + Arguments).Replace("'", "'\\''") + "'";
+			}
 
 			System.Diagnostics.ProcessStartInfo processInfo = new System.Diagnostics.ProcessStartInfo();
 			processInfo.UseShellExecute = false;
@@ -381,7 +394,7 @@ namespace ixvarel
 		/// The returned process belongs to the caller, who reads any redirected output and waits
 		/// for it.
 		/// </summary>
-		public static Process execExtUtilAsync(string utilName, IEnumerable<string> arguments = null, string inputString = null,
+		internal static Process execExtUtilAsync(string utilName, IEnumerable<string> arguments = null, string inputString = null,
 			bool redirectStandardOutput = false, bool redirectStandardError = false)
         {
 			Process.StartInfo startInfo = new Process.StartInfo()
@@ -404,6 +417,22 @@ namespace ixvarel
 
 			return process;
         }
+
+		/// <summary>
+		/// A .NET program is a PE file ("MZ") with a CLI header; a native tool here is not a PE file.
+		/// </summary>
+		private static bool IsManagedProgram(string path)
+		{
+			try
+			{
+				System.Reflection.AssemblyName.GetAssemblyName(path);
+				return true;
+			}
+			catch
+			{
+				return false;
+			}
+		}
 
 		private static String GetReaderString(System.IO.StreamReader outputReader)
 		{

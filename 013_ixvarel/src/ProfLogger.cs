@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 
-namespace ixvarel
+namespace ixvarel.ProfLogger
 	{
 	public class ProfLogger
 		{
@@ -68,6 +68,7 @@ namespace ixvarel
 
 		private string component;
 		private object lockObject = new object();
+		}
 
 		public class Action : IDisposable
 			{
@@ -132,6 +133,12 @@ namespace ixvarel
 			PackContent,
 			ExecUtil,
 			BackupDatabase,
+
+			// The names the dump agents give the same actions.
+			Reseller = BackupReseller,
+			Client = BackupCustomer,
+			Domain = BackupSubscription,
+			AT_DUMP_ADMIN = BackupAdmin,
+			AT_DUMP_SERVER_SETTINGS = BackupServerSettings,
 			}
-		}
 	}

@@ -3,10 +3,11 @@ using System.IO;
 
 namespace ixvarel.Logger
 {
-    public abstract class FileLogWriter : AbstractLogWriter
+    public class FileLogWriter : AbstractLogWriter
     {
         private string m_fileName;
         string m_processId;
+        private int m_verboseLevel = int.MaxValue;
 
         public FileLogWriter(string name, string fileName)
             : base(name)
@@ -17,6 +18,33 @@ namespace ixvarel.Logger
             if (!Directory.Exists(Path.GetDirectoryName(fileName)))
             {
                 FileUtils.CreateDirectory(Path.GetDirectoryName(fileName));
+            }
+        }
+
+        /// <summary>
+        /// Writes the entries up to the verbose level: 0 errors, 1 warnings, 2 info and admin,
+        /// 3 debug, 4 trace.
+        /// </summary>
+        public FileLogWriter(string name, string fileName, int verboseLevel)
+            : this(name, fileName)
+        {
+            m_verboseLevel = verboseLevel;
+        }
+
+        protected override bool enableWrite(LogLevel level, DateTime date, string message, string details)
+        {
+            return IsVerbose(level, m_verboseLevel);
+        }
+
+        internal static bool IsVerbose(LogLevel level, int verboseLevel)
+        {
+            switch (level)
+            {
+                case LogLevel.Error: return verboseLevel >= 0;
+                case LogLevel.Warning: return verboseLevel >= 1;
+                case LogLevel.Debug: return verboseLevel >= 3;
+                case LogLevel.Trace: return verboseLevel >= 4;
+                default: return verboseLevel >= 2;
             }
         }
 
@@ -114,6 +142,40 @@ namespace ixvarel.Logger
             if ((details != null) && (details != String.Empty))
                 result = String.Format("{0} ( {1} )", result.Replace(Environment.NewLine, " "), details.Replace(Environment.NewLine, " "));
             return result;
+        }
+    }
+
+    public class CustomFileLogWriter : FileLogWriter
+    {
+        public CustomFileLogWriter(string name, string fileName, int verboseLevel)
+            : base(name, fileName, verboseLevel)
+        {
+        }
+    }
+
+    /// <summary>
+    /// Writes the entries up to the verbose level (see FileLogWriter) to standard output.
+    /// </summary>
+    public class ConsoleLogWriter : AbstractLogWriter
+    {
+        private int m_verboseLevel;
+
+        public ConsoleLogWriter(string name, int verboseLevel)
+            : base(name)
+        {
+            m_verboseLevel = verboseLevel;
+        }
+
+        protected override bool enableWrite(LogLevel level, DateTime date, string message, string details)
+        {
+            return FileLogWriter.IsVerbose(level, m_verboseLevel);
+        }
+
+        protected override void physicalWrite(LogLevel level, DateTime date, string message, string details)
+        {
+            if ((details != null) && (details != String.Empty))
+                message = String.Format("{0} ( {1} )", message, details);
+            Console.WriteLine("{0}: {1}", level, message);
         }
     }
 }

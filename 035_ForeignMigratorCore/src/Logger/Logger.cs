@@ -16,6 +16,11 @@ namespace ForeignMigratorCore.Logger
 		Warning = 0x04,
 		Error = 0x08,
 		Admin = 0x10,
+		Trace = 0x20,
+		/// <summary>
+		/// Entries of FileLog (handled exceptions): technical logs only.
+		/// </summary>
+		Information = 0x40,
 	}
 	#endregion
 
