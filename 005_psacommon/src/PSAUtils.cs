@@ -69,7 +69,8 @@ namespace psacommon
 			finally
 			{
 				// The COM object is released even when enumeration throws.
-				Marshal.ReleaseComObject(oInstaller);
+				if (Marshal.IsComObject(oInstaller))
+					Marshal.ReleaseComObject(oInstaller);
 			}
 
 			return ver;
