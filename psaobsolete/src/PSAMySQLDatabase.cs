@@ -94,11 +94,11 @@ namespace psaobsolete
 		}
 
 		/// <summary>
-		/// A value made fit to stand between quotes in SQL.
+		/// A value made fit to stand between quotes in SQL; null stays null (an empty value there).
 		/// </summary>
 		public string escape(string value)
 		{
-			return MySqlHelper.EscapeString(value);
+			return value == null ? null : MySqlHelper.EscapeString(value);
 		}
 
 		public PSAMySQLRecordSet query(string sql)
