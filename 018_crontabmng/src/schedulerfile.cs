@@ -571,9 +571,7 @@ namespace crontabmng
                     }
 
                     PSASchedulerTaskItem item = new PSASchedulerTaskItem();
-                    // This is plain string concatenation, not Path.Combine, so PRODUCT_ROOT_D must
-                    // end with a backslash for the path to be valid.
-                    item.FileName = psa["PRODUCT_ROOT_D"] + @"admin\bin\scheduled_backup.exe";
+                    item.FileName = Path.Combine(psa["PRODUCT_ROOT_D"], @"admin\bin\scheduled_backup.exe");
                     item.Arguments = "--dump " + gid;
 
                     // The task id is built from the schedule row id, so rerunning the sync finds
