@@ -7,10 +7,12 @@ CREATE TABLE misc (
 	val TEXT
 );
 
--- 030 checkdns: a domain (or alias) by name, and the IP addresses of its web service.
+-- 030 checkdns: a domain (or alias) by name, and the IP addresses of its web service; 018: the
+-- domain's display name.
 CREATE TABLE domains (
 	id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
 	name VARCHAR(255) NOT NULL UNIQUE,
+	displayName VARCHAR(255) NOT NULL DEFAULT '',
 	htype VARCHAR(16),
 	dns_zone_id INT UNSIGNED
 );
@@ -41,6 +43,8 @@ CREATE TABLE dns_recs (
 	id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
 	dns_zone_id INT UNSIGNED NOT NULL,
 	host VARCHAR(255) NOT NULL
+);
+
 -- 018 crontabmng: the scheduled backups (sync-domain-backup) and the names of their owners.
 CREATE TABLE BackupsScheduled (
 	id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
@@ -54,8 +58,4 @@ CREATE TABLE BackupsScheduled (
 CREATE TABLE clients (
 	id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
 	pname VARCHAR(255) NOT NULL DEFAULT ''
-);
-CREATE TABLE domains (
-	id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
-	displayName VARCHAR(255) NOT NULL DEFAULT ''
 );
