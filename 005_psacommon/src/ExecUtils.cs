@@ -162,7 +162,7 @@ namespace psacommon
 			}
 			// Where there is no cmd.exe (Unix), /bin/sh -c runs the same command line, passed as
 			// one argument in single quotes; the tool's path takes slashes, and a .NET program
-			// starts under mono.
+			// starts under mono. cmd.exe's own command type (print files) takes the place of sh's.
 			if (Path.DirectorySeparatorChar == '/')
 			{
 				cmdPath = "/bin/sh";
@@ -171,7 +171,7 @@ namespace psacommon
 					tool = "mono \"" + tool + "\"";
 				else if (tool.Length != 0)
 					tool = "\"" + tool + "\"";
-				cmd = "-c '" + (tool + " " + Arguments).Replace("'", "'\\''") + "'";
+				cmd = "-c '" + ("type() { cat \"$@\"; }; " + tool + " " + Arguments).Replace("'", "'\\''") + "'";
 			}
 
 			// Create new console process and wait while it completted 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Xml;
-using Microsoft.Data.SqlClient;
+using System.Data.SqlClient;
 using System.IO;
 using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
@@ -485,7 +485,7 @@ namespace dbbackup
                 // -R key specify that stored procedures of database be exported as well.
                 " -Q -R " +
                 psacommon.ExecUtils.escapeCmdArgument("-h" + m_server) + " " +
-                psacommon.ExecUtils.escapeCmdArgument("-P" + m_port) + " " +
+                (m_port == null ? "" : psacommon.ExecUtils.escapeCmdArgument("-P" + m_port) + " ") +
                 psacommon.ExecUtils.escapeCmdArgument("-u" + m_serverLogin) + " " +
                 psacommon.ExecUtils.escapeCmdArgument("-p" + m_serverPass) +
                 " -- " +
@@ -1015,7 +1015,7 @@ DEALLOCATE trigger_cursor
 
             try
             {
-                serverConnection = new ServerConnection(connection);
+                serverConnection = new ServerConnection(new Microsoft.Data.SqlClient.SqlConnection(MsConnectionString));
                 Server server = new Server(serverConnection);
                 Database db = server.Databases[database];
                 if (db != null)
@@ -1077,7 +1077,7 @@ DEALLOCATE trigger_cursor
 
             try
             {
-                serverConnection = new ServerConnection(connection);
+                serverConnection = new ServerConnection(new Microsoft.Data.SqlClient.SqlConnection(MsConnectionString));
                 Server server = new Server(serverConnection);
                 Database db = server.Databases[database];
 
@@ -1179,7 +1179,7 @@ DEALLOCATE trigger_cursor
                 psacommon.ExecUtils.escapeCmdArgument(execPath) +
                 " --defaults-file=" + psacommon.ExecUtils.escapeCmdArgument(Path.Combine(psa.getInstance()["MYSQL_VAR_D"], "my.ini")) +
                 " " + psacommon.ExecUtils.escapeCmdArgument("-h" + m_server) +
-                " " + psacommon.ExecUtils.escapeCmdArgument("-P" + m_port) +
+                (m_port == null ? "" : " " + psacommon.ExecUtils.escapeCmdArgument("-P" + m_port)) +
                 " " + psacommon.ExecUtils.escapeCmdArgument("-u" + m_serverLogin) +
                 " " + psacommon.ExecUtils.escapeCmdArgument("-p" + m_serverPass) +
                 " " + psacommon.ExecUtils.escapeCmdArgument("--default-character-set=utf8") +
@@ -1205,6 +1205,8 @@ DEALLOCATE trigger_cursor
             // check orphaned users
             using (SqlConnection connection = new SqlConnection(MsConnectionString))
             {
+                connection.Open();
+                detectMsSqlServerVersion(connection);
                 WriteMsDbUsers(connection, database, true);
             }
         }

@@ -5,7 +5,7 @@ using System.Text;
 using System.IO;
 using psacommon;
 using psaobsolete;
-using Microsoft.Data.SqlClient;
+using System.Data.SqlClient;
 using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
 
@@ -67,13 +67,13 @@ namespace dbbackup
             // Open connections
             srcConn.Open(); dstConn.Open();
             // Create SMO connections and related wrappers
-            m_srcSmoConn = new ServerConnection(srcConn);
+            m_srcSmoConn = new ServerConnection(new Microsoft.Data.SqlClient.SqlConnection(srcConn.ConnectionString));
             m_srcServer = new Server(m_srcSmoConn);
             // The source database is the one named by the connection's Database property; the
             // destination is looked up the same way.
             m_srcDatabase = m_srcServer.Databases[srcConn.Database];
             m_dstConn = dstConn;
-            m_dstSmoConn = new ServerConnection(m_dstConn);
+            m_dstSmoConn = new ServerConnection(new Microsoft.Data.SqlClient.SqlConnection(m_dstConn.ConnectionString));
             m_dstServer = new Server(m_dstSmoConn);
             m_dstDatabase = m_dstServer.Databases[m_dstConn.Database];
             // Create provider
@@ -430,7 +430,7 @@ namespace dbbackup
             m_dumpArgs = "--defaults-file=" + ExecUtils.escapeCmdArgument(Path.Combine(psa.getInstance()["MYSQL_VAR_D"], "my.ini")) +
                 " -Q -R " +
                 ExecUtils.escapeCmdArgument("-h" + server) + " " +
-                ExecUtils.escapeCmdArgument("-P" + port) + " " +
+                (port == null ? "" : ExecUtils.escapeCmdArgument("-P" + port) + " ") +
                 ExecUtils.escapeCmdArgument("-u" + login) + " " +
                 ExecUtils.escapeCmdArgument("-p" + pwd) + " -- " +
                 ExecUtils.escapeCmdArgument(database);
@@ -449,7 +449,7 @@ namespace dbbackup
         {
             string cmd = Path.Combine(psa.getInstance()["MYSQL_BIN_D"], "mysqldump");
            
-            ExecUtils.ExecResult result = ExecUtils.execExtUtil(cmd, (withData ? "" : "-d ") + m_dumpArgs +
+            ExecUtils.ExecResult result = ExecUtils.execExtUtil(cmd, m_dumpArgs.Insert(m_dumpArgs.IndexOf(" -Q -R "), withData ? "" : " -d") +
                 " | powershell.exe -NoProfile -Command \"($Input | %{$_}) -replace '/\\*(!|!\\d+\\s)(DEFINER|SQL SECURITY DEFINER)=', '/*DEFINER='\"" +
                 " | powershell.exe -NoProfile -Command \"($Input | %{$_}) -replace '\\sDEFINER=.+\\sSQL SECURITY DEFINER\\s', ' '\"" +
                 " | powershell.exe -NoProfile -Command \"($Input | %{$_}) -replace '^CREATE\\sDEFINER=.+\\sPROCEDURE\\s', 'CREATE PROCEDURE '\"" +
@@ -457,7 +457,7 @@ namespace dbbackup
                 ExecUtils.escapeCmdArgument(Path.Combine(psa.getInstance()["MYSQL_BIN_D"], "mysql")) +
                 " --defaults-file=" + ExecUtils.escapeCmdArgument(Path.Combine(psa.getInstance()["MYSQL_VAR_D"], "my.ini")) + " " +
                 ExecUtils.escapeCmdArgument("-h" + server) + " " +
-                ExecUtils.escapeCmdArgument("-P" + port) + " " +
+                (port == null ? "" : ExecUtils.escapeCmdArgument("-P" + port) + " ") +
                 ExecUtils.escapeCmdArgument("-u" + login) + " " +
                 ExecUtils.escapeCmdArgument("-p" + pwd) + " -- " +
                 ExecUtils.escapeCmdArgument(database));

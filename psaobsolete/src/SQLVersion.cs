@@ -1,0 +1,10 @@
+namespace psaobsolete
+{
+	/// <summary>
+	/// Major versions of MS SQL Server.
+	/// </summary>
+	public enum SQLVersion
+	{
+		SQL2000 = 8
+	}
+}
