@@ -309,12 +309,18 @@ Commands:
 					catch
 					{
 						// If the site's framework version cannot be read, only --set-version can
-						// still go ahead. It writes the version and exits before any configuration
-						// file is loaded. Any other command rethrows the error.
+						// still go ahead. It writes the version (with --check-only it prints the
+						// check) and exits before any configuration file is loaded. Any other
+						// command rethrows the error.
 						if (prms[0] == "--set-version")
 						{
+							if (prms.Contains("--check-only"))
+								Log.Write(LogType.Console, iisCfg.checkVersion(ASPNETConfiguration.convertAspNetVer(new System.Version(prms["--set-version"]), false)) ? "true" : "false");
+							else
+							{
 							iisCfg.FrameworkVersion = ASPNETConfiguration.convertAspNetVer(new System.Version(prms["--set-version"]), false);
 							iisCfg.Framework64 = prms.Contains("--x64");
+							}
 							return 0;
 						}
 						throw;

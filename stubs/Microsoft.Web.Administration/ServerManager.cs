@@ -140,6 +140,12 @@ namespace Microsoft.Web.Administration
 			set { this["path"] = value; }
 		}
 
+		public string ApplicationPoolName
+		{
+			get { return (string)this["applicationPool"]; }
+			set { this["applicationPool"] = value; }
+		}
+
 		public VirtualDirectoryCollection VirtualDirectories
 		{
 			get { return (VirtualDirectoryCollection)GetCollection(typeof(VirtualDirectoryCollection)); }
@@ -167,6 +173,18 @@ namespace Microsoft.Web.Administration
 		{
 			get { return (string)this["name"]; }
 			set { this["name"] = value; }
+		}
+
+		public string ManagedRuntimeVersion
+		{
+			get { return (string)this["managedRuntimeVersion"]; }
+			set { this["managedRuntimeVersion"] = value; }
+		}
+
+		public bool Enable32BitAppOnWin64
+		{
+			get { return (bool)this["enable32BitAppOnWin64"]; }
+			set { this["enable32BitAppOnWin64"] = value; }
 		}
 	}
 
