@@ -1,5 +1,5 @@
 using System;
-using WELRATIX.mailmng;
+using PSA.mailmng;
 using System.Collections;
 using System.Runtime.ExceptionServices;
 
@@ -7,11 +7,11 @@ namespace MailProviderProxy
 {
     public partial class MailProviderProxy : IMailProvider, IDisposable
     {
-        private unsafe mailmng.imailmngprovider* m_pProvider;
-        private unsafe ISpamFilterProvider* m_pSpamProvider;
+        private mailmng.imailmngprovider m_pProvider;
+        private ISpamFilterProvider m_pSpamProvider;
 
-        private unsafe HINSTANCE__* m_hModule;
-        private unsafe HINSTANCE__* m_hSpamModule;
+        private IntPtr m_hModule;
+        private IntPtr m_hSpamModule;
 
         private void AutoDispose()
         {
