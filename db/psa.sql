@@ -59,3 +59,49 @@ CREATE TABLE clients (
 	id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
 	pname VARCHAR(255) NOT NULL DEFAULT ''
 );
+
+-- 012 acronismng: the disk backup tasks (--reconfigure; a run sets last_backup; the text columns
+-- are '' when unset), the long tasks that show a run's progress and their parameters, and the
+-- sender of its e-mails.
+CREATE TABLE diskbackuptasks (
+	id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
+	status ENUM('enabled', 'disabled') NOT NULL DEFAULT 'enabled',
+	partitions VARCHAR(255) NOT NULL,
+	storage_path VARCHAR(255) NOT NULL,
+	storage_type VARCHAR(16) NOT NULL DEFAULT '',
+	network_login VARCHAR(255) NOT NULL DEFAULT '',
+	network_password VARCHAR(255) NOT NULL DEFAULT '',
+	last_backup VARCHAR(32),
+	incremental VARCHAR(8) NOT NULL DEFAULT '',
+	compress_level VARCHAR(2) NOT NULL DEFAULT '',
+	email VARCHAR(255) NOT NULL DEFAULT '',
+	archive_password VARCHAR(255) NOT NULL DEFAULT '',
+	schedule_type ENUM('daily', 'weekly', 'monthly_by_day', 'monthly_by_week') NOT NULL DEFAULT 'daily',
+	start_time INT UNSIGNED,
+	weekly_every INT UNSIGNED,
+	weekly_weekdays VARCHAR(32),
+	monthly_day INT UNSIGNED,
+	monthly_week_number INT UNSIGNED,
+	monthly_weekday INT UNSIGNED
+);
+CREATE TABLE longtasks (
+	id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
+	type VARCHAR(32) NOT NULL,
+	title VARCHAR(255) NOT NULL DEFAULT '',
+	status ENUM('not_started', 'started', 'cancel_pending', 'canceled', 'error', 'done') NOT NULL DEFAULT 'not_started',
+	progress_text VARCHAR(255) NOT NULL DEFAULT '',
+	progress_max INT NOT NULL DEFAULT 100,
+	progress_value INT NOT NULL DEFAULT 0,
+	start_time VARCHAR(32),
+	owner_type INT NOT NULL DEFAULT 0,
+	owner INT UNSIGNED NOT NULL DEFAULT 0,
+	pid INT
+);
+CREATE TABLE longtaskparams (
+	task_id INT UNSIGNED NOT NULL,
+	param VARCHAR(64) NOT NULL,
+	val TEXT,
+	PRIMARY KEY (task_id, param)
+);
+INSERT IGNORE INTO misc (param, val) VALUES ('admin_email', 'admin@example.test');
+

@@ -97,8 +97,11 @@ namespace acronismng
         public static void GetHDDpartitions()
         {
             ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_LogicalDisk WHERE (MediaType=12 OR (MediaType IS NULL AND DriveType=3)) AND Size IS NOT NULL AND FreeSpace IS NOT NULL AND FileSystem IS NOT NULL");
-            ManagementObjectCollection queryCollection = searcher.Get();
+            IEnumerable queryCollection = new ManagementObject[0];
             ArrayList result = new ArrayList();     
+            // Where WMI is missing (Mono: Get() throws), the machine's fixed disks as DriveInfo sees them.
+            try { queryCollection = searcher.Get(); }
+            catch (NotImplementedException) { foreach (DriveInfo drive in DriveInfo.GetDrives()) if (drive.DriveType == DriveType.Fixed && drive.IsReady) result.Add(new LogicalDisk("", drive.Name, drive.VolumeLabel, drive.DriveFormat, (UInt64)drive.TotalSize, (UInt64)drive.TotalFreeSpace)); }
             foreach (ManagementObject mo in queryCollection) 
             {
                 // The label falls back from the volume name to the description, then to the serial
@@ -309,9 +312,8 @@ namespace acronismng
         }
 
         /// <summary>
-        /// Clear removes the existing item before the new one is added, so the task keeps a single
-        /// command. The TimeStamps list is not cleared here, and Overtime and Description keep
-        /// their earlier values.
+        /// Clear removes the existing item and time stamps before the new ones are added, so the task
+        /// keeps a single command. Overtime and Description keep their earlier values.
         /// </summary>
         private static void UpdateSchedulerTask( PSAScheduler cron, string taskId, bool enabled, PSASchedulerTaskItem taskItem, PSASchedulerTaskItemTimeStamp taskTimeStamp )
         {
@@ -796,7 +798,7 @@ namespace acronismng
         private static PSASchedulerTaskItem GetTaskItem(CmdArgsParser argParser)
         {
             string arguments = GetTaskArguments(argParser);
-            string taskScript = Process.GetCurrentProcess().MainModule.FileName;
+            string taskScript = System.Reflection.Assembly.GetEntryAssembly().Location;
             return new PSASchedulerTaskItem(taskScript, arguments);
         }
 
@@ -847,9 +849,7 @@ namespace acronismng
             }
             if (argParser.Contains("--incremental"))
             {
-                // No trailing space is added here. If --email follows, the two arguments run
-                // together.
-                arguments.Append(ExecUtils.escapeCmdArgument("--incremental"));
+                arguments.Append(ExecUtils.escapeCmdArgument("--incremental") + " ");
             }
             if (argParser.Contains("--email"))
             {
@@ -1169,7 +1169,7 @@ namespace acronismng
         private static PSASchedulerTaskItem GetTaskItem(PSAMySQLRecordSet taskRecord  )
         {
             string arguments = GetTaskArguments(taskRecord);
-            string taskScript = Process.GetCurrentProcess().MainModule.FileName;
+            string taskScript = System.Reflection.Assembly.GetEntryAssembly().Location;
             return new PSASchedulerTaskItem(taskScript, arguments);
         }
 
@@ -1219,7 +1219,7 @@ namespace acronismng
             }
             if (taskRecord[8] != "")
             {
-                arguments.Append(ExecUtils.escapeCmdArgument("--incremental"));
+                arguments.Append(ExecUtils.escapeCmdArgument("--incremental") + " ");
             }
             if (taskRecord[10] != "")
             {

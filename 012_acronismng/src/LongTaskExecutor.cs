@@ -84,6 +84,12 @@ namespace acronismng
                 // The shell strips the outer quotes after /c, so the whole command is wrapped once
                 // more to keep the quoted tool path intact.
                 string execArgs = "/c \"\"" + m_execPath + "\" " + ExecUtils.escapeCmdLine(m_args) + "\"";
+                // Where there is no cmd.exe (Unix), /bin/sh -c runs the command line, as in ExecUtils.
+                if (System.IO.Path.DirectorySeparatorChar == '/')
+                {
+                    comspecPath = "/bin/sh";
+                    execArgs = "-c '" + ("\"" + m_execPath.Replace('\\', '/') + "\" " + m_args).Replace("'", "'\\''") + "'";
+                }
 
                 Process proc = new Process();
 
@@ -131,8 +137,9 @@ namespace acronismng
 
                     if (tmp == null)
                     {
-                        // A null line means output has ended; ExitCode is read right after, with
-                        // no explicit wait for the process to exit.
+                        // A null line means output has ended; ExitCode is read once the process
+                        // has exited.
+                        proc.WaitForExit();
                         if (proc.ExitCode == 0)
                         {
                             break;
