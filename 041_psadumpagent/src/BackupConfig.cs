@@ -1,7 +1,6 @@
 using System;
 using ixvarel;
 using psadumpschema;
-using ASPNETConfigure;
 
 namespace psadumpagent
 {

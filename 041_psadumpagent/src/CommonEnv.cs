@@ -6,8 +6,6 @@ using System.Security.Permissions;
 using System.Collections.Generic;
 using System.Collections;
 using System.Xml;
-using ASPNETConfigure;
-using BackupMSSQL;
 
 using ixvarel;
 using ixvarel.Logger;
@@ -15,7 +13,6 @@ using psadumpschema;
 
 using System.Security.Principal;
 using System.Runtime.InteropServices;
-using psadumpagent.Common;
 using PsaFactory;
 using System.Xml.Xsl;
 
@@ -319,7 +316,16 @@ namespace psadumpagent
 			Reseller,
 			Customer,
 			Subscription,
-			Site
+			Site,
+			// The names the dump agent gives the same objects.
+			server = Server,
+			reseller = Reseller,
+			client = Customer,
+			CLIENT = Customer,
+			domain = Subscription,
+			site = Site,
+			SITE = Site,
+			Subdomain = Site
 		}
 
 		public XmlDocument execBackupUtil(BackupObjectType objectType, string objectId)

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using psadumpschema;
+using psadumpschema.Types;
+using Types = psadumpschema.Types;
 using ixvarel;
 
 namespace psadumpagent

@@ -1,4 +1,3 @@
-using psadumpagent.Common;
 using System;
 using PsaFactory;
 using System.Runtime.InteropServices;
@@ -12,8 +11,8 @@ namespace psadumpagent
 	{	
 		private CommonEnv m_env;
 
-		[DllImport("kernel32.dll")]
-		static extern uint GetTickCount();
+		// kernel32's GetTickCount, which Mono lacks.
+		static uint GetTickCount() { return (uint)Environment.TickCount; }
 
 		internal PSASQLDatabase(CommonEnv env)
 		{
@@ -141,7 +140,7 @@ namespace psadumpagent
 		/// <summary>
 		/// Disposing closes the underlying recordset, so use it in a using block.
 		/// </summary>
-		void IDisposable.Dispose()
+		public void Dispose()
 		{
 			this.close();
 		}

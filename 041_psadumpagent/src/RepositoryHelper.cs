@@ -2,13 +2,12 @@ using System;
 using System.Collections.Generic;
 using psadumpschema;
 using psadumpschema.Types;
+using Types = psadumpschema.Types;
 using System.IO;
 using psarepository;
 using PsaFactory;
-using psadumpschema.Utils;
 using System.Text.RegularExpressions;
 using ixvarel.Logger;
-using psarepository.visitor;
 
 namespace psadumpagent
 {

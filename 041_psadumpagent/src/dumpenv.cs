@@ -10,14 +10,10 @@ using psadumpschema.Types;
 using ixvarel;
 using System.IO;
 using ixvarel.Logger;
-using ixvarel.Platform;
-using ixvarel.FileSystem;
-using ixvarel.ProfLogger;
+using ProfLogger = ixvarel.ProfLogger;
 using welratix.idna;
-using Parallels;
 using System.Text.RegularExpressions;
 
-using psaMssqlBackup;
 using System.Xml.Linq;
 
 namespace psadumpagent
@@ -717,7 +713,7 @@ namespace psadumpagent
         /// "warning" is written as "warnings". If writing fails, the status computed so far is
         /// still returned.
         /// </summary>
-        public static string writeExecuteResult(string sessionPath, bool failed)
+        public static string writeExecuteResult(string sessionPath, bool failed, string resultFileName = "migration.result")
         {
             string maxstatus = DumpStatusErrors.StatusCode.Success.ToString().ToLower();
             try
@@ -726,7 +722,7 @@ namespace psadumpagent
                 maxstatus = DumpStatusErrors.GetMaxStatus(DumpStatus).ToString().ToLower();
                 if (!string.IsNullOrEmpty(sessionPath))
                 {
-                    using (var sw = new StreamWriter(Path.Combine(sessionPath, "migration.result")))
+                    using (var sw = new StreamWriter(Path.Combine(sessionPath, resultFileName)))
                     {
                         XmlTextWriter xml = new XmlTextWriter(sw);
                         xml.Formatting = Formatting.Indented;

@@ -8,5 +8,7 @@ namespace psadumpagent
         DontSave,
         Native,
         Independent,
+        // The name the dump agent gives it.
+        InAutoRepeatMode = Independent,
     }
 }

@@ -9,5 +9,9 @@ namespace psadumpagent
         SqlScript,
         NativeOnlyLocal,
         NativeIfPossible,
+        // The names its callers give them.
+        Binary = Native,
+        Script = SqlScript,
+        NativeLocal = NativeOnlyLocal,
     }
 }

@@ -50,6 +50,7 @@ namespace psadumpschema.Types
 		serverKey,
 		serverSkel,
 		skin,
+		sqldump,
 		user_data
 	}
 
