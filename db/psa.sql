@@ -59,3 +59,24 @@ CREATE TABLE clients (
 	id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
 	pname VARCHAR(255) NOT NULL DEFAULT ''
 );
+
+-- 017 spammng (--check): the spam filter settings, server-wide (mailname '') and of each mailbox;
+-- their white and black lists (color '': a server-wide pattern the mailbox opts out of) and their
+-- other parameters by name (ok_language, ok_locale, trusted_network, report_text, max_mail, ...).
+CREATE TABLE sa_conf (
+	id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
+	mailname VARCHAR(255) NOT NULL DEFAULT '',
+	flt_enabled VARCHAR(8) NOT NULL DEFAULT '',
+	rw_subject_tag VARCHAR(255) NOT NULL DEFAULT '',
+	hits_required VARCHAR(16) NOT NULL DEFAULT '5'
+);
+CREATE TABLE sa_list (
+	mailname VARCHAR(255) NOT NULL DEFAULT '',
+	pattern VARCHAR(255) NOT NULL,
+	color VARCHAR(8) NOT NULL DEFAULT ''
+);
+CREATE TABLE sa_param (
+	conf_id INT UNSIGNED NOT NULL,
+	name VARCHAR(255) NOT NULL,
+	value VARCHAR(255) NOT NULL DEFAULT ''
+);

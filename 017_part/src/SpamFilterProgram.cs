@@ -938,11 +938,11 @@ class SpamFilterProgram
         {
             throw new Exception("Unable to train spamassasin: SpamFilterUserConfigsPath is empty");
         }
-        string user_prefiles = Path.Combine(configDir, mail_name, "user-prefs");
+        string user_prefiles = Path.Combine(configDir, mail_name, "user_prefs");
         string sa_config_file = MailProviderProxy.MailProviderProxy.SpamFilterSiteConfigsFile();
 
-        string perl_exe = Path.Combine(PSAConfig.ZalnotorPerlDirectory, "bin\\perl.exe");
-        string perl_args = " -T -w " + ExecUtils.escapeCmdArgument(Path.Combine(PSAConfig.SpamAssassinDirectory, "bin\\sa-learn"))
+        string perl_exe = Path.Combine(PSAConfig.ZalnotorPerlDirectory, "bin", "perl.exe");
+        string perl_args = " -T -w " + ExecUtils.escapeCmdArgument(Path.Combine(PSAConfig.SpamAssassinDirectory, "bin", "sa-learn"))
                           + " " + ExecUtils.escapeCmdArgument("--username=" + mail_name)
                           + " " + ExecUtils.escapeCmdArgument("--prefs-file=" + user_prefiles)
                           + " " + ExecUtils.escapeCmdArgument("--config-file=" + sa_config_file)
@@ -968,12 +968,12 @@ class SpamFilterProgram
     static void exportBayesDb(string mailName, string dumpFile)
     {
         StringBuilder arguments = new StringBuilder("-T");
-        arguments.Append(" " + ExecUtils.escapeCmdArgument(Path.Combine(PSAConfig.SpamAssassinDirectory, "bin\\sa-learn")));
+        arguments.Append(" " + ExecUtils.escapeCmdArgument(Path.Combine(PSAConfig.SpamAssassinDirectory, "bin", "sa-learn")));
         arguments.Append(" --backup");
         arguments.Append(" " + ExecUtils.escapeCmdArgument("--username=" + mailName));
         arguments.Append(" > " + ExecUtils.escapeCmdArgument(dumpFile));
 
-        ExecUtils.ExecResult result = ExecUtils.execExtUtil(Path.Combine(PSAConfig.ZalnotorPerlDirectory, "bin\\perl.exe"), arguments.ToString());
+        ExecUtils.ExecResult result = ExecUtils.execExtUtil(Path.Combine(PSAConfig.ZalnotorPerlDirectory, "bin", "perl.exe"), arguments.ToString());
         if (result.ExitCode != 0)
         {
             throw new Exception(string.Format("Unable to export user {0} bayes database: {1}", mailName, result.OutputString));
@@ -983,11 +983,11 @@ class SpamFilterProgram
     static void importBayesDb(string mailName, string dumpFile)
     {
         StringBuilder arguments = new StringBuilder("-T -w");
-        arguments.Append(" " + ExecUtils.escapeCmdArgument(Path.Combine(PSAConfig.SpamAssassinDirectory, "bin\\sa-learn")));
+        arguments.Append(" " + ExecUtils.escapeCmdArgument(Path.Combine(PSAConfig.SpamAssassinDirectory, "bin", "sa-learn")));
         arguments.Append(" " + ExecUtils.escapeCmdArgument("--restore=" + dumpFile));
         arguments.Append(" " + ExecUtils.escapeCmdArgument("--username=" + mailName));
 
-        UtilExecutionResult result = psa.execBinUtil(Path.Combine(PSAConfig.ZalnotorPerlDirectory, "bin\\perl.exe"), arguments.ToString(), PSAConfig.ProductPrivateTempDirectory);
+        UtilExecutionResult result = psa.execBinUtil(Path.Combine(PSAConfig.ZalnotorPerlDirectory, "bin", "perl.exe"), arguments.ToString(), PSAConfig.ProductPrivateTempDirectory);
         if (result.ExitCode != 0)
         {
             throw new Exception(string.Format("Unable to import user {0} bayes database: {1}", mailName, result.StdErr));
@@ -997,11 +997,11 @@ class SpamFilterProgram
     static void clearBayesDb(string mailName)
     {
         StringBuilder arguments = new StringBuilder("-T -w");
-        arguments.Append(" " + ExecUtils.escapeCmdArgument(Path.Combine(PSAConfig.SpamAssassinDirectory, "bin\\sa-learn")));
+        arguments.Append(" " + ExecUtils.escapeCmdArgument(Path.Combine(PSAConfig.SpamAssassinDirectory, "bin", "sa-learn")));
         arguments.Append(" --clear");
         arguments.Append(" " + ExecUtils.escapeCmdArgument("--username=" + mailName));
 
-        UtilExecutionResult result = psa.execBinUtil(Path.Combine(PSAConfig.ZalnotorPerlDirectory, "bin\\perl.exe"), arguments.ToString(), PSAConfig.ProductPrivateTempDirectory);
+        UtilExecutionResult result = psa.execBinUtil(Path.Combine(PSAConfig.ZalnotorPerlDirectory, "bin", "perl.exe"), arguments.ToString(), PSAConfig.ProductPrivateTempDirectory);
         if (result.ExitCode != 0)
         {
             throw new Exception(string.Format("Unable to clean user {0} bayes database: {1}", mailName, result.StdErr));

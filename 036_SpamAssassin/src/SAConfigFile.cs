@@ -379,7 +379,8 @@ namespace SpamAssassin
 						report = "";
 					if (report.Length > 0)
 						report += "\r\n";
-					report += line.Substring("report ".Length);
+					// A bare "report" line is an empty line of the text.
+					report += line.Length > "report ".Length ? line.Substring("report ".Length) : "";
 					break;
 			}
 		}

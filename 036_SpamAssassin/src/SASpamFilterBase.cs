@@ -20,7 +20,7 @@ namespace SpamAssassin
 			{
 				try
 				{
-					m_Sensitivity = float.Parse(cfg.required_hits);
+					m_Sensitivity = float.Parse(cfg.required_hits, System.Globalization.CultureInfo.InvariantCulture);
 				}
 				catch {}
 			}

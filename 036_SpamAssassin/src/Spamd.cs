@@ -21,6 +21,15 @@ namespace SpamAssassin
 
 		public static void SetEvent(string name)
 		{
+			// Mono has no named kernel events: here spamd is Debian's, and the signal is a SIGHUP
+			// (reload) to the spamd whose pid file HKLM\SOFTWARE\Stand-ins\Spamd (PidFile) names.
+			if (System.IO.Path.DirectorySeparatorChar == '/')
+			{
+				string pidFile = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Stand-ins\Spamd", "PidFile", null);
+				if (pidFile != null && System.IO.File.Exists(pidFile))
+					System.Diagnostics.Process.Start("kill", "-HUP " + System.IO.File.ReadAllText(pidFile).Trim()).WaitForExit();
+				return;
+			}
 			// The handle the wait handle created is closed and replaced by the named event, so Set
 			// signals that named event.
 			using (AutoResetEvent reset = new AutoResetEvent(false))

@@ -84,8 +84,8 @@ namespace SpamAssassin
 				config.subject_tag=m_newSf.ModifyHeader;
 			}
 				
-			// Sensitivity is written as its plain ToString text into required_hits.
-			config.required_hits=m_newSf.Sensitivity.ToString();
+			// Sensitivity is written into required_hits with a dot, whatever the machine's culture.
+			config.required_hits=m_newSf.Sensitivity.ToString(System.Globalization.CultureInfo.InvariantCulture);
 				
 			foreach(string value in m_newSf.Languages)
 				config.languages.Add(value);

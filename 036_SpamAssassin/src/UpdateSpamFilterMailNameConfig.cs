@@ -100,7 +100,7 @@ namespace SpamAssassin
 				config.subject_tag=m_newSf.ModifyHeader;
 			}
 				
-			config.required_hits=m_newSf.Sensitivity.ToString();
+			config.required_hits=m_newSf.Sensitivity.ToString(System.Globalization.CultureInfo.InvariantCulture);
 				
 			foreach(string value in m_newSf.Languages)
 				config.languages.Add(value);

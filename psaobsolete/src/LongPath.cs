@@ -26,7 +26,8 @@ namespace psaobsolete.LongPath
 		public static string[] GetDirectories(string path) { return System.IO.Directory.GetDirectories(path); }
 		public static string[] GetDirectories(string path, string searchPattern) { return System.IO.Directory.GetDirectories(path, searchPattern); }
 		public static void Move(string source, string destination) { System.IO.Directory.Move(source, destination); }
-		public static void Delete(string path) { System.IO.Directory.Delete(path); }
+		// The folder with what it holds (a mailbox's spam filter folder, 017).
+		public static void Delete(string path) { System.IO.Directory.Delete(path, true); }
 	}
 
 	public static class Path

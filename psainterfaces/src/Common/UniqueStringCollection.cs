@@ -10,6 +10,18 @@ namespace psainterfaces.Common
 	{
 		protected ArrayList m_data = new ArrayList();
 
+		public UniqueStringCollection()
+		{
+		}
+
+		/// <summary>
+		/// A copy with a list of its own, so edits to one do not reach the other.
+		/// </summary>
+		public UniqueStringCollection(UniqueStringCollection orig)
+		{
+			m_data = new ArrayList(orig.m_data);
+		}
+
 		public void CreateNew(string value)
 		{
 			if (!m_data.Contains(value))
