@@ -156,7 +156,7 @@ namespace psacommon
 			{ 
 				try
 				{
-					return (string)RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\Zalnotor\Installer\ParallelsPerl").GetValue("INSTALLDIR"); 
+					return (string)RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\Zalnotor\Installer\ElratixPerl").GetValue("INSTALLDIR"); 
 				}
 				catch(Exception ex)
 				{
