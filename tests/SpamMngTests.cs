@@ -26,7 +26,7 @@ namespace Tests
 				"MySQL_DB_LOGIN", settings["MySQL_DB_LOGIN"], "MySQL_DB_PASSWORD", settings["MySQL_DB_PASSWORD"]);
 			Key("stand-ins/mail provider", "Features", "SpamFilters", "SpamFilterConfigFile", LocalCf, "Journal", Journal);
 			Key("zalnotor/installer/spamassassin", "INSTALLDIR", psacommon.PSAConfig.SpamAssassinDirectory);
-			Key("zalnotor/installer/parallelsperl", "INSTALLDIR", psacommon.PSAConfig.ZalnotorPerlDirectory);
+			Key("zalnotor/installer/elratixperl", "INSTALLDIR", psacommon.PSAConfig.ZalnotorPerlDirectory);
 			Directory.CreateDirectory(Users);
 			File.WriteAllText(LocalCf, "");
 		}
