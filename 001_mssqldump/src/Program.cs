@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Microsoft.Data.SqlClient;
+using System.Data.SqlClient;
 using psacommon;
 using psadumpschema;
 using psadumpschema.Types;
@@ -66,7 +66,7 @@ namespace mssqldump
                 m_msSqlDumpFormat = GetDumpFormat(options["--format"]),
                 m_sessionPath = options["--session-path"]
             };
-            DumpEnv dumpEnv = new DumpEnv(dumpParams);
+            DumpEnv dumpEnv = new MsSqlDumpEnv(dumpParams);
 
             DbAdmin dbAdmin = new DbAdmin
             {
