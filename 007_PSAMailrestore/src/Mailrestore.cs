@@ -122,6 +122,8 @@ namespace PSAMailrestore
 				}
 				mailMigratorMng.m_OnBackupMailAccountContentStart = backupMailAccountContentStart;
 				mailMigratorMng.m_OnBackupMailAccountContentEnd = backupMailAccountContentEnd;
+				// A restore reports each account as a task of its own, with the errors of the account.
+				mailMigratorMng.m_OnRestoreMailAccountContent = restoreMailAccountContent;
 
 				Logger.Logger.Debug("Restore started");
 				try
@@ -133,6 +135,7 @@ namespace PSAMailrestore
 					    MailMigratorConfig.DefaultRestoreProvider : Utils.GetMailProviderInfoFromZalnotor();
 					Utils.SetMailProviderInfoFromZalnotor(mailProviderName);
 					mailMigratorMng.RestoreMessages(mapBackupUIDs, mailProviderName);
+					restoreMailAccountContent(mailMigratorMng, null);
 					// Archives are deleted only after RestoreMessages returns; if it throws, the
 					// finally block only logs and every archive stays on disk.
 					if (cmd.Contains("--deletedumps"))
@@ -203,9 +206,24 @@ namespace PSAMailrestore
 			args.Canceled = true;
 		}
 
+		/// <summary>
+		/// Called as the restore of an account starts, and with null after the last: ends the task
+		/// of the account before, reporting its errors, and starts the account's task.
+		/// </summary>
+		static private void restoreMailAccountContent(MailMigratorMng Sender, CMailAccount account)
+		{
+			if (m_restoredAccount != null)
+				backupMailAccountContentEnd(Sender, m_restoredAccount);
+			m_restoredAccount = account;
+			if (account != null)
+				backupMailAccountContentStart(Sender, account);
+		}
+
+		static private CMailAccount m_restoredAccount;
+
 		static private void backupMailAccountContentStart(MailMigratorMng Sender, CMailAccount account)
 		{
-			Utils.StartTast("Backup of " + account.DisplayName);
+			Utils.StartTast("Restore of " + account.DisplayName);
 		}
 
 		/// <summary>
@@ -237,7 +255,7 @@ namespace PSAMailrestore
 				Logger.Logger.OnWarning -= warningHandler;
 			}
 
-			Utils.EndTast("Backup of " + account.DisplayName);
+			Utils.EndTast("Restore of " + account.DisplayName);
 		}
 
 		private static void ConsoleWriteUTF8(string str)

@@ -261,11 +261,14 @@ namespace TCPmailsrvprovider
 			message.InternalDate = messageSummary.InternalDate;
 			message.SetFolderName(folder.FullName, "/");
 			message.BodyPath = getMessageBodyPath(account.UserNameWithoutDomain, folder.FullName, $"{messageSummary.UniqueId.Id}.{(int)messageSummary.Flags.Value}");
-			var content = new MemoryStream();
-			mimeMessage.WriteTo(content);
-			// The raw MIME bytes are turned into a string as ASCII, so any byte above 0x7F becomes
-			// '?'.
-			dumper.SaveMailMessageBodyFromString(message.BodyPath, Encoding.ASCII.GetString(content.ToArray()));
+			// The MIME bytes go into the dump as they are (8-bit mail too), through a temporary file.
+			var content = MailMigratorMng.CreateTempFile("imap-message");
+			try {
+				mimeMessage.WriteTo(content);
+				dumper.SaveMailMessageBodyFromFile(message.BodyPath, content);
+			} finally {
+				ixvarel.FileUtils.TryDeleteFile(content);
+			}
 			message.MailMessageFlags = 0;
 			// Recent can be stored in the backup but is never set on the server on restore.
 			if(0 < ((int)messageSummary.Flags.Value & (int)MessageFlags.Flagged))

@@ -153,6 +153,11 @@ namespace TCPmailsrvprovider
         string.Join("\r\n", skippedServerDataLines)));
     }
 
+    /// <summary>
+    /// MailKit's detector of secrets in the client data; LogClient masks logins on its own.
+    /// </summary>
+    public IAuthenticationSecretDetector AuthenticationSecretDetector { get; set; }
+
     // IDisposable
     public void Dispose() { }
   }

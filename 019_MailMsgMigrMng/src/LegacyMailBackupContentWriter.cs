@@ -40,6 +40,13 @@ namespace MailMsgMigrMng
 			File.WriteAllText(Path.Combine(m_dumpFolder, pathInDump), messageFileContent);
 		}
 
+		public void AddAutoresponderAttachmentFile(string pathInDump, string attachmentFilePath)
+		{
+			var attachmentPath = Path.Combine(m_dumpFolder, pathInDump);
+			Directory.CreateDirectory(Path.GetDirectoryName(attachmentPath));
+			File.Copy(attachmentFilePath, attachmentPath);
+		}
+
 		/// <summary>
 		/// Writes happen immediately, so nothing is left to flush.
 		/// </summary>

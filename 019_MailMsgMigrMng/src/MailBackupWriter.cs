@@ -82,8 +82,17 @@ namespace MailMsgMigrMng
 
 		public string SaveMailMessageBodyFromStream(CMailAccount mailAccount, MemoryStream stream)
 		{
-			// Bytes above 127 turn into '?' here.
-			return SaveMailMessageBodyFromString(mailAccount, Encoding.ASCII.GetString(stream.ToArray()));
+			// The bytes go into the dump as they are (8-bit mail too), through a temporary file.
+			var bodyFile = MailMigratorMng.CreateTempFile("mbw-body");
+			try
+			{
+				File.WriteAllBytes(bodyFile, stream.ToArray());
+				return SaveMailMessageBodyFromFile(mailAccount, bodyFile);
+			}
+			finally
+			{
+				FileUtils.TryDeleteFile(bodyFile);
+			}
 		}
 
 		public string SaveMailMessageBodyFromString(CMailAccount mailAccount, string content)

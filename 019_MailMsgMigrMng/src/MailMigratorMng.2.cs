@@ -1,11 +1,5 @@
 using System;
 
-using ForeignMigratorCoreCommon;
-using ForeignMigratorCoreCommon.ContentProcessing02;
-using ForeignMigratorCoreCommon.Persistence02;
-
-using MailServerProvidersMng;
-
 namespace MailMsgMigrMng
 {
 	/// <summary>
@@ -35,6 +29,21 @@ namespace MailMsgMigrMng
 		/// default value
 		/// </summary>
 		OptimalFlags = BackupMessages | RestoreMessages,
+
+		// The names that the providers give their capabilities: each stands for the flags above.
+		SourceProvider = BackupMessages | CheckAccount,
+		TargetProvider = RestoreMessages | CheckAccount,
+		MigSupportsMessagesBackupRestore = BackupMessages | RestoreMessages,
+		MigRoot = Nothing,
+		MigHandlesFlags = Nothing,
+		PROVIDE_IMAP = BackupMessages | RestoreMessages,
+		PROVIDE_POP3 = BackupMessages | CheckAccount,
+		HasMails = BackupMessages | RestoreMessages | CheckAccount,
+		HasContacts = Nothing,
+		HasCalendars = Nothing,
+		Data = BackupMessages | RestoreMessages | CheckAccount,
+		Calendar = Nothing,
+		GAL = Nothing,
 	}
 
 	/// <summary>

@@ -7,6 +7,8 @@ using System.Collections.Generic;
 using System.Linq;
 using ixvarel;
 using ForeignMigratorCore;
+using FileUtils = ForeignMigratorCore.FileUtils;
+using NameRules = ForeignMigratorCore.NameRules;
 
 namespace MailMsgMigrMng
 {
@@ -85,7 +87,7 @@ namespace MailMsgMigrMng
         {
             if ((Domains != null) && (Domains.Length > 0))
             {
-                List<DomainInfo> domainList = m_accountMng.GetDomainList();
+                DomainInfo[] domainList = m_accountMng.GetDomainList();
                 foreach(DomainInfo mainDomain in domainList)
                 {
                     bool bReadyToExclude = true;
@@ -272,7 +274,7 @@ namespace MailMsgMigrMng
                             // other exception only skips the current account.
                             if (!CanContinueDump(exAccount))
                             {
-                                MailLogger.Admin("ERR_CANNOT_CONTINUE_BACKUP", exAccount.Message);
+                                MailLogger.Admin(Translator.GetString("ERR_CANNOT_CONTINUE_BACKUP"), exAccount.Message);
                                 MailLogger.Warning(exAccount.Message);
                                 MailLogger.Debug(exAccount.ToString());
                                 // Marks every account that was not yet attempted as failed. For
@@ -462,7 +464,7 @@ namespace MailMsgMigrMng
                             // next account.
                             if (!canContinueRestore(null, ex))
                             {
-                                MailLogger.Admin("ERR_CANNOT_CONTINUE_RESTORE", ex.Message);
+                                MailLogger.Admin(Translator.GetString("ERR_CANNOT_CONTINUE_RESTORE"), ex.Message);
                                 break;
                             }
                         }

@@ -40,7 +40,10 @@ namespace MailMsgMigrMng
         public enum MailItemType
         {
             File,
-            Folder
+            Folder,
+            // the providers' names of the two
+            Message = File, MailItemMail = File, MAIL_ITEM_TYPE_FILE = File,
+            MailItemFolder = Folder, MAIL_ITEM_TYPE_DIR = Folder
         }
 
 		/// <summary>

@@ -123,6 +123,21 @@ namespace MailMsgMigrMng
         Draft =  8,
         Deleted =  16,
         Forwarded =  32,
-        MDNSent = 64
+        MDNSent = 64,
+        Recent = 128,
+        ToDo = 256,
+        Sent = 512,
+
+        // The names that the providers give the flags.
+        SEEN = Seen, IMAP4MsgFlagRead = Seen, FlaggedSeen = Seen,
+        ANSWERED = Answered, IMAP4MsgFlagReplied = Answered, FlaggedReplied = Answered,
+        FLAGGED = Flagged, IMAP4MsgFlagImportant = Flagged, FlaggedImportant = Flagged,
+        DRAFT = Draft, IMAP4MsgFlagDraft = Draft,
+        DELETED = Deleted, IMAP4MsgFlagDeleted = Deleted, FlaggedDeleted = Deleted,
+        FORWARDED = Forwarded, FlaggedForwarded = Forwarded,
+        ReceiptChecked = MDNSent,
+        RECENT = Recent, IMAP4MsgFlagRecent = Recent,
+        FlaggedToDo = ToDo,
+        FlaggedSent = Sent
     }
 }

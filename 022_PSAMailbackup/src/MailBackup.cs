@@ -12,6 +12,8 @@ using PsaMailBackupRestoreCommon;
 using ForeignMigratorCore;
 using ForeignMigratorCore.Logger;
 
+using AssemblyLoader = ForeignMigratorCore.AssemblyLoader;
+using FileUtils = ForeignMigratorCore.FileUtils;
 using ErrorEventArgs = ForeignMigratorCore.Logger.ErrorEventArgs;
 using ErrorEventHandler = ForeignMigratorCore.Logger.ErrorEventHandler;
 
