@@ -62,7 +62,7 @@ namespace psa9dumpagent
         protected override void WriteDomainElementAttributes(string domainName, XmlWriter writer)
         {
             writer.WriteAttributeString("Name", GetRealDomainName(domainName));
-            writer.WriteAttributeString("Storedname", domainName);
+            writer.WriteAttributeString("StoredName", domainName);
         }
 
         public void AddMailName(string domainName, string mailName, string password, MailBox mailBox)

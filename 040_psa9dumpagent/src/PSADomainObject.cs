@@ -10,6 +10,9 @@ using psa9dumpagent.Dumpers;
 using psacommon;
 using psadumpagent;
 using psadumpschema;
+using Types = psadumpschema.Types;
+using User = Legacy.Advapi32.User;
+using SubscriptionProperties = psa9dumpagent.Dumpers.SubscriptionProperties;
 
 namespace psa9dumpagent
 {
@@ -312,7 +315,7 @@ namespace psa9dumpagent
             if (this.isDefaultDomain(this.Domain.id))
             {
                 // The element is only written for the default domain; its presence is the flag.
-                this.Domain.preferences.defaultDomain = new EmptyTypeEntity();
+                this.Domain.preferences.defaultDomain = new Types.EmptyTypeEntity();
             }
 
             // property IP addresses
@@ -1816,12 +1819,12 @@ namespace psa9dumpagent
 
                     }
                     var currentIndex = new SortedSet<string>();
-                    listingFile = this.dumpDirectoryListing(logsDir);
+                    listingFile = this.dumpDirectoryListing(logsDir, null, null, null);
                     // Writes into includesContentFile only the files to back up this run,
                     // comparing the listing with the last index and increment file.
                     // addFilesListToContent then packs just that list.
                     this.m_contentBuilder.CreateChangedFilesListAndCurrentBackupIndex(listingFile, this.DumpEnv.Params.m_lastIndexPath, this.DumpEnv.Params.m_lastIncrementFile, this.m_domain, @"logs", includesContentFile, indexFile, currentIndex, excludeFilesForDumpLogs);
-                    this.addFilesListToContent(host, Types.CidType.httpdocsLogs, logsDir, host, @"logs", includesContentFile);
+                    this.addFilesListToContent(host, Types.CidType.httpdocsLogs, logsDir, host, @"logs", includesContentFile, null, null);
                 }
                 finally
                 {

@@ -6,6 +6,7 @@ using psadumpagent;
 using System.Collections;
 using System.Xml.Schema;
 using psa9dumpagent.Dumpers;
+using SubscriptionProperties = psa9dumpagent.Dumpers.SubscriptionProperties;
 
 namespace psa9dumpagent
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 
 using psadumpagent;
@@ -638,10 +639,10 @@ namespace psa9dumpagent
             {
                 while (rs.next())
                 {
-                    // Forward slashes become backslashes, and leading or trailing backslashes and
-                    // spaces are trimmed, so "/var/www/vhosts/a/" is stored as "var\www\vhosts\a".
+                    // Forward slashes become the system's separator, and leading or trailing
+                    // backslashes and spaces are trimmed, so "C:/vhosts/a/" is stored as "C:\vhosts\a".
                     // Add throws if a display name repeats.
-                    m_wwwRoots.Add(rs[0], rs[1].Replace('/', '\\').Trim(new char[] { '\\', ' ' }));
+                    m_wwwRoots.Add(rs[0], rs[1].Replace('/', Path.DirectorySeparatorChar).Trim(new char[] { '\\', ' ' }));
                 }
             }
             using (PSASQLRecordSet rs = Env.db.query(@"SELECT subdomains.displayName, domains.displayName, subdomains.www_root FROM subdomains INNER JOIN domains ON subdomains.dom_id = domains.id"))
@@ -651,7 +652,7 @@ namespace psa9dumpagent
                     // Subdomain keys are built as "sub.parent", for example "blog" plus
                     // "example.com" gives "blog.example.com". A key that collides with a domain
                     // name makes Add throw.
-                    m_wwwRoots.Add(rs[0] + '.' + rs[1], rs[2].Replace('/', '\\').Trim(new char[] { '\\', ' ' }));
+                    m_wwwRoots.Add(rs[0] + '.' + rs[1], rs[2].Replace('/', Path.DirectorySeparatorChar).Trim(new char[] { '\\', ' ' }));
                 }
             }
         }
@@ -705,7 +706,7 @@ namespace psa9dumpagent
                     // This replaces whatever IP list the domain had with the web service IPs from
                     // IpDumper. A domain that appears in both the hosting and forwarding queries
                     // ends with the IPs from the later forwarding pass.
-                    data.ips = new IpDumper(m_dumpAgent).GetServiceIps(data.id, psadumpschema.Types.ServiceType.webservice);
+                    data.ips = new IpDumper(m_dumpAgent).GetServiceIps(data.id, psadumpschema.Types.ServiceType.web);
                 }
             }
         }

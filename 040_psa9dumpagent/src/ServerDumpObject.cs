@@ -7,14 +7,12 @@ using System.Linq;
 using psadumpschema;
 using psadumpschema.Types;
 using Types = psadumpschema.Types;
-using FILE = psadumpschema.File;
 using psa9dumpagent.Dumpers;
 using psadumpagent;
-using psadumpagent.DumpEnv;
+using static psadumpagent.DumpEnv;
 
 namespace psa9dumpagent
 {
-    using psa9dumpagent.DumpEnv;
 
     class ServerDumpObject : PSADumpObject
     {

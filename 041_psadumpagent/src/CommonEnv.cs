@@ -378,9 +378,9 @@ namespace psadumpagent
 			get
 			{
 				string result = getConfigParam("HTTPD_VHOSTS_D");
-				// Guarantees a trailing backslash so callers can append a directory name directly.
-				if (!result.EndsWith("\\"))
-					result += "\\";
+				// Guarantees a trailing separator so callers can append a directory name directly.
+				if (!result.EndsWith(Path.DirectorySeparatorChar.ToString()))
+					result += Path.DirectorySeparatorChar;
 
 				return result;
 			}
@@ -448,7 +448,7 @@ namespace psadumpagent
 		{
 			get
 			{
-				return Path.Combine(RootDir, "admin\\plib\\cu");
+				return Path.Combine(RootDir, "admin", "plib", "cu");
 			}
 		}
 

@@ -12,7 +12,7 @@ namespace psaobsolete
 	/// The panel's settings: the values under HKLM\SOFTWARE\Zalnotor\PSA Config\Config, read and
 	/// written on each call, so that a value set by another program is seen at once.
 	/// </summary>
-	public class psa
+	public partial class psa
 	{
 		const string ConfigKey = @"SOFTWARE\Zalnotor\PSA Config\Config";
 		const string ComponentsKey = @"SOFTWARE\Zalnotor\Installer\Components\";

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using psadumpagent;
-using psadumpagent.PsaPublicAPI;
 using psadumpschema;
 using psadumpschema.Types;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using psadumpagent;
-using psadumpagent.DumpEnv;
+using static psadumpagent.DumpEnv;
 using psadumpschema;
 using psadumpschema.Types;
 
