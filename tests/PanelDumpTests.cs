@@ -128,6 +128,7 @@ namespace Tests
 			Assert.Equal(@"C:\tools\clean.exe", (string)task.Attribute("command"));
 			Assert.Equal("2", (string)task.Attribute("hour"));
 			Assert.Equal("8.1", (string)phosting.Element("limits-and-permissions").Element("scripting").Attribute("php_version"));
+			Assert.Equal("webdev", (string)phosting.Element("webusers").Element("webuser").Attribute("name"));
 			Assert.Equal(new[] { "shop.test", "blog.alpha.test" }, phosting.Element("sites").Elements("site").Select(s => (string)s.Attribute("name")));
 			Assert.Equal("shop.test", (string)phosting.Element("sites").Element("site").Element("phosting").Attribute("www-root"));
 

@@ -61,13 +61,19 @@ DELETE FROM DomainsTraffic WHERE dom_id BETWEEN 9000 AND 9999;
 DELETE FROM cp_access WHERE id BETWEEN 9000 AND 9999;
 DELETE FROM ServiceNodes WHERE id BETWEEN 9000 AND 9999;
 DELETE FROM ServiceNodeEnvironment WHERE serviceNodeId BETWEEN 9000 AND 9999;
+DELETE FROM web_users WHERE id BETWEEN 9000 AND 9999;
+DELETE FROM dsn WHERE id BETWEEN 9000 AND 9999;
+DELETE FROM smb_fileSharingUnlistedFiles WHERE id BETWEEN 9000 AND 9999;
+DELETE FROM externalWebmails WHERE id BETWEEN 9000 AND 9999;
+DELETE FROM smb_apsBundleFilters WHERE id BETWEEN 9000 AND 9999;
+DELETE FROM smb_apsBundleFilterItems WHERE filterId BETWEEN 9000 AND 9999;
 DELETE FROM misc WHERE param IN ('FullHostName', 'default_server_mysql', 'relay', 'dns_recursion', 'soa_serial_format');
 -- rows
 INSERT INTO misc (param, val) VALUES ('FullHostName', 'panel.example.test'), ('default_server_mysql', '9951'),
 	('relay', 'auth'), ('dns_recursion', 'on'), ('soa_serial_format', 'UNIXTIMESTAMP');
 INSERT INTO accounts (id, type, password) VALUES (9001, 'plain', 'admin-pw'), (9002, 'plain', 'res1-pw'),
 	(9003, 'plain', 'cl1-pw'), (9004, 'plain', 'cl2-pw'), (9011, 'plain', 'alpha-ftp-pw'), (9012, 'plain', 'info-pw'),
-	(9013, 'plain', 'db-pw'), (9014, 'plain', 'beta-ftp-pw');
+	(9013, 'plain', 'db-pw'), (9014, 'plain', 'beta-ftp-pw'), (9015, 'plain', 'dev-pw');
 INSERT INTO clients (id, login, type, parent_id, vendor_id, pool_id, guid, account_id, limits_id, perm_id, cr_date, pname, cname, email, phone, city, country, status, description) VALUES
 	(9001, 'admin', 'admin', 0, 9001, 9301, 'a0000000-0000-4000-8000-000000009001', 9001, NULL, NULL, '2020-01-01', 'Ada Admin', 'Panel Ltd', 'admin@example.test', NULL, NULL, 'GB', 0, NULL),
 	(9002, 'res1', 'reseller', 9001, 9001, 9302, 'a0000000-0000-4000-8000-000000009002', 9002, 9021, 9031, '2021-02-03', 'Rita Reseller', 'Resell Inc', 'rita@example.test', '+44 1', 'Leeds', 'UK', 0, 'our reseller'),
@@ -95,7 +101,7 @@ INSERT INTO domainservices (id, dom_id, type, status, ipCollectionId, parameters
 	(9611, 9101, 'web', 0, 9601, NULL), (9612, 9101, 'mail', 0, 9602, 9701), (9613, 9101, 'maillists', 0, NULL, NULL),
 	(9614, 9102, 'web', 0, 9603, NULL), (9615, 9103, 'web', 0, 9604, NULL);
 INSERT INTO sys_users (id, login, account_id, home, shell, quota) VALUES (9501, 'alphauser', 9011, CONCAT(@vhosts, '/alpha.test'), NULL, 0),
-	(9502, 'betauser', 9014, CONCAT(@vhosts, '/beta.test'), NULL, 104857600);
+	(9502, 'betauser', 9014, CONCAT(@vhosts, '/beta.test'), NULL, 104857600), (9503, 'webdev', 9015, CONCAT(@vhosts, '/alpha.test/web_users/webdev'), NULL, 0);
 INSERT INTO hosting (dom_id, sys_user_id, www_root, `ssl`, webstat, php, php_handler_id, cgi, asp_dot_net, managed_runtime_version) VALUES
 	(9101, 9501, CONCAT(@vhosts, '/alpha.test/httpdocs'), 'true', 'awstats', 'true', 'fastcgi', 'true', 'true', '4.0'),
 	(9102, 9502, CONCAT(@vhosts, '/beta.test/httpdocs'), 'false', 'none', 'false', NULL, 'false', 'false', NULL);
@@ -159,3 +165,10 @@ INSERT INTO TmplData (tmpl_id, element, value) VALUES (9173, 'max_dom', '5');
 INSERT INTO ServiceNodes (id, ipAddress) VALUES (9892, 'local');
 INSERT INTO ServiceNodeEnvironment (serviceNodeId, section, name, value) VALUES
 	(9892, 'phphandlers', 'fastcgi', '<handler><id>fastcgi</id><type>fastcgi</type><version>8.1</version></handler>');
+INSERT INTO web_users (id, dom_id, sys_user_id, php, cgi) VALUES (9531, 9101, 9503, 'true', 'false');
+INSERT INTO dsn (id, dom_id, name, description, driver, cstring) VALUES (9541, 9101, 'alphadsn', 'Orders', 'MySQL ODBC 8.0 Driver', 'Server=localhost;Database=alpha_db');
+INSERT INTO smb_fileSharingUnlistedFiles (id, name, path, salt, creationDate, expiration) VALUES (9551, 'report.pdf', '/private/report.pdf', 'x1', '1700000000', 7);
+INSERT INTO externalWebmails (id, name, url, enabled) VALUES (9561, 'Outside', 'https://mail.example.test/', 1);
+INSERT INTO smb_apsBundleFilters (id, type) VALUES (9571, 'white');
+INSERT INTO smb_apsBundleFilterItems (filterId, propertyName, propertyValue) VALUES (9571, 'name', 'wordpress');
+INSERT INTO SubscriptionProperties (subscription_id, name, value) VALUES (9111, 'aps_bundle_filter_id', '9571');

@@ -20,7 +20,7 @@ sub config {
 	open(my $f, '<', $file) or die "Cannot read the panel's settings: $file\n";
 	local $/;
 	my $xml = <$f>;
-	my %values = $xml =~ /<value name="([^"]*)" type="[^"]*">([^<]*)</g;
+	my %values = $xml =~ /<value\s+name="([^"]*)"\s+type="[^"]*">([^<]*)</g;
 	return \%values;
 }
 
