@@ -166,7 +166,7 @@ CREATE TABLE longtaskparams (
 );
 INSERT IGNORE INTO misc (param, val) VALUES ('admin_email', 'admin@example.test');
 
--- 017 spammng (--check): the spam filter settings, server-wide (mailname '') and of each mailbox;
+-- 017 spammng (--check), 040 (spam_action): the spam filter settings, server-wide (mailname '') and of each mailbox;
 -- their white and black lists (color '': a server-wide pattern the mailbox opts out of) and their
 -- other parameters by name (ok_language, ok_locale, trusted_network, report_text, max_mail, ...).
 CREATE TABLE sa_conf (
@@ -174,7 +174,8 @@ CREATE TABLE sa_conf (
 	mailname VARCHAR(255) NOT NULL DEFAULT '',
 	flt_enabled VARCHAR(8) NOT NULL DEFAULT '',
 	rw_subject_tag VARCHAR(255) NOT NULL DEFAULT '',
-	hits_required VARCHAR(16) NOT NULL DEFAULT '5'
+	hits_required VARCHAR(16) NOT NULL DEFAULT '5',
+	spam_action VARCHAR(16) NOT NULL DEFAULT 'save'
 );
 CREATE TABLE sa_list (
 	mailname VARCHAR(255) NOT NULL DEFAULT '',
@@ -185,6 +186,8 @@ CREATE TABLE sa_param (
 	conf_id INT UNSIGNED NOT NULL,
 	name VARCHAR(255) NOT NULL,
 	value VARCHAR(255) NOT NULL DEFAULT ''
+);
+
 -- 040 psa9dumpagent: the tables the dump agent reads (the panel's accounts, domains and their
 -- services, mail, DNS, databases, templates and server settings); 041 psadumpagent's too.
 CREATE TABLE accounts (
@@ -617,24 +620,6 @@ CREATE TABLE MailLists (
 	name VARCHAR(255) NOT NULL,
 	status INT NOT NULL DEFAULT 0,
 	admin_email VARCHAR(255)
-);
-CREATE TABLE sa_conf (
-	id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
-	mailname VARCHAR(255) NOT NULL,
-	flt_enabled VARCHAR(16) NOT NULL DEFAULT 'serv',
-	hits_required FLOAT NOT NULL DEFAULT 7,
-	spam_action VARCHAR(16) NOT NULL DEFAULT 'save',
-	rw_subject_tag VARCHAR(255)
-);
-CREATE TABLE sa_param (
-	conf_id INT UNSIGNED NOT NULL,
-	name VARCHAR(245) NOT NULL,
-	value TEXT
-);
-CREATE TABLE sa_list (
-	mailname VARCHAR(255) NOT NULL,
-	pattern VARCHAR(255) NOT NULL,
-	color VARCHAR(8) NOT NULL
 );
 CREATE TABLE badmailfrom (
 	domain VARCHAR(255) NOT NULL PRIMARY KEY
