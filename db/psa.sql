@@ -14,6 +14,8 @@ CREATE TABLE domains (
 	name VARCHAR(255) NOT NULL UNIQUE,
 	displayName VARCHAR(255) NOT NULL DEFAULT '',
 	htype VARCHAR(16),
+	webspace_id INT UNSIGNED NOT NULL DEFAULT 0,
+	cert_rep_id INT UNSIGNED,
 	dns_zone_id INT UNSIGNED
 );
 CREATE TABLE domain_aliases (
@@ -57,5 +59,41 @@ CREATE TABLE BackupsScheduled (
 );
 CREATE TABLE clients (
 	id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
+	tmpl_id INT UNSIGNED,
+	pool_id INT UNSIGNED,
 	pname VARCHAR(255) NOT NULL DEFAULT ''
+);
+
+-- 008 reconfigurator: the sites' and web users' system accounts (Check & Repair's Virtual Hosts
+-- Security and Ownership), the repository entries that AppVault removes when nothing uses them, and
+-- what uses them (certificates, templates, IP addresses; clients' templates and pools and domains'
+-- certificates in their tables above).
+CREATE TABLE sys_users (
+	id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
+	login VARCHAR(255) NOT NULL
+);
+CREATE TABLE hosting (
+	dom_id INT UNSIGNED NOT NULL PRIMARY KEY,
+	sys_user_id INT UNSIGNED NOT NULL
+);
+CREATE TABLE web_users (
+	id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
+	dom_id INT UNSIGNED NOT NULL,
+	sys_user_id INT UNSIGNED NOT NULL
+);
+CREATE TABLE ftp_users (
+	id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
+	dom_id INT UNSIGNED NOT NULL,
+	sys_user_id INT UNSIGNED NOT NULL
+);
+CREATE TABLE Repository (
+	rep_id INT UNSIGNED NOT NULL,
+	component_id INT UNSIGNED NOT NULL,
+	PRIMARY KEY (rep_id, component_id)
+);
+CREATE TABLE certificates (
+	id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY
+);
+CREATE TABLE Templates (
+	id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY
 );

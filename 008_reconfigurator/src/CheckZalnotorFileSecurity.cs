@@ -60,9 +60,9 @@ namespace reconfigurator
                   sec.WrongSecurity += new DiskSecurityWrongDelegate(onDiskSecurityWrongSecurity);
 
                   // Missing folders are always created; ReplaceSecurity is added only when
-                  // ReadOnly is set.
+                  // ReadOnly is not set.
                   CheckFlags flag = CheckFlags.CreateMissedFolders;
-                  if (ReadOnly)
+                  if (!ReadOnly)
                   {
                      flag |= CheckFlags.ReplaceSecurity;
                   }

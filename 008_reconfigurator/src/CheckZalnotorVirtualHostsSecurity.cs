@@ -3,6 +3,7 @@ namespace reconfigurator
    using System;
    using System.Collections;
    using psaobsolete;
+   using psacommon;
    using System.Windows.Forms;
 
    [ZalnotorCheck("Zalnotor Virtual Hosts Security", "Sets the correct security settings for Zalnotor Virtual Hosts folders.")]

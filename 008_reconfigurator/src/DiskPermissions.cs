@@ -9,7 +9,6 @@ using System.Windows.Forms;
 using System.Runtime.Remoting.Lifetime;
 using System.Runtime.Remoting.Messaging;
 
-using PSACommon;
 using psaobsolete;
 
 namespace reconfigurator
@@ -544,8 +543,14 @@ namespace reconfigurator
 		private void Set(ArrayList disks)
 		{
 			string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-			// The Windows root is trimmed to a form such as "C:" so it can match LogicalDisk.Name.
-			string windowsRoot = Path.GetPathRoot(windows).TrimEnd('\\').TrimEnd('/');
+			// Mono has none (""): then it is SystemRoot from the registry, as 002 takes it.
+			if (windows == "")
+				windows = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "SystemRoot", null) ?? "";
+			// The Windows root is trimmed to a form such as "C:" so it can match LogicalDisk.Name;
+			// a Unix root ("/") stays.
+			string windowsRoot = Path.GetPathRoot(windows);
+			if (windowsRoot.Length > 1)
+				windowsRoot = windowsRoot.TrimEnd('\\').TrimEnd('/');
 			foreach (LogicalDisk disk in disks)
 			{
 				if (!Canceled)

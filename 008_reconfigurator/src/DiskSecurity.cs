@@ -1,6 +1,5 @@
 using System;
 using psaobsolete;
-using PSACommon;
 
 namespace reconfigurator
 {

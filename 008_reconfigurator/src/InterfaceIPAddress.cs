@@ -4,8 +4,6 @@ using System.Management;
 using psaobsolete;
 using psacommon;
 
-using Parallels.Panel.Mail.Ipc;
-
 namespace reconfigurator
 {
     /// <summary>

@@ -245,6 +245,9 @@ namespace reconfigurator
 
 	public class ServiceMng
 	{
+		public const int SERVICE_AUTO_START = 2;
+		public const int SERVICE_DISABLED = 4;
+
 		/// <summary>
 		/// Pending start and continue count as active, so a service already on its way up is not
 		/// started a second time.

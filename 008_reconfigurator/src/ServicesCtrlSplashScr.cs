@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Runtime.Remoting.Messaging;
 using System.Windows.Forms;
 using System.Timers;
-using Parallels.psacc.ServiceWatcher;
 using psaobsolete;
 using psacommon;
 

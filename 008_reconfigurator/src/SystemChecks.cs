@@ -391,6 +391,9 @@ namespace reconfigurator
 		{
 			Dictionary<string, Object> cbData = new Dictionary<string, Object>();
 			IDataObject dt = Clipboard.GetDataObject();
+			// Mono has no data object for an empty clipboard.
+			if (dt == null)
+				return cbData;
 			String[] formats = dt.GetFormats();
 
 			foreach(String s in formats)
@@ -814,7 +817,7 @@ namespace reconfigurator
 					using (RegistryKey mailserverRegistryKey = localMachineRegistryKey.OpenSubKey("SOFTWARE\\Zalnotor\\PSA Config\\Config\\Packages\\mailserver", false))
 					{
 						//  Mail  Проверка только почтового сервера Zalnotor, который выбран
-						string mailServer = (string)mailserverRegistryKey.GetValue("");
+						string mailServer = mailserverRegistryKey == null ? null : (string)mailserverRegistryKey.GetValue("");
 
 						// The mail check is added only when a mail server package is configured
 						// and its name is not "none" (case-insensitive).

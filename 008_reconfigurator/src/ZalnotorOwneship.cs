@@ -7,8 +7,6 @@ using System.Resources;
 using System.Windows.Forms;
 
 using psaobsolete;
-using psaobsolete.Configuration;
-using psamailprovider;
 using psacommon;
 
 namespace reconfigurator
@@ -157,16 +155,15 @@ namespace reconfigurator
 						{
 							case VHostsSecurity.HostingType.HT_SITE:
 								possOwners = GetPossibleDomainOwners(hInfo.Name);
-								// httpdocs is always scanned. anon_ftp, cgi-bin and httpdocs again
-								// are scanned only for VrtHst sites, so httpdocs is checked twice
-								// there.
-								if (!CheckDirectory(Path.Combine(hInfo.Path, "httpdocs"),possOwners,hInfo.UserName))
+								// httpdocs is always scanned. anon_ftp and cgi-bin are scanned only
+								// for VrtHst sites.
+								canceled = CheckDirectory(Path.Combine(hInfo.Path, "httpdocs"),possOwners,hInfo.UserName);
+								if (!canceled)
 								{
 									if (((DomainInformation)hInfo).VrtHst)
 									{
 										canceled = CheckDirectory(Path.Combine(hInfo.Path, "anon_ftp"),possOwners,hInfo.UserName);
 										if (!canceled) canceled = CheckDirectory(Path.Combine(hInfo.Path, "cgi-bin"),possOwners,hInfo.UserName);
-										if (!canceled) canceled = CheckDirectory(Path.Combine(hInfo.Path, "httpdocs"),possOwners,hInfo.UserName);
 									}
 								}
 								break;

@@ -5,6 +5,8 @@
 // System.ServiceProcess.ServiceController, which this assembly also holds for it (Mono's is not
 // implemented on Unix). Nothing starts the tasks at their times here: the stand-in keeps what is
 // registered, to be read back.
+// The other services of this machine are the ones registered under
+// HKLM\SYSTEM\CurrentControlSet\Services, whose state the stand-in keeps in the key's value Status.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -154,38 +156,112 @@ namespace System.ServiceProcess
 	}
 
 	/// <summary>
-	/// A service of this machine: here only the Task Scheduler's ("Schedule"), whose state its
-	/// store keeps. A start takes effect at once.
+	/// A service of this machine: the Task Scheduler's ("Schedule"), whose state its store keeps,
+	/// or one registered under HKLM\SYSTEM\CurrentControlSet\Services (values DisplayName, Start,
+	/// DependOnService), whose state is the key's value Status (a ServiceControllerStatus; Stopped
+	/// when there is none). Nothing runs a service's program: a start or stop takes effect at once.
 	/// </summary>
 	public class ServiceController : IDisposable
 	{
+		const string ServicesKey = @"SYSTEM\CurrentControlSet\Services\";
+
 		public ServiceController(string name)
 		{
-			if (!string.Equals(name, "Schedule", StringComparison.OrdinalIgnoreCase))
-				throw new InvalidOperationException("Service " + name + " was not found on computer '.'.");
 			ServiceName = name;
+			if (!IsSchedule && Value("Start", null) == null)
+				throw new InvalidOperationException("Service " + name + " was not found on computer '.'.");
+		}
+
+		public static ServiceController[] GetServices()
+		{
+			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ServicesKey))
+				return Array.ConvertAll(key == null ? new string[0] : key.GetSubKeyNames(), name => new ServiceController(name));
 		}
 
 		public string ServiceName { get; }
 
-		public ServiceControllerStatus Status
+		bool IsSchedule
 		{
-			get { return TaskScheduler.Scheduler.Read().ServiceRunning ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped; }
+			get { return string.Equals(ServiceName, "Schedule", StringComparison.OrdinalIgnoreCase); }
 		}
 
+		object Value(string name, object defaultValue)
+		{
+			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ServicesKey + ServiceName))
+				return key == null ? defaultValue : key.GetValue(name, defaultValue);
+		}
+
+		public string DisplayName
+		{
+			get { return (string)Value("DisplayName", ServiceName); }
+		}
+
+		public ServiceController[] ServicesDependedOn
+		{
+			get { return Array.ConvertAll((string[])Value("DependOnService", new string[0]), name => new ServiceController(name)); }
+		}
+
+		public ServiceController[] DependentServices
+		{
+			get { return Array.FindAll(GetServices(), service => Array.IndexOf((string[])service.Value("DependOnService", new string[0]), ServiceName) >= 0); }
+		}
+
+		public ServiceControllerStatus Status
+		{
+			get
+			{
+				if (IsSchedule)
+					return TaskScheduler.Scheduler.Read().ServiceRunning ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;
+				return (ServiceControllerStatus)(int)Value("Status", (int)ServiceControllerStatus.Stopped);
+			}
+		}
+
+		/// <summary>
+		/// A disabled service (Start 4) does not start.
+		/// </summary>
 		public void Start()
 		{
-			TaskScheduler.Scheduler scheduler = TaskScheduler.Scheduler.Read();
-			if (scheduler.ServiceRunning)
+			if (Status == ServiceControllerStatus.Running)
 				throw new InvalidOperationException("An instance of the service is already running.");
-			scheduler.ServiceRunning = true;
-			scheduler.Save();
+			if ((int)Value("Start", 3) == 4)
+				throw new InvalidOperationException("Cannot start service " + ServiceName + " on computer '.': the service is disabled.");
+			SetStatus(ServiceControllerStatus.Running);
+		}
+
+		public void Stop()
+		{
+			if (Status == ServiceControllerStatus.Stopped)
+				throw new InvalidOperationException("Cannot stop " + ServiceName + " service on computer '.': the service has not been started.");
+			SetStatus(ServiceControllerStatus.Stopped);
+		}
+
+		void SetStatus(ServiceControllerStatus status)
+		{
+			if (IsSchedule)
+			{
+				TaskScheduler.Scheduler scheduler = TaskScheduler.Scheduler.Read();
+				scheduler.ServiceRunning = status == ServiceControllerStatus.Running;
+				scheduler.Save();
+				return;
+			}
+			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ServicesKey + ServiceName, true))
+				key.SetValue("Status", (int)status);
 		}
 
 		public void WaitForStatus(ServiceControllerStatus desiredStatus)
 		{
+			WaitForStatus(desiredStatus, TimeSpan.MaxValue);
+		}
+
+		public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
+		{
+			DateTime start = DateTime.Now;
 			while (Status != desiredStatus)
+			{
+				if (DateTime.Now - start > timeout)
+					throw new TimeoutException("Time out has expired and the operation has not been completed.");
 				Thread.Sleep(250);
+			}
 		}
 
 		public void Dispose()
