@@ -218,6 +218,8 @@ namespace reconfigurator
             // closes.
             progressBar.Value = progressBar.Maximum;
             Application.DoEvents();
+            // The timer stops with the dialog; the next showing starts it again (initTimer).
+            timer.Enabled = false;
             DialogResult = startServicesResult;
         }
 
