@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Runtime.Remoting.Messaging;
 using System.Windows.Forms;
 using System.Timers;
-using Parallels.psacc.ServiceWatcher;
 using psaobsolete;
 using psacommon;
 
@@ -219,6 +218,8 @@ namespace reconfigurator
             // closes.
             progressBar.Value = progressBar.Maximum;
             Application.DoEvents();
+            // The timer stops with the dialog; the next showing starts it again (initTimer).
+            timer.Enabled = false;
             DialogResult = startServicesResult;
         }
 
