@@ -13,7 +13,7 @@ namespace Tests
 	/// <summary>
 	/// The reconfigurator's checks through Check &amp; Repair's own path without a window, on a site
 	/// laid out in the checkout's vhosts folder and database, and its service splash on the
-	/// services' stand-in (the panel's service plesksrv, registered by stubs/setup).
+	/// services' stand-in (the panel's service, registered by stubs/setup under the name 008 gives it).
 	/// </summary>
 	public class ReconfiguratorTests
 	{
@@ -41,7 +41,7 @@ namespace Tests
 
 		static ServiceControllerStatus PanelService(ServiceControllerStatus? set = null)
 		{
-			using (var service = new ServiceController("plesksrv"))
+			using (var service = new ServiceController((string)Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Stand-ins\Services").GetValue("PanelService")))
 			{
 				if (set == ServiceControllerStatus.Stopped && service.Status == ServiceControllerStatus.Running)
 					service.Stop();
