@@ -32,14 +32,14 @@ namespace Tests
 			("Sent", MessageFlags.None, Raw("<sent@example.test>", "Sent", "7bit", "Sent text.")),
 		};
 
-		static string Raw(string id, string subject, string encoding, string body)
+		internal static string Raw(string id, string subject, string encoding, string body)
 		{
 			return "From: a@example.test\r\nTo: mail3@example.test\r\nSubject: " + subject + "\r\nMessage-ID: " + id +
 				"\r\nDate: Mon, 07 Dec 2026 10:00:00 +0000\r\nMIME-Version: 1.0\r\nContent-Type: text/plain; charset=utf-8\r\n" +
 				"Content-Transfer-Encoding: " + encoding + "\r\n\r\n" + body + "\r\n";
 		}
 
-		static ImapClient Connect(string user)
+		internal static ImapClient Connect(string user)
 		{
 			var client = new ImapClient();
 			client.Connect("127.0.0.1", 143, SecureSocketOptions.None);
@@ -50,7 +50,7 @@ namespace Tests
 		/// <summary>
 		/// Deletes every folder but INBOX and every message of INBOX.
 		/// </summary>
-		static void Empty(string user)
+		internal static void Empty(string user)
 		{
 			using (var client = Connect(user))
 			{
@@ -64,7 +64,7 @@ namespace Tests
 			}
 		}
 
-		static void Put(string user, params (string folder, MessageFlags flags, string raw)[] messages)
+		internal static void Put(string user, params (string folder, MessageFlags flags, string raw)[] messages)
 		{
 			using (var client = Connect(user))
 			{
@@ -84,7 +84,7 @@ namespace Tests
 		/// Each message of the mailbox as "folder flags Message-ID", its bytes by Message-ID, and
 		/// its name in a listing (user/folder/uid.flags, the flags without Recent).
 		/// </summary>
-		static (List<string> messages, Dictionary<string, string> raw, List<string> names) Read(string user)
+		internal static (List<string> messages, Dictionary<string, string> raw, List<string> names) Read(string user)
 		{
 			var messages = new List<string>();
 			var names = new List<string>();
@@ -114,7 +114,7 @@ namespace Tests
 			return (messages, raw, names);
 		}
 
-		static string Accounts(string dir, string name, params (string user, string password)[] accounts)
+		internal static string Accounts(string dir, string name, params (string user, string password)[] accounts)
 		{
 			string file = Path.Combine(dir, name);
 			File.WriteAllText(file, "<Accounts><Domain Name=\"example.test\">" +
@@ -153,7 +153,9 @@ namespace Tests
 			Empty("mail3");
 			string dumpFiles = Path.Combine(dir, "dumps.txt");
 			File.WriteAllText(dumpFiles, dump + "\n");
-			var restore = Programs.Run("PSAMailRestore", null, "--dump-files=" + dumpFiles,
+			// Restore goes to the panel's mail server: SmarterMail from version 100 on is reached through IMAP4.
+			var restore = Programs.Run("PSAMailRestore", Programs.RegistryCopy(@"SOFTWARE\Zalnotor\PSA Config\Config\Packages\mailserver", "", "smartermail",
+				@"SOFTWARE\Stand-ins\Mail Manager", "ProductVersion", "100.0"), "--dump-files=" + dumpFiles,
 				"--account-file=" + Accounts(dir, "restore.xml", ("mail2", "wrong"), ("mail3", Password)),
 				"--logpath=" + Path.Combine(dir, "logs"));
 			Assert.True(restore.exitCode == 0, restore.output);

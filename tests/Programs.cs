@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 
 // The tests share the panel's database, registry and services: one test at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -47,6 +49,31 @@ namespace Tests
 			for (int i = 0; i + 1 < values.Length; i += 2)
 				xml.AppendFormat("<value name=\"{0}\" type=\"string\">{1}</value>", values[i], values[i + 1]);
 			File.WriteAllText(Path.Combine(key, "values.xml"), xml.Append("</values>").ToString());
+			return root;
+		}
+
+		/// <summary>
+		/// A copy of this checkout's registry (var/registry) in a new folder, with string values
+		/// set (HKLM key, value name, value …; "" names the default value, a null value removes it).
+		/// </summary>
+		public static string RegistryCopy(params string[] keyNameValues)
+		{
+			string source = Path.Combine(Bin, "..", "var", "registry"), root = TempDir();
+			foreach (string dir in Directory.GetDirectories(source, "*", SearchOption.AllDirectories))
+				Directory.CreateDirectory(root + dir.Substring(source.Length));
+			foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+				File.Copy(file, root + file.Substring(source.Length));
+			for (int i = 0; i + 2 < keyNameValues.Length; i += 3)
+			{
+				string key = Path.Combine(root, "LocalMachine", keyNameValues[i].ToLowerInvariant().Replace('\\', '/'));
+				string file = Path.Combine(key, "values.xml");
+				Directory.CreateDirectory(key);
+				var values = File.Exists(file) ? XDocument.Load(file) : new XDocument(new XElement("values"));
+				values.Root.Elements("value").Where(v => (string)v.Attribute("name") == keyNameValues[i + 1]).Remove();
+				if (keyNameValues[i + 2] != null)
+					values.Root.Add(new XElement("value", new XAttribute("name", keyNameValues[i + 1]), new XAttribute("type", "string"), keyNameValues[i + 2]));
+				values.Save(file);
+			}
 			return root;
 		}
 

@@ -104,8 +104,12 @@ namespace TCPmailsrvprovider
         throw new MailSrvProviderAccounException("CheckAccount failed");
       }
 
-      CRfc822Reader reader = new CRfc822Reader(
-        System.Text.Encoding.ASCII.GetBytes(mailBackupReader.GetMailMessageBodyAsString(mailMessage)));
+      // The body's bytes as the dump holds them (8-bit mail too).
+      System.IO.MemoryStream body = new System.IO.MemoryStream();
+      using (System.IO.Stream stream = mailBackupReader.GetMailMessageBodyAsStream(mailMessage)) {
+        stream.CopyTo(body);
+      }
+      CRfc822Reader reader = new CRfc822Reader(body.ToArray());
       MailLogger.Debug("Try get From");
       string from = reader.From;
       

@@ -142,8 +142,10 @@ namespace TCPmailsrvprovider
             break;
           }
         }
-        memoryStream.Write(line, 0, line.Length);
-        length += line.Length;
+        // A line that starts with '.' comes byte-stuffed (RFC 1939): its first '.' is dropped.
+        int stuffed = (line.Length > 0 && line[0] == '.') ? 1 : 0;
+        memoryStream.Write(line, stuffed, line.Length - stuffed);
+        length += line.Length - stuffed;
       }
       MailLogger.Debug(string.Format("Input message Len = {0}, internal count = {1}", ByteCount, length));
     }

@@ -52,15 +52,15 @@ namespace Merakmailsrvprovider
 			// In some versions we need to use the MerakCOM.API classes or IceWarpServer.API classes
 			if (getMerakVersion().Major < 10)
 			{
-				this.apiClass = Type.GetTypeFromProgID("MerakCOM.APIObject");
-				this.accountClass = Type.GetTypeFromProgID("MerakCOM.AccountObject");
-				this.domainClass = Type.GetTypeFromProgID("MerakCOM.DomainObject");
+				this.apiClass = GetTypeFromProgID("MerakCOM.APIObject");
+				this.accountClass = GetTypeFromProgID("MerakCOM.AccountObject");
+				this.domainClass = GetTypeFromProgID("MerakCOM.DomainObject");
 			}
 			else
 			{
-				this.apiClass = Type.GetTypeFromProgID("IceWarpServer.APIObject");
-				this.accountClass = Type.GetTypeFromProgID("IceWarpServer.AccountObject");
-				this.domainClass = Type.GetTypeFromProgID("IceWarpServer.DomainObject");
+				this.apiClass = GetTypeFromProgID("IceWarpServer.APIObject");
+				this.accountClass = GetTypeFromProgID("IceWarpServer.AccountObject");
+				this.domainClass = GetTypeFromProgID("IceWarpServer.DomainObject");
 			}
 		}
 

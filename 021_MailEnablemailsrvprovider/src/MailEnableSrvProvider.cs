@@ -37,7 +37,7 @@ namespace MailEnablemailsrvprovider
     {
       // This is null when the COM class is not registered, and Installed then reports false. Other
       // members that rely on mailboxClass must not be called in that case.
-      mailboxClass = Type.GetTypeFromProgID("MEAOPO.MailBox");
+      mailboxClass = GetTypeFromProgID("MEAOPO.MailBox");
     }
 
     public override bool Installed

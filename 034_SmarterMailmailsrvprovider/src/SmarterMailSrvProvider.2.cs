@@ -1,4 +1,3 @@
-using ForeignMigratorCoreCommon;
 using MailMsgMigrMng;
 using System;
 using System.Collections.Generic;

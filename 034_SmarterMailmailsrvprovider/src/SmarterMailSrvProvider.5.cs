@@ -3,10 +3,6 @@ using System.IO;
 using System.Data.Odbc;
 using System.Management;
 using MailMsgMigrMng;
-using MathLib;
-using MailMsgMigrMng.Contracts;
-using MailMsgMigrMng.Models.Mailbox;
-using MailMsgMigrMng.Models.Message;
 
 namespace SmarterMailmailsrvprovider
 {

@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using Microsoft.CSharp.RuntimeBinder;
 
 using MailMsgMigrMng;
-using ForeignMigratorCoreCommon.NET;
 
 
 namespace SmarterMailmailsrvprovider

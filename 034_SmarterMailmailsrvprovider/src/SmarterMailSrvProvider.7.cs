@@ -1,7 +1,6 @@
 using System;
 using MailMsgMigrMng;
 
-using ForeignMigratorCoreCommon;
 
 namespace SmarterMailmailsrvprovider
 {
