@@ -787,3 +787,6 @@ CREATE TABLE smb_fileSharingUnlistedFiles (
 	creationDate VARCHAR(32),
 	expiration INT NOT NULL DEFAULT 0
 );
+-- 041 psadumpagent (database content): the server administrator's password as the panel keeps it,
+-- encrypted by psaobsolete.psa.encryptPassword (longer than 255 characters).
+ALTER TABLE DatabaseServers MODIFY admin_password TEXT;

@@ -2,14 +2,20 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Xml.Linq;
+using MailKit;
+using MailKit.Net.Imap;
+using MailKit.Search;
+using MailKit.Security;
+using MimeKit;
 using Xunit;
 
 namespace Tests
 {
 	/// <summary>
 	/// The panel's dump agent (040) as its host starts it (examples/PanelDump), on the test rows of
-	/// tests/data/panel.sql: configuration-only dumps into a repository folder.
+	/// tests/data/panel.sql: configuration-only dumps into a repository folder, and one with content.
 	/// </summary>
 	public class PanelDumpTests : IDisposable
 	{
@@ -19,6 +25,7 @@ namespace Tests
 		readonly string session = Programs.TempDir();
 		readonly string list = Path.Combine(Settings["PRODUCT_ROOT_D"], "var", "lists", "alpha.test", "news");
 		readonly string tasks = Path.Combine(Settings["CRON_DIRECTORY"], "alphauser.xml");
+		string[] options = { "--configuration-only" };
 
 		public PanelDumpTests()
 		{
@@ -57,7 +64,7 @@ namespace Tests
 		/// </summary>
 		(string main, string[] files) Dump(params string[] selection)
 		{
-			var (code, output) = Programs.Run("PanelDump", null, new[] { repository, "--configuration-only", "--session=" + session }.Concat(selection).ToArray());
+			var (code, output) = Programs.Run("PanelDump", null, new[] { repository, "--session=" + session }.Concat(options).Concat(selection).ToArray());
 			Assert.True(code == 0, output + File.ReadAllText(Path.Combine(session, "psadump.log")));
 			string main = File.ReadAllText(Path.Combine(session, "local-dump-name"));
 			var files = Directory.GetFiles(repository, "*", SearchOption.AllDirectories).Select(f => f.Substring(repository.Length + 1))
@@ -66,6 +73,33 @@ namespace Tests
 		}
 
 		XElement Load(string path) => XElement.Load(Path.Combine(repository, path));
+
+		static void Shell(string command)
+		{
+			var start = new ProcessStartInfo("sh", "-c '" + command + "'") { UseShellExecute = false, RedirectStandardError = true };
+			using (var p = Process.Start(start))
+			{
+				string error = p.StandardError.ReadToEnd();
+				p.WaitForExit();
+				Assert.True(p.ExitCode == 0, command + ": " + error);
+			}
+		}
+
+		/// <summary>
+		/// Unpacks the content of the given type of an object of the dump (its content-files, volumes
+		/// of one archive) into a new folder, as a restore does from the repository.
+		/// </summary>
+		string Unpack(XElement owner, string type)
+		{
+			XElement cid = owner.Element("content").Elements("cid").Single(c => (string)c.Attribute("type") == type);
+			var volumes = cid.Elements("content-file").Select(f => (string)cid.Attribute("path") + "/" + f.Value).ToArray();
+			Assert.All(volumes, volume => Assert.True(File.Exists(Path.Combine(repository, volume)), volume));
+			string dir = Programs.TempDir();
+			var store = new psarepository.Repository(false);
+			store.Connect(repository, "", "");
+			store.Unpack(volumes, dir, null, null);
+			return dir;
+		}
 
 		static string Label(string main) => main.Substring(main.Length - 14, 10);
 
@@ -135,6 +169,59 @@ namespace Tests
 			XElement gamma = Load(info("resellers/res1/domains/gamma.test/")).Element("domain");
 			Assert.Equal("http://www.example.test/", (string)gamma.Element("shosting").Attribute("url"));
 			Assert.Equal("ParentAccount", (string)gamma.Element("properties").Element("status").Element("disabled-by").Attribute("name"));
+		}
+
+		/// <summary>
+		/// With content, alpha.test's site files (listed as its system user, which is locked: enabled
+		/// for the dump and locked again), its MySQL database (mysqldump on MariaDB; a database of this
+		/// checkout's name, which psa may make) and the messages of its mailbox (PSAMailBackup on
+		/// dovecot) are packed into the repository, referenced from the domain's XML, and unpack to
+		/// what went in.
+		/// </summary>
+		[Fact]
+		public void DomainContentIsPackedIntoTheRepository()
+		{
+			string vhost = Path.Combine(Settings["HTTPD_VHOSTS_D"], "alpha.test");
+			string database = Settings["MySQL_DB_NAME"] + "_alpha";
+			Directory.CreateDirectory(Path.Combine(vhost, "httpdocs"));
+			Directory.CreateDirectory(Path.Combine(vhost, "error_docs"));
+			Directory.CreateDirectory(Path.Combine(vhost, ".zalnotor"));
+			File.WriteAllText(Path.Combine(vhost, "httpdocs", "index.html"), "<h1>alpha</h1>");
+			try
+			{
+				Mysql("UPDATE DatabaseServers SET admin_password = '" + psaobsolete.psa.encryptPassword(Settings["MySQL_DB_PASSWORD"]) + "' WHERE id = 9951;\n" +
+					"UPDATE data_bases SET name = '" + database + "' WHERE id = 9901;\nDROP DATABASE IF EXISTS " + database + ";\nCREATE DATABASE " + database + ";\n" +
+					"CREATE TABLE " + database + ".orders (id INT PRIMARY KEY, item VARCHAR(20));\nINSERT INTO " + database + ".orders VALUES (1, \"teapot\");");
+				Shell("userdel alphauser 2>/dev/null; useradd -M -N -s /usr/sbin/nologin alphauser && echo alphauser:alpha-ftp-pw | chpasswd && usermod -L alphauser");
+				using (var imap = new ImapClient())
+				{
+					imap.Connect("127.0.0.1", 143, SecureSocketOptions.None);
+					imap.Authenticate("info@alpha.test", "Mail-Pass1");
+					imap.Inbox.Open(FolderAccess.ReadWrite);
+					imap.Inbox.AddFlags(imap.Inbox.Search(SearchQuery.All), MessageFlags.Deleted, true);
+					imap.Inbox.Expunge();
+					imap.Inbox.Append(MimeMessage.Load(new MemoryStream(Encoding.ASCII.GetBytes(
+						"From: carl@example.test\r\nTo: info@alpha.test\r\nSubject: Order\r\nMessage-ID: <order@alpha.test>\r\n\r\nTwo teapots, please.\r\n"))));
+					imap.Disconnect(true);
+				}
+				options = new string[0];
+
+				string main = Dump("--domain=alpha.test").main;
+
+				Assert.DoesNotContain("Cannot dump", File.ReadAllText(Path.Combine(session, "migration.result")));
+				XElement domain = Load(main).Element("domain");
+				Assert.Equal("<h1>alpha</h1>", File.ReadAllText(Path.Combine(Unpack(domain.Element("phosting"), "user_data"), "httpdocs", "index.html")));
+				Assert.Contains("(1,'teapot')", File.ReadAllText(Directory.GetFiles(Unpack(domain.Element("databases").Element("database"), "sqldump")).Single()));
+				string mail = Unpack(domain.Element("mailsystem").Element("mailusers").Element("preferences").Element("mailbox"), "mailname");
+				Assert.Contains(Directory.GetFiles(mail, "*", SearchOption.AllDirectories), f => File.ReadAllText(f).Contains("Two teapots, please."));
+				Assert.StartsWith("alphauser:!", File.ReadAllLines("/etc/shadow").Single(l => l.StartsWith("alphauser:")));
+			}
+			finally
+			{
+				Shell("userdel alphauser 2>/dev/null; true");
+				Mysql("DROP DATABASE IF EXISTS " + database);
+				Directory.Delete(vhost, true);
+			}
 		}
 
 		[Fact]

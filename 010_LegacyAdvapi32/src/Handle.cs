@@ -5,7 +5,15 @@ namespace Legacy.Kernel
 {
     public static class Handle
     {
-        [DllImport("kernel32.dll", SetLastError = true)]
-        public static extern bool CloseHandle(IntPtr handle);
+        /// <summary>
+        /// A Unix logon's token is a uid (Legacy.Advapi32.Security): nothing to close.
+        /// </summary>
+        public static bool CloseHandle(IntPtr handle)
+        {
+            return Legacy.Advapi32.User.IsUnix || closeHandle(handle);
+        }
+
+        [DllImport("kernel32.dll", EntryPoint = "CloseHandle", SetLastError = true)]
+        private static extern bool closeHandle(IntPtr handle);
     }
 }

@@ -17,7 +17,15 @@ namespace Legacy.Advapi32
             LOGON32_PROVIDER_WINNT50 = 3,
         }
 
-        [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        public static extern bool LogonUser(string userName, string domain, string password, int logonType, int logonProvider, ref IntPtr token);
+        /// <summary>
+        /// Where there is no advapi32 (Unix), a logon of this machine's user (User), the token its uid.
+        /// </summary>
+        public static bool LogonUser(string userName, string domain, string password, int logonType, int logonProvider, ref IntPtr token)
+        {
+            return User.IsUnix ? User.unixLogon(userName, password, ref token) : logonUser(userName, domain, password, logonType, logonProvider, ref token);
+        }
+
+        [DllImport("advapi32.dll", EntryPoint = "LogonUser", SetLastError = true, CharSet = CharSet.Unicode)]
+        private static extern bool logonUser(string userName, string domain, string password, int logonType, int logonProvider, ref IntPtr token);
     }
 }

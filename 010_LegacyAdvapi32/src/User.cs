@@ -10,7 +10,7 @@ namespace Legacy.Advapi32
     /// Every call resolves the target server from the user name and passes null when the result is
     /// empty, so Netapi32 then acts on the local machine.
     /// </summary>
-    public static class User
+    public static partial class User
     {
         #region Public Methods
 
@@ -66,6 +66,7 @@ namespace Legacy.Advapi32
 
         public static bool IsEnabled(string userName)
         {
+            if (IsUnix) { return unixIsEnabled(userName); }
             // An account is active exactly when the disabled bit is clear, e.g. flags 0x10041 give
             // true and 0x10043 give false.
             return (getInfo(userName).Flags & UserFlag.UF_ACCOUNTDISABLE) == 0;
@@ -111,6 +112,7 @@ namespace Legacy.Advapi32
         /// </summary>
         private static void enable(string userName, bool on)
         {
+            if (IsUnix) { unixEnable(userName, on); return; }
             USER_INFO_1 userInfo = getInfo(userName);
             // Enabling clears bit 0x0002 and disabling sets it; repeating either call leaves the
             // flags as they are.

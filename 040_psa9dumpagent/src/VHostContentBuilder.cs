@@ -259,6 +259,12 @@ namespace psa9dumpagent
 							new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error()));
 					}
 
+					// Mono impersonates a token for the whole process, while the mail content is saved
+					// on another thread: on Unix only this thread takes the sysuser's file access.
+					if (Path.DirectorySeparatorChar == '/')
+						using (new psaobsolete.ImpersonateToUser(user))
+							dumpDirectoryListing(dirPath, outputWriter, szPathTrim, include, exclude, ref orderNumber);
+					else
 					using (System.Security.Principal.WindowsIdentity newId = new System.Security.Principal.WindowsIdentity(handle))
 					{
 						using (System.Security.Principal.WindowsImpersonationContext impersonatedUser = newId.Impersonate())

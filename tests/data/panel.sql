@@ -72,7 +72,7 @@ DELETE FROM misc WHERE param IN ('FullHostName', 'default_server_mysql', 'relay'
 INSERT INTO misc (param, val) VALUES ('FullHostName', 'panel.example.test'), ('default_server_mysql', '9951'),
 	('relay', 'auth'), ('dns_recursion', 'on'), ('soa_serial_format', 'UNIXTIMESTAMP');
 INSERT INTO accounts (id, type, password) VALUES (9001, 'plain', 'admin-pw'), (9002, 'plain', 'res1-pw'),
-	(9003, 'plain', 'cl1-pw'), (9004, 'plain', 'cl2-pw'), (9011, 'plain', 'alpha-ftp-pw'), (9012, 'plain', 'info-pw'),
+	(9003, 'plain', 'cl1-pw'), (9004, 'plain', 'cl2-pw'), (9011, 'plain', 'alpha-ftp-pw'), (9012, 'plain', 'Mail-Pass1'),
 	(9013, 'plain', 'db-pw'), (9014, 'plain', 'beta-ftp-pw'), (9015, 'plain', 'dev-pw');
 INSERT INTO clients (id, login, type, parent_id, vendor_id, pool_id, guid, account_id, limits_id, perm_id, cr_date, pname, cname, email, phone, city, country, status, description) VALUES
 	(9001, 'admin', 'admin', 0, 9001, 9301, 'a0000000-0000-4000-8000-000000009001', 9001, NULL, NULL, '2020-01-01', 'Ada Admin', 'Panel Ltd', 'admin@example.test', NULL, NULL, 'GB', 0, NULL),
