@@ -682,7 +682,7 @@ CREATE TABLE DatabaseServers (
 	host VARCHAR(255) NOT NULL,
 	port INT UNSIGNED NOT NULL,
 	admin_login VARCHAR(255),
-	admin_password VARCHAR(255),
+	admin_password TEXT,
 	parameters_id INT UNSIGNED
 );
 CREATE TABLE DatabaseCustomHosts (
@@ -787,6 +787,3 @@ CREATE TABLE smb_fileSharingUnlistedFiles (
 	creationDate VARCHAR(32),
 	expiration INT NOT NULL DEFAULT 0
 );
--- 041 psadumpagent (database content): the server administrator's password as the panel keeps it,
--- encrypted by psaobsolete.psa.encryptPassword (longer than 255 characters).
-ALTER TABLE DatabaseServers MODIFY admin_password TEXT;
