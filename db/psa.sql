@@ -63,6 +63,7 @@ CREATE TABLE IpAddressesCollections (
 );
 CREATE TABLE ip_addresses (
 	id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
+	serviceNodeId INT UNSIGNED NOT NULL DEFAULT 1,
 	mask VARCHAR(39),
 	iface VARCHAR(255),
 	ftps VARCHAR(5) NOT NULL DEFAULT 'false',
@@ -787,3 +788,7 @@ CREATE TABLE smb_fileSharingUnlistedFiles (
 	creationDate VARCHAR(32),
 	expiration INT NOT NULL DEFAULT 0
 );
+
+-- 008 reconfigurator, the IP change: reads and changes ip_addresses (its serviceNodeId above), ip_pool,
+-- clients, ServiceNodes, dns_recs, domains, domainservices, IpCollections, IpAddressesCollections,
+-- forwarding and hosting, all made above.
