@@ -10,14 +10,20 @@ namespace Tests
 		public void OutputAndExitCodeComeBackAndArgumentsPassIntact()
 		{
 			string tool = Path.Combine(Programs.TempDir(), "tool.exe");
-			File.WriteAllText(tool, "#!/bin/sh\nfor a in \"$@\"; do echo \"<$a>\"; done\necho oops >&2\nexit 3\n");
+			File.WriteAllText(tool, "#!/bin/sh\nfor a in \"$@\"; do printf '<%s>\\n' \"$a\"; done\necho oops >&2\nexit 3\n");
 			System.Diagnostics.Process.Start("chmod", "+x " + tool).WaitForExit();
 
-			string args = ExecUtils.escapeCmdArgument("a b\"c'd") + " " + ExecUtils.escapeCmdArgument("plain");
+			// Each reaches the tool as a Windows program reads it: $, (, \ and quotes as they are.
+			string arg = "a b\"c'd pa$$w(x\\y\\";
+			string args = ExecUtils.escapeCmdArgument(arg) + " a\\b";
 			ExecUtils.ExecResult result = ExecUtils.execExtUtil(tool, args);
 
 			Assert.Equal(3, result.ExitCode);
-			Assert.Equal("<a b\"c'd>\n<plain>\n\n-----\noops\n", result.OutputString);
+			Assert.Equal("<" + arg + ">\n<a\\b>\n\n-----\noops\n", result.OutputString);
+
+			// cmd's | outside quotes joins the tool to another program.
+			result = ExecUtils.execExtUtil(tool, args + " | tr ab AB");
+			Assert.Equal((0, "<" + arg.Replace("a", "A").Replace("b", "B") + ">\n<A\\B>\n\n-----\noops\n"), (result.ExitCode, result.OutputString));
 		}
 
 		[Fact]

@@ -160,18 +160,12 @@ namespace psacommon
 			{
 				cmd = "/c \""+"\""+utilName+"\" "+escapeCmdLine(Arguments)+"\"";
 			}
-			// Where there is no cmd.exe (Unix), /bin/sh -c runs the same command line, passed as
-			// one argument in single quotes; the tool's path takes slashes, and a .NET program
-			// starts under mono. cmd.exe's own command type (print files) takes the place of sh's.
+			// Where there is no cmd.exe (Unix), /bin/sh -c runs the same command line, translated
+			// by psaobsolete's ShellCommand.
 			if (Path.DirectorySeparatorChar == '/')
 			{
 				cmdPath = "/bin/sh";
-				string tool = utilName.Replace('\\', '/');
-				if (tool.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && IsManagedProgram(tool))
-					tool = "mono \"" + tool + "\"";
-				else if (tool.Length != 0)
-					tool = "\"" + tool + "\"";
-				cmd = "-c '" + ("type() { cat \"$@\"; }; " + tool + " " + Arguments).Replace("'", "'\\''") + "'";
+				cmd = psaobsolete.ShellCommand.Arguments(psaobsolete.ShellCommand.Script(utilName, Arguments));
 			}
 
 			// Create new console process and wait while it completted 
@@ -251,22 +245,6 @@ namespace psacommon
 			res.ExitCode = proc.ExitCode;
 
 			return res;
-		}
-
-		/// <summary>
-		/// A .NET program is a PE file ("MZ") with a CLI header; a native tool here is not a PE file.
-		/// </summary>
-		private static bool IsManagedProgram(string path)
-		{
-			try
-			{
-				System.Reflection.AssemblyName.GetAssemblyName(path);
-				return true;
-			}
-			catch
-			{
-				return false;
-			}
 		}
 
 		/// <summary>

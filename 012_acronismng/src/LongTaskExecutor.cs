@@ -88,7 +88,7 @@ namespace acronismng
                 if (System.IO.Path.DirectorySeparatorChar == '/')
                 {
                     comspecPath = "/bin/sh";
-                    execArgs = "-c '" + ("\"" + m_execPath.Replace('\\', '/') + "\" " + m_args).Replace("'", "'\\''") + "'";
+                    execArgs = psaobsolete.ShellCommand.Arguments(psaobsolete.ShellCommand.Script(m_execPath, m_args));
                 }
 
                 Process proc = new Process();

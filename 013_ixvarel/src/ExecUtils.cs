@@ -334,18 +334,12 @@ namespace ixvarel
 				args = "/c \"" + escapeCmdLine(Arguments) + "\"";
 			else
 			    args = "/c \""+  "\"" + utilName + "\" " + escapeCmdLine(Arguments) + "\"";
-			// Where there is no cmd.exe (Unix), /bin/sh -c runs the same command line, passed as
-			// one argument in single quotes; the tool's path takes slashes, and a .NET program
-			// starts under mono.
+			// Where there is no cmd.exe (Unix), /bin/sh -c runs the same command line, translated
+			// by psaobsolete's ShellCommand.
 			if (System.IO.Path.DirectorySeparatorChar == '/')
 			{
 				cmd = "/bin/sh";
-				string tool = string.IsNullOrWhiteSpace(utilName) ? "" : utilName.Replace('\\', '/');
-				if (tool.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && IsManagedProgram(tool))
-					tool = "mono \"" + tool + "\"";
-				else if (tool.Length != 0)
-					tool = "\"" + tool + "\"";
-				args = "-c '" + (tool + " " + Arguments).Replace("'", "'\\''") + "'";
+				args = psaobsolete.ShellCommand.Arguments(psaobsolete.ShellCommand.Script(utilName, Arguments));
 			}
 
 			System.Diagnostics.ProcessStartInfo processInfo = new System.Diagnostics.ProcessStartInfo();
@@ -417,22 +411,6 @@ namespace ixvarel
 
 			return process;
         }
-
-		/// <summary>
-		/// A .NET program is a PE file ("MZ") with a CLI header; a native tool here is not a PE file.
-		/// </summary>
-		private static bool IsManagedProgram(string path)
-		{
-			try
-			{
-				System.Reflection.AssemblyName.GetAssemblyName(path);
-				return true;
-			}
-			catch
-			{
-				return false;
-			}
-		}
 
 		private static String GetReaderString(System.IO.StreamReader outputReader)
 		{

@@ -130,18 +130,14 @@ namespace psa.scheduler.device
 				string directory = string.IsNullOrEmpty(item.CurrentDirectory) ? null : item.CurrentDirectory;
 				psaobsolete.UtilExecutionResult result = PSAScheduler.IsAlias(user) || user == Environment.UserName
 					? psaobsolete.psa.execBinUtil(item.FileName, item.Arguments, directory)
-					: psaobsolete.psa.execBinUtil("runuser", "-u " + Quote(user) + " -- /bin/sh -c " + Quote("\"" + item.FileName.Replace('\\', '/') + "\" " + item.Arguments), directory);
+					: psaobsolete.psa.execBinUtil("runuser", "-u " + psacommon.ExecUtils.escapeCmdArgument(user) + " -- /bin/sh -c "
+						+ psacommon.ExecUtils.escapeCmdArgument(psaobsolete.ShellCommand.Script(item.FileName, item.Arguments, false)), directory);
 				output.Append(result.StdOut).Append(result.StdErr);
 				exitCode = result.ExitCode;
 				if (exitCode != 0)
 					break;
 			}
 			return Tuple.Create(exitCode, output.ToString());
-		}
-
-		static string Quote(string text)
-		{
-			return "'" + text.Replace("'", "'\\''") + "'";
 		}
 
 		/// <summary>

@@ -95,22 +95,15 @@ namespace psaobsolete
 		/// <summary>
 		/// Runs a tool with its arguments (a command line, quoted as ExecUtils.escapeCmdArgument
 		/// does) in workingDirectory and returns its exit code, output and error output. Started as
-		/// psacommon's ExecUtils starts tools: where there is no cmd.exe, through /bin/sh -c, the
-		/// tool's path with slashes, a .NET program under mono.
+		/// CreateProcess starts it, without cmd (| and &gt; are arguments): where there is no
+		/// Windows, through /bin/sh -c, the command line translated by ShellCommand.
 		/// </summary>
 		public static UtilExecutionResult execBinUtil(string path, string args, string workingDirectory)
 		{
 			ProcessStartInfo start = new ProcessStartInfo(path, args);
 			if (Path.DirectorySeparatorChar == '/')
 			{
-				string tool = "\"" + path.Replace('\\', '/') + "\"";
-				try
-				{
-					System.Reflection.AssemblyName.GetAssemblyName(path.Replace('\\', '/'));
-					tool = "mono " + tool;
-				}
-				catch { }
-				start = new ProcessStartInfo("/bin/sh", "-c '" + (tool + " " + args).Replace("'", "'\\''") + "'");
+				start = new ProcessStartInfo("/bin/sh", ShellCommand.Arguments(ShellCommand.Script(path, args, false)));
 				workingDirectory = workingDirectory == null ? null : workingDirectory.Replace('\\', '/');
 			}
 			start.WorkingDirectory = workingDirectory;
