@@ -12,8 +12,8 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// The dump engine (041) as a dump agent drives it: DumpEnv.Dump runs the agent in a
-	/// repository transaction and saves the dump with BackupDumpSerializer.
+	/// The dump engine (041): BackupDumpSerializer saves a dump into the repository, which packs
+	/// content in split volumes and increments (DumpEnv.Dump with the real agent: PanelDumpTests).
 	/// </summary>
 	public class DumpEngineTests
 	{
@@ -34,92 +34,16 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// The admin owns reseller res1, which owns domain example.test with its site content.
-		/// </summary>
-		class Agent : PsaDumpagent
-		{
-			readonly string m_content;
-
-			public Agent(DumpEnv env, FileNameStructureCreator fsCreator, string content) : base(env, fsCreator) { m_content = content; }
-
-			public override string getDumpVersion() => "10.4";
-			public override string getDumpFormat() => "panel";
-
-			public override void dumpAdmin(Admin admin)
-			{
-				FsCreator.RegistryAdminObjectPath(admin, string.Empty);
-				var reseller = new Reseller("2", "res1", "guid-r1");
-				FsCreator.RegistryResellerObjectPath(reseller, admin);
-				admin.resellers = new Resellers { reseller = new List<Reseller> { reseller } };
-				var domain = new Domain("3", "example.test", "example.test", "guid-d", admin);
-				FsCreator.RegistryDomainObjectPath(domain, reseller);
-				reseller.domains = new Domains { domain = new List<Domain> { domain } };
-				domain.domainuser = new DomainUser { contact = "Jo" };
-				domain.phpSettings = new PhpSettings { settings = new List<NameValueElement> { new NameValueElement("memory_limit", "128M") } };
-				domain.maillists = new MailLists();
-				domain.preferences = new DomainPreferences { defualtDbServers = new DbServers() };
-				domain.phosting = new DomainPhosting();
-				FsCreator.RegistryPhostingObjectPath(domain.phosting, domain.id, domain);
-				CreateContentBuilder().AddDirectoryToContent(domain.phosting, CidType.user_data, m_content, domain.phosting, "user-data");
-			}
-
-			public override void dumpServerInfo(MigrationDump dump) { dump.DumpInfo = new DumpInfo(); }
-			public override List<Reseller> dumpResellers(string[] l) => new List<Reseller>();
-			public override List<Client> dumpClients(string[] l) => new List<Client>();
-			public override List<Domain> dumpDomains(string[] l, IDomainOwner o) => new List<Domain>();
-			public override void dumpServerSettings(MigrationDump d) { }
-			public override void suspendDomain(string d) { }
-			public override void unsuspendDomain() { }
-			public override void WaitForMailContentSave() { }
-		}
-
-		class Structure : PsaStructure
-		{
-			public Structure(CommonEnv env) : base(env) { }
-			public override string[] GetResellers() => new[] { "res1" };
-			public override string[] GetResellersFromId(string[] ids, out string[] missedIds) { missedIds = null; return ids; }
-			public override string[] GetClients(string ownerLogin) => new string[0];
-			public override string[] GetClientsFromId(string[] ids, out string[] missedIds) { missedIds = null; return ids; }
-			public override string GetAccountNameFromId(string accountId) => null;
-			public override string GetAccountParentId(string accountLogin) => "1";
-			public override bool IsAdmin(string accountLogin) => accountLogin == "admin";
-			public override bool IsClient(string accountLogin) => false;
-			public override bool IsReseller(string accountLogin) => accountLogin == "res1";
-			public override string[] GetDomains(string ownerLogin) => ownerLogin == "res1" ? new[] { "example.test" } : new string[0];
-			public override string[] GetDomainsFromId(string[] ids, out string[] missedIds) { missedIds = null; return ids; }
-			public override string GetDomainId(string domainName) => "3";
-			public override string GetDomainAscName(string domainName) => domainName;
-			public override string GetAdminId() => "1";
-			public override string GetAdminGuid() => "guid-admin";
-			public override string GetAdminName() => "admin";
-			public override string[] GetAdminClients() => new string[0];
-			public override string[] GetAdminDomains() => new string[0];
-			public override string[] GetAllAccounts() => new[] { "admin", "res1" };
-			public override string[] GetAllDomains() => new[] { "example.test" };
-			public override string GetAccountGuid(string accountLogin) => "guid-" + accountLogin;
-			public override string GetAccountId(string accountLogin) => "2";
-			public override string GetDomainGuid(string domainName) => "guid-d";
-			public override string[] GetAccountIps(string accountLogin) => new string[0];
-			public override string GetAccountIpType(string accountLogin, string ipAddress) => "shared";
-			public override IList<string> GetDomainIps(string domainName) => new List<string>();
-			public override string GetDomainOwnerId(string domainName) => "2";
-			public override IList<string> GetSubscriptionInternalVhosts(string domainName, bool ascName) => new List<string>();
-			public override List<string> GetVhostsWithEnabledErrorDocs(IEnumerable<string> selectedDomains) => new List<string>();
-			public override bool IsDomainManagableByWebSrvMng(string domainName) => false;
-		}
-
-		/// <summary>
-		/// The panel's dump env as 040 makes it: the main file is the admin's info file.
+		/// The panel's dump env as 040 makes it: the main file is the admin's info file. The tests
+		/// give the objects (no agent, no structure) and run the serializer and the repository.
 		/// </summary>
 		class Env : DumpEnv
 		{
-			readonly string m_content;
-
-			public Env(DumpParams p, string content) : base(p) { m_content = content; }
+			public Env(DumpParams p) : base(p) { }
 
 			public override Tuple<ulong, ulong> CalculateBackupSize(bool incrementalBackup, bool backupToFtp) => throw new NotSupportedException();
-			protected override PsaDumpagent getPsaDumpagent(FileNameStructureCreator fsCreator) => new Agent(this, fsCreator, m_content);
-			protected override PsaStructure getPsaStructure() => new Structure(this);
+			protected override PsaDumpagent getPsaDumpagent(FileNameStructureCreator fsCreator) => null;
+			protected override PsaStructure getPsaStructure() => null;
 
 			public override string getBackupMainXmlFilename()
 			{
@@ -132,8 +56,13 @@ namespace Tests
 
 		XElement Load(string path) => XElement.Load(Path.Combine(repository, path));
 
+		/// <summary>
+		/// The admin owns reseller res1, which owns domain example.test with its site content: the
+		/// serializer writes each in its info file, referenced from its owner's, and the content
+		/// goes into the repository in split volumes.
+		/// </summary>
 		[Fact]
-		public void ServerDumpIsSavedAsReferencedFilesWithSplitContent()
+		public void DumpIsSavedAsReferencedFilesWithSplitContent()
 		{
 			var random = new Random(1);
 			var data = new byte[3000];
@@ -143,13 +72,30 @@ namespace Tests
 			File.WriteAllText(Path.Combine(content, "index.html"), "<p>hi</p>");
 			var p = Params();
 			p.m_splitSize = 1024;
-			var env = new Env(p, content);
-			env.SelectAll();
-			env.Dump();
+			var env = new Env(p);
+			var fsCreator = new FileNameStructureCreator("backup", "", null, null);
+			var admin = new Admin("1", "guid-admin", "admin");
+			fsCreator.RegistryAdminObjectPath(admin, string.Empty);
+			var reseller = new Reseller("2", "res1", "guid-r1");
+			fsCreator.RegistryResellerObjectPath(reseller, admin);
+			admin.resellers = new Resellers { reseller = new List<Reseller> { reseller } };
+			var dom = new Domain("3", "example.test", "example.test", "guid-d", admin);
+			fsCreator.RegistryDomainObjectPath(dom, reseller);
+			reseller.domains = new Domains { domain = new List<Domain> { dom } };
+			dom.domainuser = new DomainUser { contact = "Jo" };
+			dom.phpSettings = new PhpSettings { settings = new List<NameValueElement> { new NameValueElement("memory_limit", "128M") } };
+			dom.maillists = new MailLists();
+			dom.preferences = new DomainPreferences { defualtDbServers = new DbServers() };
+			dom.phosting = new DomainPhosting();
+			fsCreator.RegistryPhostingObjectPath(dom.phosting, dom.id, dom);
+			env.Repository.BeginTransaction();
+			new ContentBuilder(env, fsCreator).AddDirectoryToContent(dom.phosting, CidType.user_data, content, dom.phosting, "user-data");
+			var serializer = new BackupDumpSerializer(env, new MigrationDump { DumpVersion = "10.4", admin = admin }, fsCreator, "owner-guid", "server");
+			serializer.Serialize();
+			env.Repository.CommitTransaction();
 
-			string main = File.ReadAllText(Path.Combine(session, "local-dump-name"));
+			string main = serializer.MainDumpFileName;
 			Assert.Matches(@"^backup_info_\d{10}\.xml$", main);
-			Assert.Equal(main, env.MainDumpFileName);
 			string label = main.Substring("backup_info_".Length, 10);
 			Assert.Empty(Directory.GetDirectories(repository, ".transaction-*"));
 
@@ -186,20 +132,6 @@ namespace Tests
 			env.Repository.UnpackCid(cidObject, restored, extracted);
 			Assert.Equal(new[] { "httpdocs/a.bin", "index.html" }, extracted.OrderBy(f => f));
 			Assert.Equal(data, File.ReadAllBytes(Path.Combine(restored, "httpdocs", "a.bin")));
-
-			Assert.Equal("success", DumpEnv.writeExecuteResult(session, false));
-		}
-
-		[Fact]
-		public void DumpOfNothingFailsAndLeavesNoFiles()
-		{
-			var env = new Env(Params(), content);
-			Assert.Throws<BUFatalException>(() => env.Dump());
-
-			Assert.Empty(Directory.GetFileSystemEntries(repository));
-			Assert.Equal("error", DumpEnv.writeExecuteResult(session, true));
-			XElement result = XElement.Load(Path.Combine(session, "migration.result"));
-			Assert.Equal("false", (string)result.Attribute("local-dump-created"));
 		}
 
 		/// <summary>
@@ -209,7 +141,7 @@ namespace Tests
 		[Fact]
 		public void IncrementPacksChangedFilesOnly()
 		{
-			var env = new Env(Params(), content);
+			var env = new Env(Params());
 			string listing = Path.Combine(session, "listing"), index1 = Path.Combine(session, "index1"), index2 = Path.Combine(session, "index2");
 			File.WriteAllText(Path.Combine(content, "a.txt"), "a");
 			File.WriteAllText(Path.Combine(content, "b.txt"), "b");
@@ -227,45 +159,6 @@ namespace Tests
 			Assert.Equal(new[] { "b.txt" }, extracted);
 			env.Repository.UnpackCid(full, Programs.TempDir(), extracted);
 			Assert.Equal(new[] { "b.txt", "a.txt", "b.txt" }, extracted);
-		}
-
-		[Fact]
-		public void MySqlDatabaseIsDumpedWithMysqldump()
-		{
-			string name = "psa_dumptest_" + Guid.NewGuid().ToString("N").Substring(0, 8);
-			using (var db = new psaobsolete.PSAMySQLDatabase("localhost", "psa", "psa", 3306))
-				try
-				{
-					db.execute("CREATE DATABASE " + name);
-					db.execute("CREATE TABLE " + name + ".mailboxes (name VARCHAR(40))");
-					db.execute("INSERT INTO " + name + ".mailboxes VALUES ('jo@example.test')");
-
-					var env = new Env(Params(), content);
-					var agent = new Agent(env, new FileNameStructureCreator("backup", "", null, null), content);
-					var admin = new Admin("1", "guid-admin", "admin");
-					agent.FsCreator.RegistryAdminObjectPath(admin, string.Empty);
-					var database = new Database(name) { id = "7", type = new DatabaseTypeEntity(DatabaseType.MySql) };
-					agent.FsCreator.RegistryDatabaseObjectPath(database, "7", "1", admin);
-					var server = new DbServer { type = new DatabaseTypeEntity(DatabaseType.MySql), host = "localhost", port = "3306", dbAdmin = new DbAdmin { name = "psa", password = new Password("psa") } };
-
-					DatabaseProvider provider = DatabaseProviders.getDatabaseProvider(server);
-					Assert.Equal(new[] { "mailboxes" }, provider.GetTables(name, server));
-					provider.dump(agent, database, null, server, new Dictionary<string, string>(), env.Params, null);
-
-					Cid cid = database.content.cid.Single();
-					Assert.Equal(CidType.sqldump, cid.type.Value);
-					Assert.Equal("databases/" + name + "_7", cid.path);
-					var restored = Programs.TempDir();
-					var extracted = new List<string>();
-					env.Repository.UnpackCid(cid, restored, extracted);
-					string sql = File.ReadAllText(Path.Combine(restored, extracted.Single()));
-					Assert.Contains("CREATE TABLE `mailboxes`", sql);
-					Assert.Contains("'jo@example.test'", sql);
-				}
-				finally
-				{
-					db.execute("DROP DATABASE IF EXISTS " + name);
-				}
 		}
 	}
 }

@@ -20,6 +20,7 @@ namespace Tests
 	public class PanelDumpTests : IDisposable
 	{
 		static readonly psaobsolete.psa Settings = new psaobsolete.psa();
+		static PsaFactory.IPSADatabase Db => PsaFactory.Psafactory.psa.db;
 		static readonly string Seed = File.ReadAllText(Path.Combine(Programs.Bin, "..", "tests", "data", "panel.sql"));
 		readonly string repository = Programs.TempDir();
 		readonly string session = Programs.TempDir();
@@ -29,7 +30,7 @@ namespace Tests
 
 		public PanelDumpTests()
 		{
-			Mysql("SET @vhosts = '" + Settings["HTTPD_VHOSTS_D"] + "';\n" + Seed);
+			Db.execute("SET @vhosts = '?';\n" + Seed, Settings["HTTPD_VHOSTS_D"]);
 			// The mailing list manager's members of alpha.test's list, and a task of its system user.
 			Directory.CreateDirectory(Path.GetDirectoryName(list));
 			File.WriteAllText(list, "ann@example.test\nbob@example.test\n");
@@ -40,23 +41,9 @@ namespace Tests
 
 		public void Dispose()
 		{
-			Mysql(Seed.Substring(0, Seed.IndexOf("\n-- rows\n")));
+			Db.execute(Seed.Substring(0, Seed.IndexOf("\n-- rows\n")));
 			File.Delete(list);
 			File.Delete(tasks);
-		}
-
-		static void Mysql(string sql)
-		{
-			var start = new ProcessStartInfo("mysql", string.Format("-h {0} -u {1} -p{2} {3}", Settings["MySQL_DB_HOST"], Settings["MySQL_DB_LOGIN"],
-				Settings["MySQL_DB_PASSWORD"], Settings["MySQL_DB_NAME"])) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardError = true };
-			using (var p = Process.Start(start))
-			{
-				p.StandardInput.Write(sql);
-				p.StandardInput.Close();
-				string error = p.StandardError.ReadToEnd();
-				p.WaitForExit();
-				Assert.True(p.ExitCode == 0, error);
-			}
 		}
 
 		/// <summary>
@@ -150,6 +137,7 @@ namespace Tests
 			Assert.Equal("contact", mailuser.Element("preferences").Element("alias").Value);
 			Assert.Equal("bounce:No such user", alpha.Element("mailsystem").Element("preferences").Element("catch-all").Value);
 			Assert.Equal(new[] { "ann@example.test", "bob@example.test" }, alpha.Element("maillists").Element("maillist").Elements("recipient").Select(r => r.Value));
+			Assert.Equal("192.0.2.10", alpha.Element("maillists").Element("properties").Element("ip").Element("ip-address").Value);
 			XElement database = alpha.Element("databases").Element("database");
 			Assert.Equal("alpha_db", (string)database.Attribute("name"));
 			Assert.Equal("alpha_dbuser", (string)database.Element("dbuser").Attribute("name"));
@@ -183,16 +171,18 @@ namespace Tests
 		{
 			string vhost = Path.Combine(Settings["HTTPD_VHOSTS_D"], "alpha.test");
 			string database = Settings["MySQL_DB_NAME"] + "_alpha";
+			Assert.False(File.ReadAllLines("/etc/passwd").Any(l => l.StartsWith("alphauser:")), "The Unix user alphauser exists already: the test makes its own and deletes it after");
 			Directory.CreateDirectory(Path.Combine(vhost, "httpdocs"));
 			Directory.CreateDirectory(Path.Combine(vhost, "error_docs"));
 			Directory.CreateDirectory(Path.Combine(vhost, ".zalnotor"));
 			File.WriteAllText(Path.Combine(vhost, "httpdocs", "index.html"), "<h1>alpha</h1>");
 			try
 			{
-				Mysql("UPDATE DatabaseServers SET admin_password = '" + psaobsolete.psa.encryptPassword(Settings["MySQL_DB_PASSWORD"]) + "' WHERE id = 9951;\n" +
-					"UPDATE data_bases SET name = '" + database + "' WHERE id = 9901;\nDROP DATABASE IF EXISTS " + database + ";\nCREATE DATABASE " + database + ";\n" +
+				Db.execute("UPDATE DatabaseServers SET admin_password = '?' WHERE id = 9951", psaobsolete.psa.encryptPassword(Settings["MySQL_DB_PASSWORD"]));
+				Db.execute("UPDATE data_bases SET name = '?' WHERE id = 9901", database);
+				Db.execute("DROP DATABASE IF EXISTS " + database + ";\nCREATE DATABASE " + database + ";\n" +
 					"CREATE TABLE " + database + ".orders (id INT PRIMARY KEY, item VARCHAR(20));\nINSERT INTO " + database + ".orders VALUES (1, \"teapot\");");
-				Shell("userdel alphauser 2>/dev/null; useradd -M -N -s /usr/sbin/nologin alphauser && echo alphauser:alpha-ftp-pw | chpasswd && usermod -L alphauser");
+				Shell("useradd -M -N -s /usr/sbin/nologin alphauser && echo alphauser:alpha-ftp-pw | chpasswd && usermod -L alphauser");
 				using (var imap = new ImapClient())
 				{
 					imap.Connect("127.0.0.1", 143, SecureSocketOptions.None);
@@ -219,7 +209,7 @@ namespace Tests
 			finally
 			{
 				Shell("userdel alphauser 2>/dev/null; true");
-				Mysql("DROP DATABASE IF EXISTS " + database);
+				Db.execute("DROP DATABASE IF EXISTS " + database);
 				Directory.Delete(vhost, true);
 			}
 		}

@@ -1095,7 +1095,7 @@ namespace psa9dumpagent
                 mlists.properties = new Types.DomainServiceProperties();
             }
 
-            mlists.properties.ip = new IpDumper(this.DumpAgent).DumpServiceIps(this.Domain, Types.ServiceType.list);
+            mlists.properties.ip = new IpDumper(this.DumpAgent).DumpServiceIps(this.Domain, Types.ServiceType.maillists);
 
             // The status is moved under properties and cleared at the top level, so it is written
             // only in one place.

@@ -1109,7 +1109,7 @@ namespace psa9dumpagent
 				foreach (int extensionId in DumpEnv.ExtensionsHooks.Keys) {
 					// The hook map key is the lowercase level name, for example "domain". The
 					// post-backup flag key adds "-post-backup".
-					if (!DumpEnv.ExtensionsHooks[extensionId][extensionOwnerType.ToString().ToLowerInvariant()]) {
+					if (!DumpEnv.ExtensionsHooks[extensionId][CommonEnv.ObjectTypeName(extensionOwnerType)]) {
 						DumpEnv.addDebug(string.Format("Extension {0} does not support backup level {1}", extensionId, extensionOwnerType));
 						continue;
 					}
@@ -1140,7 +1140,7 @@ namespace psa9dumpagent
 					}
 
 					extensions.Add(extension);
-					if (DumpEnv.ExtensionsHooks[extensionId][extensionOwnerType.ToString().ToLowerInvariant() + "-post-backup"]) {
+					if (DumpEnv.ExtensionsHooks[extensionId][CommonEnv.ObjectTypeName(extensionOwnerType) + "-post-backup"]) {
 						DumpEnv.execPostBackupExtensionUtil(extensionId, extensionOwnerType, extensionOwner.Id);
 					}
 				}

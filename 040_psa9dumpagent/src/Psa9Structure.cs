@@ -640,9 +640,10 @@ namespace psa9dumpagent
                 while (rs.next())
                 {
                     // Forward slashes become the system's separator, and leading or trailing
-                    // backslashes and spaces are trimmed, so "C:/vhosts/a/" is stored as "C:\vhosts\a".
+                    // backslashes and spaces and a trailing separator are trimmed, so "C:/vhosts/a/"
+                    // is stored as "C:\vhosts\a" (and "/vhosts/a/" as "/vhosts/a" here).
                     // Add throws if a display name repeats.
-                    m_wwwRoots.Add(rs[0], rs[1].Replace('/', Path.DirectorySeparatorChar).Trim(new char[] { '\\', ' ' }));
+                    m_wwwRoots.Add(rs[0], rs[1].Replace('/', Path.DirectorySeparatorChar).Trim(new char[] { '\\', ' ' }).TrimEnd(Path.DirectorySeparatorChar));
                 }
             }
             using (PSASQLRecordSet rs = Env.db.query(@"SELECT subdomains.displayName, domains.displayName, subdomains.www_root FROM subdomains INNER JOIN domains ON subdomains.dom_id = domains.id"))
@@ -652,7 +653,7 @@ namespace psa9dumpagent
                     // Subdomain keys are built as "sub.parent", for example "blog" plus
                     // "example.com" gives "blog.example.com". A key that collides with a domain
                     // name makes Add throw.
-                    m_wwwRoots.Add(rs[0] + '.' + rs[1], rs[2].Replace('/', Path.DirectorySeparatorChar).Trim(new char[] { '\\', ' ' }));
+                    m_wwwRoots.Add(rs[0] + '.' + rs[1], rs[2].Replace('/', Path.DirectorySeparatorChar).Trim(new char[] { '\\', ' ' }).TrimEnd(Path.DirectorySeparatorChar));
                 }
             }
         }

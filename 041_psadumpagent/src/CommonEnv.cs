@@ -328,6 +328,15 @@ namespace psadumpagent
 			Subdomain = Site
 		}
 
+		/// <summary>
+		/// The object type as the panel's helper names it (-object-type, the keys of the extensions'
+		/// hooks); ToString() of a value with two names may give either.
+		/// </summary>
+		public static string ObjectTypeName(BackupObjectType objectType)
+		{
+			return new[] { "server", "serverinfo", "reseller", "client", "domain", "site" }[(int)objectType];
+		}
+
 		public XmlDocument execBackupUtil(BackupObjectType objectType, string objectId)
 		{
 			Dictionary<string, string> arguments = new Dictionary<string, string>();

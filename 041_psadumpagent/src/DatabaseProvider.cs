@@ -51,13 +51,11 @@ namespace psadumpagent
 		}
 
 		/// <summary>
-		/// Packs the dump file into the database's content and counts it in the statistics.
+		/// Packs the dump file into the database's content (the domain's dump counts it in the statistics).
 		/// </summary>
 		protected static void addDumpToContent(PsaDumpagent agent, Database database, CidType cidType, string dumpFile)
 		{
-			long before = database.content == null ? 0 : database.content.getContentSize();
 			agent.CreateContentBuilder().AddFileToContent(database, cidType, dumpFile, database, cidType.ToString());
-			agent.DumpEnv.Statistics.AddDbStatistics(database.content.getContentSize() - before, new FileInfo(dumpFile).Length);
 		}
 	}
 

@@ -1751,7 +1751,7 @@ namespace psadumpagent
             var parameters = new Dictionary<string, string>();
 
             parameters["--backup-extension"] = extensionId.ToString();
-            parameters["-object-type"] = objectType.ToString().ToLowerInvariant();
+            parameters["-object-type"] = ObjectTypeName(objectType);
             // For a server-level object no object id is passed, so objectId is ignored in that
             // case.
             if (objectType != BackupObjectType.server)
@@ -1822,7 +1822,7 @@ namespace psadumpagent
             var parameters = new Dictionary<string, string>();
 
             parameters["--post-backup-extension"] = extensionId.ToString();
-            parameters["-object-type"] = objectType.ToString().ToLowerInvariant();
+            parameters["-object-type"] = ObjectTypeName(objectType);
             if (objectType != BackupObjectType.server)
                 parameters["-object-id"] = objectId;
 

@@ -8,7 +8,7 @@ namespace psadumpagent
         DontSave,
         Native,
         Independent,
-        // The name the dump agent gives it.
-        InAutoRepeatMode = Independent,
+        // The dump agent's mode in which a mail content saver that was made must have been run.
+        InAutoRepeatMode,
     }
 }

@@ -19,7 +19,7 @@ namespace psadumpschema
 	/// A reseller owns clients besides everything a client owns, and is itself referenced by guid.
 	/// Its users, roles and extensions are dumped through a Client and copied here.
 	/// </summary>
-	public class Reseller : INamedDumpObject, IXmlReference, IXmlReferencesOwner, IContentOwner
+	public class Reseller : INamedDumpObject, IXmlReference, IContentOwner
 	{
 		public Reseller( string id, string name, string guid )
 		{
@@ -42,27 +42,6 @@ namespace psadumpschema
 		public string Guid
 		{
 			get { return guid; }
-		}
-
-		#endregion
-
-		#region IXmlReferencesOwner Members
-
-		public Dictionary<string, List<IXmlReference>> XmlReferences
-		{
-			// Keys are present only for collections that exist.
-			get
-			{
-				Dictionary<string, List<IXmlReference>> xmlReferences = new Dictionary<string, List<IXmlReference>>();
-
-				if ( clients != null )
-					xmlReferences["client-info"] = new List<IXmlReference>( clients.client );
-
-				if ( domains != null )
-					xmlReferences["domain-info"] = new List<IXmlReference>( domains.domain );
-
-				return xmlReferences;
-			}
 		}
 
 		#endregion

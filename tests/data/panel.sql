@@ -98,7 +98,7 @@ INSERT INTO domain_aliases (id, name, displayName, dom_id, status, mail, dns, we
 INSERT INTO Parameters (id, parameter, value) VALUES (9701, 'nonexist_mail', 'bounce'), (9701, 'bounce_mess', 'No such user'),
 	(9701, 'webmail_type', 'roundcube'), (9701, 'outgoing_messages_mbox_limit', 'default');
 INSERT INTO domainservices (id, dom_id, type, status, ipCollectionId, parameters_id) VALUES
-	(9611, 9101, 'web', 0, 9601, NULL), (9612, 9101, 'mail', 0, 9602, 9701), (9613, 9101, 'maillists', 0, NULL, NULL),
+	(9611, 9101, 'web', 0, 9601, NULL), (9612, 9101, 'mail', 0, 9602, 9701), (9613, 9101, 'maillists', 0, 9602, NULL),
 	(9614, 9102, 'web', 0, 9603, NULL), (9615, 9103, 'web', 0, 9604, NULL);
 INSERT INTO sys_users (id, login, account_id, home, shell, quota) VALUES (9501, 'alphauser', 9011, CONCAT(@vhosts, '/alpha.test'), NULL, 0),
 	(9502, 'betauser', 9014, CONCAT(@vhosts, '/beta.test'), NULL, 104857600), (9503, 'webdev', 9015, CONCAT(@vhosts, '/alpha.test/web_users/webdev'), NULL, 0);

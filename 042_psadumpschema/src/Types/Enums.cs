@@ -392,8 +392,7 @@ namespace psadumpschema.Types
 	{
 		mail,
 		web,
-		list,
-		webservice
+		maillists
 	}
 
 	public enum PanelModeType
