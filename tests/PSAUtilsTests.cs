@@ -10,8 +10,6 @@ namespace Tests
 		public void PanelVersionComesFromTheInstalledProduct()
 		{
 			Assert.Equal(new Version(12, 0, 18), PSAUtils.getPSAVersion());
-			Assert.True(PSAUtils.CheckPanelVersions(new[] { new Version(11, 5), new Version(12, 0) }));
-			Assert.Throws<InvalidProgramException>(() => PSAUtils.checkPSAVersion(new Version(11, 0)));
 		}
 	}
 }

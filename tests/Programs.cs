@@ -47,7 +47,7 @@ namespace Tests
 			Directory.CreateDirectory(key);
 			var xml = new System.Text.StringBuilder("<values>");
 			for (int i = 0; i + 1 < values.Length; i += 2)
-				xml.AppendFormat("<value name=\"{0}\" type=\"string\">{1}</value>", values[i], values[i + 1]);
+				xml.AppendFormat("<value name=\"{0}\" type=\"string\">{1}</value>", System.Security.SecurityElement.Escape(values[i]), System.Security.SecurityElement.Escape(values[i + 1]));
 			File.WriteAllText(Path.Combine(key, "values.xml"), xml.Append("</values>").ToString());
 			return root;
 		}

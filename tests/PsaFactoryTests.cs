@@ -1,6 +1,6 @@
 using System;
 using PsaFactory;
-using psaobsolete;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Tests
@@ -55,15 +55,15 @@ namespace Tests
 		public void QueryAndExecuteReconnectWhenTheConnectionIsLost()
 		{
 			string first = ConnectionId();
-			using (PSAMySQLDatabase other = new PSAMySQLDatabase())
-				other.execute("KILL " + first);
+			using (IPSADatabase other = new PSADatabase())
+				other.execute("KILL ?", first);
 			string name = "test-" + Guid.NewGuid().ToString("N");
 			Db.execute("INSERT INTO misc (param, val) VALUES ('?', 'x')", name);
 			string second = ConnectionId();
 			Assert.NotEqual(first, second);
 
-			using (PSAMySQLDatabase other = new PSAMySQLDatabase())
-				other.execute("KILL " + second);
+			using (IPSADatabase other = new PSADatabase())
+				other.execute("KILL ?", second);
 			using (IPSARecordset rs = Db.query("SELECT val FROM misc WHERE param='?'", name))
 				Assert.True(rs.next() && rs[0] == "x");
 			Db.execute("DELETE FROM misc WHERE param='?'", name);
@@ -72,11 +72,22 @@ namespace Tests
 		[Fact]
 		public void SettingsAreReadAndWritten()
 		{
-			Psafactory.psa.setConfig("TestSetting", "a value");
-			Assert.Equal("a value", Psafactory.psa.getConfig("TestSetting"));
-			Psafactory.psa.set_ConfigDWORD("TestNumber", 42);
-			Assert.Equal(42, Psafactory.psa.get_ConfigDWORD("TestNumber"));
-			Assert.Equal("42", Psafactory.psa.getConfig("TestNumber"));
+			try
+			{
+				Psafactory.psa.setConfig("TestSetting", "a value");
+				Assert.Equal("a value", Psafactory.psa.getConfig("TestSetting"));
+				Psafactory.psa.set_ConfigDWORD("TestNumber", 42);
+				Assert.Equal(42, Psafactory.psa.get_ConfigDWORD("TestNumber"));
+				Assert.Equal("42", Psafactory.psa.getConfig("TestNumber"));
+			}
+			finally
+			{
+				using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Zalnotor\PSA Config\Config", true))
+				{
+					key.DeleteValue("TestSetting", false);
+					key.DeleteValue("TestNumber", false);
+				}
+			}
 
 			Assert.Null(Psafactory.psa.getConfig("NoSuchSetting"));
 			Assert.ThrowsAny<Exception>(() => Psafactory.psa.get_ConfigDWORD("NoSuchSetting"));

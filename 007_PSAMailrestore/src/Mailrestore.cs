@@ -135,9 +135,9 @@ namespace PSAMailrestore
 					    MailMigratorConfig.DefaultRestoreProvider : Utils.GetMailProviderInfoFromZalnotor();
 					Utils.SetMailProviderInfoFromZalnotor(mailProviderName);
 					mailMigratorMng.RestoreMessages(mapBackupUIDs, mailProviderName);
-					restoreMailAccountContent(mailMigratorMng, null);
 					// Archives are deleted only after RestoreMessages returns; if it throws, the
-					// finally block only logs and every archive stays on disk.
+					// finally block only ends the last account's task and logs, and every archive
+					// stays on disk.
 					if (cmd.Contains("--deletedumps"))
 					{
 						foreach (String backupUID in mapBackupUIDs.Keys)
@@ -158,6 +158,7 @@ namespace PSAMailrestore
 				}
 				finally
 				{
+					restoreMailAccountContent(mailMigratorMng, null);
 					Logger.Logger.Debug("Restore finished");
 				}
 

@@ -6,7 +6,7 @@ namespace Legacy.Kernel
     public static class Handle
     {
         /// <summary>
-        /// A Unix logon's token is a uid (Legacy.Advapi32.Security): nothing to close.
+        /// A Unix logon gives no token (Legacy.Advapi32.Security): nothing to close.
         /// </summary>
         public static bool CloseHandle(IntPtr handle)
         {

@@ -10,8 +10,8 @@ namespace Legacy.Advapi32
     /// <summary>
     /// Where Windows' account API is missing (Unix), the accounts are this machine's users
     /// (/etc/passwd, /etc/shadow): an account is disabled while its password is locked ('!'),
-    /// usermod locks and unlocks it; a logon checks the password against the shadow hash (crypt),
-    /// its token is the user's uid. A user this machine does not have is NERR_UserNotFound.
+    /// usermod locks and unlocks it; a logon checks the password against the shadow hash (crypt)
+    /// and gives no token (none is used here). A user this machine does not have is NERR_UserNotFound.
     /// </summary>
     public static partial class User
     {
@@ -62,11 +62,6 @@ namespace Legacy.Advapi32
         {
             string[] shadow = shadowEntry(userName);
             if (shadow == null || shadow[1].Length < 2 || shadow[1] != Marshal.PtrToStringAnsi(crypt(password ?? "", shadow[1]))) { return false; }
-            foreach (string line in File.ReadAllLines("/etc/passwd"))
-            {
-                string[] fields = line.Split(':');
-                if (fields.Length > 2 && fields[0] == shadow[0]) { token = new IntPtr(int.Parse(fields[2])); }
-            }
             return true;
         }
 

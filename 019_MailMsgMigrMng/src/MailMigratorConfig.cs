@@ -11,9 +11,6 @@ namespace MailMsgMigrMng
     /// </summary>
     public static class MailMigratorConfig
     {
-        private static string m_configDirectory;
-        private static string m_localeDirectory;
-
         /// <summary>
         /// The provider that backs up when none is named, e.g. "IMAP4"; else the panel's mail
         /// server decides.
@@ -34,21 +31,19 @@ namespace MailMsgMigrMng
         public static string ProviderParameters { get; set; }
 
         /// <summary>
-        /// The folder of the provider plug-ins; the program's folder unless set.
+        /// The folder of the provider plug-ins: the program's folder.
         /// </summary>
         public static string MailMigratorConfigDirectory
         {
-            get { return m_configDirectory ?? MigratorConfig.WorkDirectory; }
-            set { m_configDirectory = value; }
+            get { return MigratorConfig.WorkDirectory; }
         }
 
         /// <summary>
-        /// The texts' folder: locale in the program's folder unless set.
+        /// The texts' folder: locale in the program's folder.
         /// </summary>
         public static string MailMigratorLocaleDirectory
         {
-            get { return m_localeDirectory ?? Path.Combine(MigratorConfig.WorkDirectory, "locale"); }
-            set { m_localeDirectory = value; }
+            get { return Path.Combine(MigratorConfig.WorkDirectory, "locale"); }
         }
 
         /// <summary>
@@ -66,8 +61,6 @@ namespace MailMsgMigrMng
             DoNotLoadProviders = readBool(settings["DoNotLoadProviders"], DoNotLoadProviders);
             SkipBackupMailMessages = readBool(settings["SkipBackupMailMessages"], SkipBackupMailMessages);
             ProviderParameters = settings["ProviderParameters"] ?? ProviderParameters;
-            m_configDirectory = settings["MailMigratorConfigDirectory"] ?? m_configDirectory;
-            m_localeDirectory = settings["MailMigratorLocaleDirectory"] ?? m_localeDirectory;
         }
 
         private static bool readBool(string value, bool defaultValue)

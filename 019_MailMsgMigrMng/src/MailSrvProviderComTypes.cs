@@ -34,7 +34,7 @@ namespace MailMsgMigrMng
                 className = key.GetValue("Class") as string;
                 codeBase = key.GetValue("CodeBase") as string;
             }
-            return Assembly.LoadFrom(new Uri(codeBase).LocalPath).GetType(className);
+            return codeBase == null || className == null ? null : Assembly.LoadFrom(new Uri(codeBase).LocalPath).GetType(className);
         }
     }
 }

@@ -7,8 +7,7 @@ namespace welraria
 		/// <summary>
 		/// Registers the item for the phase. The list stays in ascending order of levels; an item
 		/// goes after those already there with its level, so items of one level run in the order
-		/// they were added, and one that a running item adds at its own level or above runs after
-		/// it in the same pass.
+		/// they were added.
 		/// </summary>
 		public void Add(ITransactionItem item, TransactionPhase phase, int level)
 		{

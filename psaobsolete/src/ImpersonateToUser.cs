@@ -1,5 +1,5 @@
 using System;
-using System.IO;
+using Mono.Unix;
 using System.Runtime.InteropServices;
 
 namespace psaobsolete
@@ -22,18 +22,9 @@ namespace psaobsolete
 
 		public ImpersonateToUser(string userName)
 		{
-			string name = userName.Substring(userName.LastIndexOf('\\') + 1);
-			foreach (string line in File.ReadAllLines("/etc/passwd"))
-			{
-				string[] fields = line.Split(':');
-				if (fields.Length > 3 && fields[0] == name)
-				{
-					m_gid = setfsgid(int.Parse(fields[3]));
-					m_uid = setfsuid(int.Parse(fields[2]));
-					return;
-				}
-			}
-			throw new UnauthorizedAccessException("Unable to impersonate the user " + userName + ": no such user");
+			UnixUserInfo user = new UnixUserInfo(psa.getUserNameWithoutDomain(userName));
+			m_gid = setfsgid((int)user.GroupId);
+			m_uid = setfsuid((int)user.UserId);
 		}
 
 		public void Dispose()

@@ -4,7 +4,8 @@ namespace psaobsolete.LongPath
 {
 	/// <summary>
 	/// File operations for paths of any length. The runtime here has no MAX_PATH limit, so each
-	/// call is the System.IO one with the same behaviour.
+	/// call is the System.IO one with the same behaviour, except Directory.Delete, which deletes
+	/// recursively.
 	/// </summary>
 	public static class File
 	{
@@ -12,7 +13,6 @@ namespace psaobsolete.LongPath
 		public static FileStream CreateNew(string path) { return new FileStream(path, FileMode.CreateNew); }
 		public static StreamWriter CreateText(string path) { return System.IO.File.CreateText(path); }
 		public static StreamReader OpenText(string path) { return System.IO.File.OpenText(path); }
-		public static void Copy(string source, string destination) { System.IO.File.Copy(source, destination); }
 		public static void Copy(string source, string destination, bool overwrite) { System.IO.File.Copy(source, destination, overwrite); }
 		public static void Move(string source, string destination) { System.IO.File.Move(source, destination); }
 		public static void Delete(string path) { System.IO.File.Delete(path); }
@@ -22,8 +22,6 @@ namespace psaobsolete.LongPath
 	{
 		public static bool Exists(string path) { return System.IO.Directory.Exists(path); }
 		public static DirectoryInfo CreateDirectory(string path) { return System.IO.Directory.CreateDirectory(path); }
-		public static string[] GetFiles(string path) { return System.IO.Directory.GetFiles(path); }
-		public static string[] GetDirectories(string path) { return System.IO.Directory.GetDirectories(path); }
 		public static string[] GetDirectories(string path, string searchPattern) { return System.IO.Directory.GetDirectories(path, searchPattern); }
 		public static void Move(string source, string destination) { System.IO.Directory.Move(source, destination); }
 		// The folder with what it holds (a mailbox's spam filter folder, 017).
@@ -32,8 +30,6 @@ namespace psaobsolete.LongPath
 
 	public static class Path
 	{
-		public static string Combine(string path1, string path2) { return System.IO.Path.Combine(path1, path2); }
 		public static string GetDirectoryName(string path) { return System.IO.Path.GetDirectoryName(path); }
-		public static string GetFileName(string path) { return System.IO.Path.GetFileName(path); }
 	}
 }

@@ -168,8 +168,18 @@ namespace psaobsolete
 		/// </summary>
 		public string getParam(string name)
 		{
-			using (PSAMySQLRecordSet rs = query("SELECT val FROM misc WHERE param='" + escape(name) + "'"))
-				return rs.next() ? rs[0] : null;
+			using (MySqlCommand cmd = new MySqlCommand("SELECT val FROM misc WHERE param=@name", m_conn))
+			{
+				cmd.Parameters.AddWithValue("@name", name);
+				try
+				{
+					return cmd.ExecuteScalar() as string;
+				}
+				catch (MySqlException ex)
+				{
+					throw new PSADatabaseException(ex.Message + " in SQL: " + cmd.CommandText);
+				}
+			}
 		}
 	}
 

@@ -34,7 +34,7 @@ namespace IceWarpServer
 
 		public object GetProperty(string name)
 		{
-			return name == "C_System_Storage_Dir_MailPath" || name == "C_MailPath" ? MailPath : null;
+			return name == "C_System_Storage_Dir_MailPath" ? MailPath : null;
 		}
 
 		public int GetDomainCount()

@@ -20,20 +20,14 @@ namespace PSA.mailmng
 
     public interface IMailProvider
     {
-        string[] serviceNames();
     }
 
     /// <summary>
-    /// A node of a backup archive that a mail provider fills: attributes, child nodes, and files and
-    /// folders stored under a name of the archive.
+    /// A node of a backup archive that a mail provider fills with child nodes.
     /// </summary>
     public interface IArchiveNode
     {
         IArchiveNode createNode(string name);
-        void setAttribute(string name, string value);
-        void appendChild(IArchiveNode node);
-        void appendFile(string arcName, string fileName);
-        void appendDir(string arcName, string dirName);
     }
 
     /// <summary>
@@ -41,7 +35,5 @@ namespace PSA.mailmng
     /// </summary>
     public interface IRestoreNode
     {
-        void extractDir(string arcName, string toDir);
-        void extractFile(string arcName, string toFile);
     }
 }

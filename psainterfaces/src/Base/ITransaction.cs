@@ -1,5 +1,3 @@
-using System.Collections;
-
 namespace psainterfaces.Base
 {
 	/// <summary>
@@ -7,13 +5,7 @@ namespace psainterfaces.Base
 	/// </summary>
 	public interface ITransaction : ITransactionGroup, IClassFactory
 	{
-		ICollection objects { get; }
-		ITransactionObject Old(ITransactionObject obj);
-		Hashtable Parameters { get; }
 		void Commit();
 		void Rollback();
-		bool GetNamedTaskState(string name);
-		void SetNamedTaskState(string name, bool newState);
-		bool StartNamedTask(string name);
 	}
 }

@@ -20,9 +20,7 @@ namespace psainterfaces.Business
 	{
 		ITransaction CreateTransaction();
 		void AddChangeObjectHandler(int level, ChangeObjectDelegate handler);
-		void RemoveChangeObjectHandler(int level, ChangeObjectDelegate handler);
 		void AddCreateTransactionHandler(int level, CreateTransactionDelegate handler);
-		void RemoveCreateTransactionHandler(int level, CreateTransactionDelegate handler);
 	}
 
 	/// <summary>
@@ -31,7 +29,6 @@ namespace psainterfaces.Business
 	public interface IZalnotorComponent
 	{
 		void Attach(IBusinessProvider provider);
-		void Detach(IBusinessProvider provider);
 	}
 
 	/// <summary>
