@@ -58,6 +58,7 @@ namespace Tests
 			var doc = new XmlDocument();
 			doc.LoadXml(Run(null, "--get-hdd-partitions"));
 			Assert.Equal("disks", doc.DocumentElement.Name);
+			Assert.NotNull(doc.DocumentElement.SelectSingleNode("disk[@Caption='/']"));
 		}
 
 		[Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using PsaFactory;
 using Xunit;
 
 namespace Tests
@@ -107,10 +108,10 @@ namespace Tests
 				"DELIMITER ;;\n/*!50003 CREATE*/ /*!50017 DEFINER=`root`@`localhost`*/ /*!50003 TRIGGER `tr` BEFORE INSERT ON `t` FOR EACH ROW SET NEW.id = NEW.id + 1 */;;\nDELIMITER ;\n");
 			string db = Restore("definer");
 
-			string user = prefix + "@localhost\n";
-			Assert.Equal(user, Sql("SELECT definer FROM information_schema.routines WHERE routine_schema = '" + db + "'"));
-			Assert.Equal(user, Sql("SELECT definer FROM information_schema.views WHERE table_schema = '" + db + "'"));
-			Assert.Equal(user, Sql("SELECT definer FROM information_schema.triggers WHERE trigger_schema = '" + db + "'"));
+			string user = prefix + "@localhost";
+			foreach (string table in new[] { "routines WHERE routine_schema", "views WHERE table_schema", "triggers WHERE trigger_schema" })
+				using (IPSARecordset rs = Psafactory.psa.db.query("SELECT definer FROM information_schema." + table + " = '?'", db))
+					Assert.True(rs.next() && rs[0] == user && !rs.next(), table);
 		}
 
 		[Theory]

@@ -1115,7 +1115,7 @@ internal sealed partial class ServerManagerFactory : IDisposable
         // For example, with a system directory of C:\Windows\system32 this gives
         // C:\Windows\system32\inetsrv\config\applicationHost.config.
         // Mono has none (""): then it is SystemRoot\System32, SystemRoot from the registry, as
-        // Microsoft.Web.Administration finds it.
+        // the stand-in (stubs/Microsoft.Web.Administration) finds it.
         string systemDirectory = (Environment.SystemDirectory != "") ? Environment.SystemDirectory : Path.Combine((string)Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "SystemRoot", null) ?? "", "System32");
         return Path.Combine(new string[] { systemDirectory, "inetsrv", "config", "applicationHost.config" });
     }

@@ -13,7 +13,7 @@ namespace reconfigurator
 	/// service. The program shows the service splash, which starts the panel's service, then this
 	/// window; when the window closes, the splash stops what it started.
 	/// </summary>
-	public partial class Reconfigurator : System.Windows.Forms.Form
+	public class Reconfigurator : System.Windows.Forms.Form
 	{
 		public const string MySQLServiceName = "MySQL";
 		public const string MySQLServiceExe = "mysqld.exe";
@@ -68,13 +68,19 @@ namespace reconfigurator
 				using (DiskPermissions permissions = new DiskPermissions())
 					permissions.ShowDialog(this);
 			});
-			AddButton("Change IP Addresses", delegate { ChangeIPAddresses(); });
+			AddButton("Change IP Addresses", delegate
+			{
+				try
+				{
+					using (ReconfigureIP reconfigure = new ReconfigureIP())
+						reconfigure.ShowDialog(this);
+				}
+				catch (Exception e)
+				{
+					psaobsolete.ErrorDialog.Show(e.Message, "Error");
+				}
+			});
 		}
-
-		/// <summary>
-		/// The IP change, written with its driver ReconfigureIP.
-		/// </summary>
-		partial void ChangeIPAddresses();
 
 		private void AddButton(string text, EventHandler click)
 		{

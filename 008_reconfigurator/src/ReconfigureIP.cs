@@ -184,12 +184,17 @@ namespace reconfigurator
 						Reconfigurator.AddToLog("Rollback failed: " + rollbackError.Message, EventLogEntryType.Error);
 					}
 				}
+				try
+				{
+					Reload();
+				}
+				catch (Exception reloadError)
+				{
+					Reconfigurator.AddToLog("Reload failed: " + reloadError.Message, EventLogEntryType.Error);
+				}
 				throw;
 			}
-			finally
-			{
-				Reload();
-			}
+			Reload();
 		}
 
 		private static void Commit(List<IReconfigureIPTransactionEntry> done, IReconfigureIPTransactionEntry entry)
@@ -276,22 +281,6 @@ namespace reconfigurator
 			button.SetBounds(x, 280, 76, 28);
 			button.Click += click;
 			this.Controls.Add(button);
-		}
-	}
-
-	public partial class Reconfigurator
-	{
-		partial void ChangeIPAddresses()
-		{
-			try
-			{
-				using (ReconfigureIP reconfigure = new ReconfigureIP())
-					reconfigure.ShowDialog(this);
-			}
-			catch (Exception e)
-			{
-				ErrorDialog.Show(e.Message, "Error");
-			}
 		}
 	}
 }
