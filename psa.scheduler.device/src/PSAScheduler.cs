@@ -115,7 +115,7 @@ namespace psa.scheduler.device
 
 		/// <summary>
 		/// Lists belong to the aliases and to the users this machine has (here the accounts of
-		/// /etc/passwd, as psaobsolete.ImpersonateToUser finds them); another name is refused.
+		/// /etc/passwd); another name is refused.
 		/// </summary>
 		internal static string CheckUser(string user)
 		{
