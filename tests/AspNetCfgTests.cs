@@ -11,7 +11,7 @@ namespace Tests
 	/// aspnetcfg over a machine of its own: a registry whose InstallRoot and SystemRoot point at the
 	/// test's folder, holding the framework folders (v2.0.50727, v4.0.30319, made from
 	/// 029_ASPNETConfigure/Framework as stubs/setup makes them) and IIS's applicationHost.config
-	/// with the site example.test (ASP.NET 4.0) and static.test (no ASP.NET).
+	/// with the site example.test (ASP.NET 4.0, a pool's default) and static.test (no ASP.NET).
 	/// </summary>
 	public class AspNetCfgTests : IDisposable
 	{
@@ -44,8 +44,8 @@ namespace Tests
 			applicationHost = Path.Combine(inetsrv, "applicationHost.config");
 			File.WriteAllText(applicationHost, $@"<configuration><system.applicationHost>
 	<applicationPools>
-		<add name=""example.test"" managedRuntimeVersion=""v4.0"" enable32BitAppOnWin64=""true"" />
-		<add name=""static.test"" />
+		<add name=""example.test"" enable32BitAppOnWin64=""true"" />
+		<add name=""static.test"" managedRuntimeVersion="""" />
 	</applicationPools>
 	<sites>
 		<site name=""example.test"" id=""1""><application path=""/"" applicationPool=""example.test""><virtualDirectory path=""/"" physicalPath=""{site}"" /></application></site>

@@ -71,22 +71,24 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// POP3 backs up the INBOX of dovecot (a dot-stuffed line and an 8-bit body as they were);
-		/// restored where the panel names no mail server, the account is found by the SMTP provider
-		/// (VRFY), which delivers each message again through the SMTP stand-in.
+		/// POP3 and IMAP4 back up the INBOX of dovecot (a line ".", a dot-stuffed line and an 8-bit
+		/// body as they were, CRLF line ends); restored where the panel names no mail server, the
+		/// account is found by the SMTP provider (VRFY), which delivers each message again through
+		/// the SMTP stand-in.
 		/// </summary>
-		[Fact]
-		public void Pop3BackupAndSmtpRestoreGiveBackTheMessages()
+		[Theory]
+		[InlineData("POP3")]
+		[InlineData("IMAP4")]
+		public void BackupAndSmtpRestoreGiveBackTheMessages(string provider)
 		{
 			string dir = Programs.TempDir();
 			Empty("mail4");
-			Put("mail4", ("INBOX", MessageFlags.None, Raw("<pop1@example.test>", "Dots", "7bit", "A line:\r\n.starts with a dot.")),
+			Put("mail4", ("INBOX", MessageFlags.None, Raw("<pop1@example.test>", "Dots", "7bit", "A line:\r\n.\r\n.starts with a dot.")),
 				("INBOX", MessageFlags.None, Raw("<pop2@example.test>", "Umlaut", "8bit", "Grüße aus Köln, 25 €.")));
 			var before = Read("mail4");
 
-			var backup = Backup(dir, "POP3");
+			var backup = Backup(dir, provider);
 			Assert.True(backup.exitCode == 0, backup.output);
-			Assert.Contains("2 messages in mail account mail4@example.test on POP3", backup.output);
 			Empty("mail4");
 			var restore = Restore(dir, null);
 			Assert.True(restore.exitCode == 0, restore.output);

@@ -163,8 +163,9 @@ namespace Tests
 		/// With content, alpha.test's site files (listed as its system user, which is locked: enabled
 		/// for the dump and locked again), its MySQL database (mysqldump on MariaDB; a database of this
 		/// checkout's name, which psa may make) and the messages of its mailbox (PSAMailBackup on
-		/// dovecot) are packed into the repository, referenced from the domain's XML, and unpack to
-		/// what went in.
+		/// dovecot; a mailbox that it does not know is warned of) are packed into the repository,
+		/// referenced from the domain's XML, and unpack to what went in; no content index is left
+		/// in DumpTempDir.
 		/// </summary>
 		[Fact]
 		public void DomainContentIsPackedIntoTheRepository()
@@ -194,11 +195,17 @@ namespace Tests
 						"From: carl@example.test\r\nTo: info@alpha.test\r\nSubject: Order\r\nMessage-ID: <order@alpha.test>\r\n\r\nTwo teapots, please.\r\n"))));
 					imap.Disconnect(true);
 				}
+				// A second mailbox, which the mail server does not know: its warning ends in the result.
+				Db.execute("INSERT INTO mail (id, dom_id, mail_name, account_id, postbox, mail_group, mbox_quota) VALUES (9802, 9101, 'sales', 9012, 'true', 'false', -1)");
 				options = new string[0];
+				var indexes = Directory.GetFiles(Settings["DumpTempDir"], "*-index-*");
 
 				string main = Dump("--domain=alpha.test").main;
 
-				Assert.DoesNotContain("Cannot dump", File.ReadAllText(Path.Combine(session, "migration.result")));
+				string result = File.ReadAllText(Path.Combine(session, "migration.result"));
+				Assert.DoesNotContain("Cannot dump", result);
+				Assert.Contains("messages of mail account sales", result);
+				Assert.Empty(Directory.GetFiles(Settings["DumpTempDir"], "*-index-*").Except(indexes));
 				XElement domain = Load(main).Element("domain");
 				Assert.Equal("<h1>alpha</h1>", File.ReadAllText(Path.Combine(Unpack(domain.Element("phosting"), "user_data"), "httpdocs", "index.html")));
 				Assert.Contains("(1,'teapot')", File.ReadAllText(Directory.GetFiles(Unpack(domain.Element("databases").Element("database"), "sqldump")).Single()));

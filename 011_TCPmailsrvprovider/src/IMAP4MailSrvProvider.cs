@@ -261,10 +261,10 @@ namespace TCPmailsrvprovider
 			message.InternalDate = messageSummary.InternalDate;
 			message.SetFolderName(folder.FullName, "/");
 			message.BodyPath = getMessageBodyPath(account.UserNameWithoutDomain, folder.FullName, $"{messageSummary.UniqueId.Id}.{(int)messageSummary.Flags.Value}");
-			// The MIME bytes go into the dump as they are (8-bit mail too), through a temporary file.
+			// The MIME bytes go into the dump as they are (8-bit mail too, CRLF line ends), through a temporary file.
 			var content = MailMigratorMng.CreateTempFile("imap-message");
 			try {
-				mimeMessage.WriteTo(content);
+				mimeMessage.WriteTo(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, content);
 				dumper.SaveMailMessageBodyFromFile(message.BodyPath, content);
 			} finally {
 				ixvarel.FileUtils.TryDeleteFile(content);

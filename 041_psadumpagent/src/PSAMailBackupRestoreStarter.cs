@@ -46,7 +46,7 @@ namespace psadumpagent
 
 			string program = Path.Combine(Path.GetDirectoryName(typeof(PSAMailBackupRestoreStarter).Assembly.Location), "PSAMailBackup.exe");
 			string args = string.Join(" ", ExecUtils.escapeCmdArgument("--account-file=" + s_accountFile), ExecUtils.escapeCmdArgument(output),
-				ExecUtils.escapeCmdArgument("--logpath=" + logDir), "--pid=" + Process.GetCurrentProcess().Id);
+				ExecUtils.escapeCmdArgument("--logpath=" + logDir), "--pid=" + Process.GetCurrentProcess().Id, "--formatoutput");
 			if (includes != null)
 				args += " " + ExecUtils.escapeCmdArgument(includes);
 			// A .NET program starts under mono where there is no Windows.
@@ -63,8 +63,9 @@ namespace psadumpagent
 		}
 
 		/// <summary>
-		/// Passes the program's output to the task's log until it ends; throws BUException when it
-		/// fails.
+		/// Passes the program's reports to the progress until it ends: each is "Type:name", its
+		/// details on the next lines and a lone "." at its end ("." in them doubled); Warning and
+		/// Error are shown, the rest go to the task's log. Throws BUException when it fails.
 		/// </summary>
 		public static void WaitForTerminate(ITaskProgress progress)
 		{
@@ -77,7 +78,17 @@ namespace psadumpagent
 					try
 					{
 						for (string line; (line = s_process.StandardOutput.ReadLine()) != null; )
-							task.addLog(line);
+						{
+							StringBuilder details = new StringBuilder();
+							for (string next; (next = s_process.StandardOutput.ReadLine()) != null && next != "."; )
+								details.AppendLine(next == ".." ? "." : next);
+							if (line.StartsWith("Warning:"))
+								progress.showWarning(line.Substring("Warning:".Length), details.ToString().TrimEnd());
+							else if (line.StartsWith("Error:"))
+								progress.showError(line.Substring("Error:".Length), details.ToString().TrimEnd());
+							else
+								task.addLog((line + Environment.NewLine + details).TrimEnd());
+						}
 					}
 					catch (Exception ex)
 					{

@@ -458,11 +458,12 @@ namespace psarepository
 		}
 
 		/// <summary>
-		/// Keeps a content index of a dump beside its info file, in .index/&lt;info file&gt;/.
+		/// Moves a content index of a dump beside its info file, in .index/&lt;info file&gt;/.
 		/// </summary>
 		public void AddContentIndexFileToRepository(string indexName, string indexFile, string infoDir, string infoFile)
 		{
 			Put(indexFile, Path.Combine(relative(infoDir), ".index", Path.GetFileNameWithoutExtension(infoFile), indexName));
+			File.Delete(indexFile);
 		}
 
 		/// <summary>

@@ -4,7 +4,8 @@
 // element's class or, for a child reached by name alone, on its parent's: bool, integers (uint as
 // long, as IIS gives it), TimeSpan, an enum as its int value (names or comma-separated flags in
 // the file); an attribute with no such property is a string. An absent attribute gives the type's
-// default ("" for strings); no value is inherited from parent levels.
+// default ("" for strings; a pool's managedRuntimeVersion gives IIS's "v4.0"); no value is
+// inherited from parent levels.
 using System;
 using System.Globalization;
 using System.Reflection;

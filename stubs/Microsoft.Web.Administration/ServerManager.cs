@@ -177,7 +177,7 @@ namespace Microsoft.Web.Administration
 
 		public string ManagedRuntimeVersion
 		{
-			get { return (string)this["managedRuntimeVersion"]; }
+			get { return Xml.HasAttribute("managedRuntimeVersion") ? (string)this["managedRuntimeVersion"] : "v4.0"; }
 			set { this["managedRuntimeVersion"] = value; }
 		}
 
