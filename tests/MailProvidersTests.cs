@@ -89,6 +89,8 @@ namespace Tests
 
 			var backup = Backup(dir, provider);
 			Assert.True(backup.exitCode == 0, backup.output);
+			if (provider == "POP3")
+				Assert.Contains("2 messages in mail account mail4@example.test on POP3", backup.output);
 			Empty("mail4");
 			var restore = Restore(dir, null);
 			Assert.True(restore.exitCode == 0, restore.output);

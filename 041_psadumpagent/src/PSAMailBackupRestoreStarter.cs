@@ -82,12 +82,13 @@ namespace psadumpagent
 							StringBuilder details = new StringBuilder();
 							for (string next; (next = s_process.StandardOutput.ReadLine()) != null && next != "."; )
 								details.AppendLine(next == ".." ? "." : next);
+							string text = details.ToString().TrimEnd();
 							if (line.StartsWith("Warning:"))
-								progress.showWarning(line.Substring("Warning:".Length), details.ToString().TrimEnd());
+								progress.showWarning(line.Substring("Warning:".Length), text);
 							else if (line.StartsWith("Error:"))
-								progress.showError(line.Substring("Error:".Length), details.ToString().TrimEnd());
+								progress.showError(line.Substring("Error:".Length), text);
 							else
-								task.addLog((line + Environment.NewLine + details).TrimEnd());
+								task.addLog((line + Environment.NewLine + text).TrimEnd());
 						}
 					}
 					catch (Exception ex)
