@@ -39,6 +39,7 @@ namespace Tests
 			site = Path.Combine(dir, "www");
 			Directory.CreateDirectory(Path.Combine(site, "shop"));
 			Directory.CreateDirectory(Path.Combine(dir, "static"));
+			Directory.CreateDirectory(Path.Combine(dir, "app"));
 			string inetsrv = Path.Combine(dir, "windows", "System32", "inetsrv", "config");
 			Directory.CreateDirectory(inetsrv);
 			applicationHost = Path.Combine(inetsrv, "applicationHost.config");
@@ -48,7 +49,7 @@ namespace Tests
 		<add name=""static.test"" managedRuntimeVersion="""" />
 	</applicationPools>
 	<sites>
-		<site name=""example.test"" id=""1""><application path=""/"" applicationPool=""example.test""><virtualDirectory path=""/"" physicalPath=""{site}"" /></application></site>
+		<site name=""example.test"" id=""1""><application path=""/"" applicationPool=""example.test""><virtualDirectory path=""/"" physicalPath=""{site}"" /></application><application path=""/App"" applicationPool=""example.test""><virtualDirectory path=""/"" physicalPath=""{dir}/app"" /></application></site>
 		<site name=""static.test"" id=""2""><application path=""/"" applicationPool=""static.test""><virtualDirectory path=""/"" physicalPath=""{dir}/static"" /></application></site>
 	</sites>
 </system.applicationHost></configuration>");
@@ -203,7 +204,7 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// --web-path: each folder is a level of its own, below the site's root.
+		/// --web-path: each folder is a level of its own, below the site's root or an application's folder.
 		/// </summary>
 		[Fact]
 		public void WebPathFoldersAreLevelsBelowTheSite()
@@ -216,6 +217,9 @@ namespace Tests
 			Assert.Equal("true", Param(doc, "debug_mode"));
 			Assert.Equal("false", Param(Xml(Site("--get-params")), "debug_mode"));
 			Assert.Contains("debug=\"true\"", File.ReadAllText(Path.Combine(site, "shop", "web.config")));
+			// An application's folder, whatever the case of its web path.
+			Assert.Equal(0, Site("--debug-mode=true", "--web-path=/APP").exitCode);
+			Assert.Contains("debug=\"true\"", File.ReadAllText(Path.Combine(dir, "app", "web.config")));
 		}
 
 		[Fact]

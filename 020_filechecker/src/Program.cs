@@ -132,11 +132,8 @@ namespace filechecker
 							}
 						}
 					}
-					if(   checkingResult.listFiles[file].missingFiles.Count == 0
-					   && checkingResult.listFiles[file].curruptedFiles.Count == 0)
-					{
-						checkingResult.listFiles[file].bOK = true;
-					}
+					checkingResult.listFiles[file].bOK =  checkingResult.listFiles[file].missingFiles.Count == 0
+					                                   && checkingResult.listFiles[file].curruptedFiles.Count == 0;
 				}
 			}
 

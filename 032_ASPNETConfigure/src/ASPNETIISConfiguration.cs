@@ -137,7 +137,7 @@ namespace ASPNETConfigure
 				foreach (VirtualDirectory directory in application.VirtualDirectories)
 				{
 					string path = (application.Path.TrimEnd('/') + directory.Path).TrimEnd('/');
-					if ((webPath == path || webPath.StartsWith(path + "/", StringComparison.OrdinalIgnoreCase)) && path.Length > length)
+					if ((string.Equals(webPath, path, StringComparison.OrdinalIgnoreCase) || webPath.StartsWith(path + "/", StringComparison.OrdinalIgnoreCase)) && path.Length > length)
 					{
 						found = Path.Combine(Environment.ExpandEnvironmentVariables(directory.PhysicalPath), webPath.Substring(path.Length).TrimStart('/'));
 						length = path.Length;

@@ -287,7 +287,7 @@ namespace NetFwTypeLib
 					IPAddress dotted;
 					if (int.TryParse(mask, out bits) && bits >= 0 && bits <= (v4 ? 32 : 128))
 						result.Add(parts[0] + "/" + (v4 ? new IPAddress(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((int)(bits == 0 ? 0 : uint.MaxValue << (32 - bits))))).ToString() : mask));
-					else if (v4 && IPAddress.TryParse(mask, out dotted))
+					else if (v4 && mask.Split('.').Length == 4 && IPAddress.TryParse(mask, out dotted))
 						result.Add(item);
 					else
 						return null;
