@@ -43,9 +43,11 @@ namespace PsaFactory
         //-----------------------------------------------------------------------
         public PSADatabase(string mysqlHost, string mysqlLogin, string mysqlPassword, int mysqlPort)
         {
-            // No OnSQLExecEvent or OnSQLQueryEvent handlers are attached here, so OnQuery and
-            // OnSqlExec subscribers are never called for this instance.
+            // The OnSQLExecEvent and OnSQLQueryEvent handlers are attached here as well, so OnQuery
+            // and OnSqlExec subscribers are called for this instance.
             m_db = new PSAMySQLDatabase(mysqlHost, mysqlLogin, mysqlPassword, mysqlPort);
+            m_db.OnSQLExecEvent += new SQLQueryEvent(onSQLExecEvent);
+            m_db.OnSQLQueryEvent += new SQLQueryEvent(onSQLQueryEvent);
         }
         #endregion
         
