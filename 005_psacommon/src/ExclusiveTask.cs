@@ -37,7 +37,8 @@ namespace psacommon
 		{
 			if(m_mutex != null)
 			{
-				m_mutex.ReleaseMutex();
+				if(disposing)
+					m_mutex.ReleaseMutex();
 				m_mutex.Close();
 				m_mutex = null;
 			}
