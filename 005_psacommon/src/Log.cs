@@ -26,23 +26,29 @@ namespace psacommon
 			using( Mutex m = new Mutex(false,@"Global\{F485C63C-FF60-4c1a-A4BF-A3958C9F3D32}") )
 			{
 				m.WaitOne();
-				string sourceName = name;
-				// A name already registered under the Application log is replaced by "Zalnotor: "
-				// plus the name, so entries go to the Zalnotor log. For example, "setup" becomes
-				// "Zalnotor: setup". Callers must use the returned name.
-				if( EventLog.SourceExists(name) 
-					&&
-					EventLog.LogNameFromSourceName(name,".") == "Application" )
+				try
 				{
-					sourceName="Zalnotor: "+name;
-				}
+					string sourceName = name;
+					// A name already registered under the Application log is replaced by "Zalnotor: "
+					// plus the name, so entries go to the Zalnotor log. For example, "setup" becomes
+					// "Zalnotor: setup". Callers must use the returned name.
+					if( EventLog.SourceExists(name) 
+						&&
+						EventLog.LogNameFromSourceName(name,".") == "Application" )
+					{
+						sourceName="Zalnotor: "+name;
+					}
 
-				if(!EventLog.SourceExists(sourceName) )
-				{
-					EventLog.CreateEventSource(sourceName,ZALNOTOR_LOG_NAME);
+					if(!EventLog.SourceExists(sourceName) )
+					{
+						EventLog.CreateEventSource(sourceName,ZALNOTOR_LOG_NAME);
+					}
+					return sourceName;
 				}
-				m.ReleaseMutex();
-				return sourceName;
+				finally
+				{
+					m.ReleaseMutex();
+				}
 			}
 		}
 
