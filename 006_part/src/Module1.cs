@@ -572,7 +572,7 @@ internal partial class Module1 {
         // +60 restored.
         if ((nint)egx((std.ed*)self) == (nint)self + 68) {
             int end = *(int*)((nint)self + 60);
-            ehc((std.ed*)self, *(int*)((nint)self + 56), end, end);
+            ehc((std.ed*)self, *(int*)((nint)self + 56), *(int*)((nint)self + 56), end);
         }
     }
     internal static unsafe std.mj* InitTreeIterator(std.mj* self, std.mg* node, std.mi* tree) {
