@@ -72,8 +72,8 @@ namespace reconfigurator
             }
          }
          /// <summary>
-         /// Path plus a space and the arguments, for example "C:\\x\\plesksrv.exe -run"; with no
-         /// arguments it is the path alone.
+         /// Quoted path plus a space and the arguments, for example "\"C:\\x\\plesksrv.exe\" -run"; with no
+         /// arguments it is the quoted path alone.
          /// </summary>
          public string ImagePath
          {
@@ -81,9 +81,9 @@ namespace reconfigurator
             {
                if (0 >= Args.Length)
                {
-                  return Path;
+                  return "\"" + Path + "\"";
                }
-               StringBuilder res = new StringBuilder(Path);
+               StringBuilder res = new StringBuilder("\"" + Path + "\"");
                res.Append(" ");
                res.Append(Args);
                return res.ToString();
