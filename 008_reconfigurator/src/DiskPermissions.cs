@@ -253,7 +253,7 @@ namespace reconfigurator
 		}
 
 		/// <summary>
-		/// This runs on a thread-pool thread through BeginInvoke, and it fills the list from there.
+		/// This runs on a thread-pool thread through BeginInvoke, and it fills the list on the UI thread.
 		/// </summary>
 		private void OnLoad()
 		{
@@ -304,7 +304,10 @@ namespace reconfigurator
 						}
 					}			
 				}
-				driveList.Items.AddRange((ListViewItem[]) disksList.ToArray(typeof(ListViewItem)));
+				driveList.Invoke((MethodInvoker) delegate
+				{
+					driveList.Items.AddRange((ListViewItem[]) disksList.ToArray(typeof(ListViewItem)));
+				});
 			}
 		}
 
@@ -312,20 +315,30 @@ namespace reconfigurator
 
 		/// <summary>
 		/// This callback runs on the worker thread, not on the UI thread, so it enables the buttons
-		/// from there.
+		/// on the UI thread.
 		/// </summary>
 		[OneWay]
 		private void LoadComplete(IAsyncResult ar)
 		{
 			LoadDelegate caller = (LoadDelegate) ((AsyncResult) ar).AsyncDelegate;
-			caller.EndInvoke(ar);
-			// EndInvoke rethrows any exception from OnLoad, so in that case the buttons stay
-			// disabled.
+			try
+			{
+				caller.EndInvoke(ar);
+			}
+			catch (Exception ex)
+			{
+				Errors.Add(ex.Message);
+			}
+			// EndInvoke rethrows any exception from OnLoad; it is recorded in Errors and the
+			// buttons are still enabled.
 			if (!NoGUI)
 			{
-				cancel.Enabled = true;
-				store.Enabled = true;
-				Cursor = Cursors.Default;
+				BeginInvoke((MethodInvoker) delegate
+				{
+					cancel.Enabled = true;
+					store.Enabled = true;
+					Cursor = Cursors.Default;
+				});
 			}
 		}
 
@@ -652,9 +665,14 @@ namespace reconfigurator
 
         private CallbackResult onDiskSecurityWrongSecurity(string path, bool isDir)
         {
-            // This is called on the worker thread and writes to the label from there.
-            progressText.Text = path;
-            System.Windows.Forms.Application.DoEvents();
+            // This may be called on the worker thread, so the label is written on the UI thread.
+            if (progressText.InvokeRequired)
+                progressText.BeginInvoke((MethodInvoker) delegate { progressText.Text = path; });
+            else
+            {
+                progressText.Text = path;
+                System.Windows.Forms.Application.DoEvents();
+            }
             if (Canceled)
                 return CallbackResult.Stop;
             return CallbackResult.Continue;
