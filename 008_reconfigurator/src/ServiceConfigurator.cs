@@ -300,6 +300,7 @@ namespace reconfigurator
 					for (int i = 0; i < 100 && controller.Status == st; i++)
 					{
 						System.Threading.Thread.Sleep(100);
+						controller.Refresh();
 						System.Windows.Forms.Application.DoEvents();
 					}
 
@@ -309,6 +310,7 @@ namespace reconfigurator
 						for (int i = 0; i < 3000 && controller.Status == (start ? System.ServiceProcess.ServiceControllerStatus.StartPending : System.ServiceProcess.ServiceControllerStatus.StopPending); i++)
 						{
 							System.Threading.Thread.Sleep(100);
+							controller.Refresh();
 							System.Windows.Forms.Application.DoEvents();
 						}
 						timeout = 5;

@@ -248,6 +248,13 @@ namespace System.ServiceProcess
 				key.SetValue("Status", (int)status);
 		}
 
+		/// <summary>
+		/// Status is read anew at each access, so no value is kept that needs refreshing.
+		/// </summary>
+		public void Refresh()
+		{
+		}
+
 		public void WaitForStatus(ServiceControllerStatus desiredStatus)
 		{
 			WaitForStatus(desiredStatus, TimeSpan.MaxValue);
