@@ -52,14 +52,19 @@ namespace reconfigurator
 					{
 						// A service being started is recorded only if it was inactive, so
 						// restoring never stops a service that was already running. A name is
-						// recorded before the attempt, and failures are ignored.
+						// recorded before the attempt. A failed start is passed to the caller,
+						// except while restoring; other failures are ignored.
 						if (processedList != null)
 							if (start == false || ServiceMng.IsActive(ctrl) == false)
 								processedList.Add(serviceName);
 
 						ServiceMng.StartStopService(ctrl, start);
 					}
-					catch {}
+					catch
+					{
+						if (start && processedList != null)
+							throw;
+					}
 				}
 				finally
 				{
