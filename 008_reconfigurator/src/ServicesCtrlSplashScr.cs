@@ -107,6 +107,11 @@ namespace reconfigurator
         /// </summary>
         private void ctrl_ChangedState(string name, bool start)
         {
+            if (InvokeRequired)
+            {
+                Invoke(new ServiceStateChangedDelegate(ctrl_ChangedState), new object[] { name, start });
+                return;
+            }
             int newValue = processedServices * (progressBar.Maximum - progressBar.Minimum) / mustbeServices.Length + progressBar.Minimum;
             if (progressBar.Value < newValue && progressBar.Maximum >= newValue)
                 progressBar.Value = newValue;
@@ -173,23 +178,23 @@ namespace reconfigurator
         /// </summary>
         private void startServicesAsync()
         {
-            setProgressBarValues();
-            clearFastSteps();
+            Invoke(new LoadDelegate(setProgressBarValues));
+            Invoke(new LoadDelegate(clearFastSteps));
 
-            initTimer();
+            Invoke(new LoadDelegate(initTimer));
 
             prepareOrRestoreServices();
         }
 
         /// <summary>
-        /// Ends the async call so an exception there comes back, then restores the cursor.
+        /// Ends the async call so an exception there comes back; the cursor is restored on the UI
+        /// thread when the dialog finishes.
         /// </summary>
         [OneWay]
         private void startServicesAsyncComplete(IAsyncResult ar)
         {
             LoadDelegate ld = (LoadDelegate) ((AsyncResult) ar).AsyncDelegate;
             ld.EndInvoke( ar );
-            Cursor = Cursors.Default;
         }
 
         private int fastStep
@@ -220,6 +225,7 @@ namespace reconfigurator
             Application.DoEvents();
             // The timer stops with the dialog; the next showing starts it again (initTimer).
             timer.Enabled = false;
+            Cursor = Cursors.Default;
             DialogResult = startServicesResult;
         }
 
