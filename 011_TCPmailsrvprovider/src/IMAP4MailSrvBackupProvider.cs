@@ -216,11 +216,14 @@ namespace TCPmailsrvprovider
             try
             {
                 string line = ReadLine().Trim();
-                // The continuation reply is matched by its text only. Any other line, or a
-                // timeout, is logged once and the literal is sent anyway, so a server that replies
-                // with a plain "+" still receives the data.
+                // The continuation reply is matched by its text only. A tagged reply to the
+                // current command is checked and raises an error; any other line, or a timeout,
+                // is logged once and the literal is sent anyway, so a server that replies with a
+                // plain "+" still receives the data.
                 if (line.StartsWith("+ go ahead"))
                     return;
+                if (line.StartsWith(currentCommand() + " "))
+                    checkAnswer(line, true, "Append message rejected");
                 if ((m_lastGoAhead == null) || (m_lastGoAhead != line))
                 {
                     m_lastGoAhead = line;
@@ -607,14 +610,14 @@ namespace TCPmailsrvprovider
                     imapFlags = "(" + imapFlags + ") ";
 
                 String body = mailBackupReader.GetMailMessageBodyAsString(mailMessage);
+                byte[] bodyBytes = Encoding.UTF8.GetBytes(body);
 
-                // The literal size {n} is the string length, which equals the byte count only
-                // because the body is then sent as ASCII; the flags part is either empty or
-                // "(flags) " with its trailing space.
-                sendCommand(string.Format("APPEND {0} {1}{{{2}}}", quoteString(getCurrentFolderName(true)), imapFlags, body.Length));
+                // The literal size {n} is the byte count of the UTF-8 encoded body that is then
+                // sent; the flags part is either empty or "(flags) " with its trailing space.
+                sendCommand(string.Format("APPEND {0} {1}{{{2}}}", quoteString(getCurrentFolderName(true)), imapFlags, bodyBytes.Length));
                 checkGoAhead();
 
-                CRfc822Reader reader = new CRfc822Reader(Encoding.ASCII.GetBytes(body));
+                CRfc822Reader reader = new CRfc822Reader(bodyBytes);
                 reader.BeginRead();
                 byte[] buf = null;
                 while ((buf = reader.ReadByteLine(true, false, false)) != null)
