@@ -102,7 +102,7 @@ namespace Tests
 						using (var bytes = new MemoryStream())
 						{
 							stream.CopyTo(bytes);
-							raw[summary.Envelope.MessageId] = Encoding.UTF8.GetString(bytes.ToArray());
+							raw[summary.Envelope.MessageId ?? ""] = Encoding.UTF8.GetString(bytes.ToArray());
 						}
 					}
 					folder.Close();
@@ -136,8 +136,10 @@ namespace Tests
 			Empty("mail3");
 			Put("mail2", ("INBOX", MessageFlags.Seen, Raw("<mail2@example.test>", "Two", "7bit", "For mail2.")));
 			Put("mail3", Mail3);
+			// A message without Message-ID is restored too.
+			Put("mail3", ("INBOX", MessageFlags.Seen, Raw("<none>", "No id", "7bit", "Without id.").Replace("Message-ID: <none>\r\n", "")));
 			var before = Read("mail3");
-			Assert.Equal(4, before.messages.Count);
+			Assert.Equal(5, before.messages.Count);
 
 			string dump = Path.Combine(dir, "mail.zip");
 			var backup = Programs.Run("PSAMailBackup", null, "--dump-file=" + dump, "--provider=IMAP4",
@@ -146,7 +148,7 @@ namespace Tests
 			Assert.True(backup.exitCode == 0, backup.output);
 			Assert.Contains("Warning:Unable to back up messages of mail account mail1: Authentication failed", backup.output);
 			var zip = new ixvarel.Zipper(dump, true);
-			Assert.Equal(5, zip.readXml("MailMigrator.xml").GetElementsByTagName("MessageFile").Count);
+			Assert.Equal(6, zip.readXml("MailMigrator.xml").GetElementsByTagName("MessageFile").Count);
 			zip.Close();
 
 			Empty("mail2");

@@ -139,6 +139,8 @@ namespace TCPmailsrvprovider
 				else
 					BackupFoldersMessages(account, dumper);
 			} catch(Exception e) {
+				if(!CanCotinueWork(e))
+					throw;
 				MailLogger.Warning($"Unable to back up messages of mail account {account.UserNameWithoutDomain}: {e.Message}");
 				MailLogger.Debug(e.ToString());
 			}
@@ -324,7 +326,7 @@ namespace TCPmailsrvprovider
 				// repeated restore idempotent. For duplicate IDs, the last summary fetched wins.
 				currentRestoredFolderMessagesSummary = new Dictionary<string, IMessageSummary>();
 				foreach(var message in messagesSummary)
-					if(message.Envelope != null)
+					if(message.Envelope != null && message.Envelope.MessageId != null)
 						currentRestoredFolderMessagesSummary[message.Envelope.MessageId] = message;
 			}
 
@@ -350,7 +352,7 @@ namespace TCPmailsrvprovider
 				mimeMessage = MimeMessage.Load(messageStream);
 				mailMessage.MessageId = mimeMessage.MessageId;
 			}
-			if(currentRestoredFolderMessagesSummary.ContainsKey(mailMessage.MessageId)) {
+			if(!string.IsNullOrEmpty(mailMessage.MessageId) && currentRestoredFolderMessagesSummary.ContainsKey(mailMessage.MessageId)) {
 				var messageSummary = currentRestoredFolderMessagesSummary[mailMessage.MessageId];
 				// Set flags
 				if((~(int)messageSummary.Flags.Value & (int)messageFlags & (int)settableFlags) != 0)
