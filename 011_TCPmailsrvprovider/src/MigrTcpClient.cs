@@ -244,8 +244,15 @@ namespace TCPmailsrvprovider
       }
       // Not enough buffered yet: fetch more from the socket, then recurse to serve the same
       // request from the refilled buffer.
-      ReadSocket(count);
-      int r = ReadBytes(data, offset, count, Peek);
+      ReadSocket(count < 0 ? count : size);
+      int r;
+      if (Peek) {
+        // Peeked bytes stay at the front of m_buffer, so the whole request is served again.
+        r = ReadBytes(data, offset - ret, count, Peek);
+        ret = 0;
+      } else {
+        r = ReadBytes(data, offset, count < 0 ? count : size, Peek);
+      }
       if (r < 0) {
         r = 0;
       }
