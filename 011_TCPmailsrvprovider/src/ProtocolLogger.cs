@@ -72,6 +72,9 @@ namespace TCPmailsrvprovider
         if (loginMatch.Success) { // hide user name
           MailLogger.Debug(string.Format("> {0} LOGIN {1} *****",
             loginMatch.Groups["tag"].Value, loginMatch.Groups["user"].Value));
+          skippedClientDataTag = loginMatch.Groups["tag"].Value + " ";
+          skippedClientDataSecret = true;
+          skippedClientDataLines.Clear();
           continue;
         }
         Match authMatch = authCommand.Match(l);
