@@ -280,7 +280,7 @@ namespace ixvarel
 			string	executeOut = 	string.Empty;
 			string	executeOutID = string.Empty;
 
-			// The process is already running and any input has been piped in and closed before its
+			// The process is already running and any input is piped in and closed while its
 			// output is read.
 			newProcess = startUtilProcess(utilName, Arguments, inputString, envs, utf8Utility, workingDirectory);
 
@@ -288,13 +288,15 @@ namespace ixvarel
 			{
 				// In UTF-8 mode the raw bytes are decoded as UTF-8 instead of with the reader's
 				// encoding.
+				System.Threading.Tasks.Task<string> errTask = System.Threading.Tasks.Task.Run(() => GetReaderString(newProcess.StandardError));
 				executeOut = GetReaderString(newProcess.StandardOutput);
-				executeOutID = GetReaderString(newProcess.StandardError);
+				executeOutID = errTask.Result;
 			}
 			else
 			{
+				System.Threading.Tasks.Task<string> errTask = newProcess.StandardError.ReadToEndAsync();
 				executeOut = newProcess.StandardOutput.ReadToEnd();
-				executeOutID = newProcess.StandardError.ReadToEnd();
+				executeOutID = errTask.Result;
 			}
 
 			string	outputString = executeOut;
@@ -366,18 +368,22 @@ namespace ixvarel
 			System.Diagnostics.Process newProcess = System.Diagnostics.Process.Start(processInfo);
 			if (inputString != null)
 			{
-                if (utf8Utility)
+				// Input is written on a separate task so the caller can read output at the same time.
+				System.Threading.Tasks.Task.Run(() =>
 				{
-					// Writes raw UTF-8 bytes to the base stream, so the writer's own encoding is
-					// bypassed. UTF8Encoding() adds no byte order mark.
-					UTF8Encoding encoding = new UTF8Encoding();
-					byte[] bytesutf8 = encoding.GetBytes(inputString);
-					newProcess.StandardInput.BaseStream.Write( bytesutf8, 0, bytesutf8.Length );
-				}
-				else
-					newProcess.StandardInput.Write(inputString);
+					if (utf8Utility)
+					{
+						// Writes raw UTF-8 bytes to the base stream, so the writer's own encoding is
+						// bypassed. UTF8Encoding() adds no byte order mark.
+						UTF8Encoding encoding = new UTF8Encoding();
+						byte[] bytesutf8 = encoding.GetBytes(inputString);
+						newProcess.StandardInput.BaseStream.Write( bytesutf8, 0, bytesutf8.Length );
+					}
+					else
+						newProcess.StandardInput.Write(inputString);
 
-                newProcess.StandardInput.Close();
+					newProcess.StandardInput.Close();
+				});
 			}
 
 			return newProcess;
