@@ -141,6 +141,7 @@ namespace psadumpagent
 			};
 			Logger.OnError += handler;
 			Logger.OnWarning += handler;
+			Logger.OnInfo += handler;
 			try
 			{
 				Logger.ProcessRegisteredErrors(status.errors);
@@ -151,6 +152,7 @@ namespace psadumpagent
 			{
 				Logger.OnError -= handler;
 				Logger.OnWarning -= handler;
+				Logger.OnInfo -= handler;
 			}
 			Logger.ResetRegistredErrors();
 			Logger.ResetRegistredWarnings();

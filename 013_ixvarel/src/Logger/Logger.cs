@@ -294,9 +294,8 @@ namespace ixvarel.Logger
 		/// </summary>
 		public static void ProcessRegisteredInfos(object userData)
 		{
-			// Infos are handed to the warning handlers, not to the info handlers registered
-			// through OnInfo.
-			EventProcessor.ProcessRegistered(currentSession.m_WarningHandler, currentSession.Infos, userData);
+			// Infos are handed to the info handlers registered through OnInfo.
+			EventProcessor.ProcessRegistered(currentSession.m_InfoHandler, currentSession.Infos, userData);
 		}
 
 		/// <summary>
