@@ -19,17 +19,17 @@ namespace ixvarel
         static UIntPtr HKEY_LOCAL_MACHINE = new UIntPtr(0x80000002);
 
         [DllImport("Advapi32.dll", CharSet = CharSet.Auto)]
-        static extern int RegOpenKeyEx(UIntPtr hKey, string subKey, uint ulOptions, int samDesired, out uint phkResult);
+        static extern int RegOpenKeyEx(UIntPtr hKey, string subKey, uint ulOptions, int samDesired, out UIntPtr phkResult);
 
         [DllImport("Advapi32.dll")]
-        static extern int RegCloseKey(uint hKey);
+        static extern int RegCloseKey(UIntPtr hKey);
 
         [DllImport("advapi32.dll")]
-        static extern int RegQueryValueEx(uint hKey, string valueName, int reserved, ref uint lpType, StringBuilder lpData, ref uint lpcbData);
+        static extern int RegQueryValueEx(UIntPtr hKey, string valueName, int reserved, ref uint lpType, StringBuilder lpData, ref uint lpcbData);
 
         public static string GetHKLMRegistryValue64(string keyName, string valueName)
         {
-            uint key = 0;
+            UIntPtr key = UIntPtr.Zero;
 
             try
             {
@@ -54,7 +54,7 @@ namespace ixvarel
             {
                 // The key is closed only if opening it produced a handle; a failed open leaves it
                 // at zero.
-                if (key != 0)
+                if (key != UIntPtr.Zero)
                     RegCloseKey(key);
             }
         }
