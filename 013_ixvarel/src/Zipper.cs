@@ -103,7 +103,7 @@ namespace ixvarel
                     if (entry.FullName.Length > pathInArc.Length + 1 &&
                         String.Compare(entry.FullName.Substring(0,pathInArc.Length+1), pathInArc + "\\", true) == 0)
                     {
-                        string fullDest = Path.GetFullPath(Path.Combine(destDir, entry.FullName.Substring(pathInArc.Length)));
+                        string fullDest = Path.GetFullPath(Path.Combine(destDir, entry.FullName.Substring(pathInArc.Length + 1)));
                         // Entries whose resolved path leaves destDir, for example through "..",
                         // abort the whole extraction.
                         if (!fullDest.StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase))
