@@ -636,7 +636,8 @@ namespace welratix.ip.device {
                     {
                         // Constructing a WinFwMgr here reinitializes the shared static COM objects
                         // as a side effect.
-                        return (new WinFwMgr()).LocalPolicy.GetProfileByType(profileType);
+                        new WinFwMgr();
+                        return WinFwMgr.winfwmgr.LocalPolicy.GetProfileByType(profileType);
                     }
                 }
 
