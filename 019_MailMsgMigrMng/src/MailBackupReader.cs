@@ -75,15 +75,14 @@ namespace MailMsgMigrMng
 		{
 			if (message.BodyContent != null)
 			{
-				// Decodes as ASCII, so bytes above 127 turn into '?'.
-				return Encoding.ASCII.GetString(message.BodyContent);
+				// Decodes the same way as the archive path below, so non-ASCII bytes are kept.
+				return new StreamReader(new MemoryStream(message.BodyContent)).ReadToEnd();
 			}
 			else
 			{
 				Logger.Debug($"Extracting message (UID:{message.UID}) body from archive path: {message.BodyPath}");
 				var stream = m_archive.GetFileStream(message.BodyPath);
-				// This stream reads with the reader's default encoding, so the result can differ
-				// from the in-memory ASCII path.
+				// This stream reads with the reader's default encoding, as the in-memory path does.
 				StreamReader reader = new StreamReader(stream);
 				var result = reader.ReadToEnd();
 				Logger.Debug($"Message content extracted. Size: {result.Length}");
