@@ -176,6 +176,35 @@ namespace Tests
 		}
 
 		/// <summary>
+		/// A selective backup takes the messages that the includes file lists of mail1 and mail3,
+		/// also the first of mail3, after mail2 of which it lists nothing.
+		/// </summary>
+		[Fact]
+		public void SelectiveBackupTakesTheListedMessagesOfEachAccount()
+		{
+			string dir = Programs.TempDir();
+			foreach (string user in new[] { "mail1", "mail2", "mail3" })
+			{
+				Empty(user);
+				Put(user, ("INBOX", MessageFlags.Seen, Raw("<" + user + "@example.test>", user, "7bit", "For " + user + ".")));
+			}
+			Put("mail3", Mail3);
+			string includes = Path.Combine(dir, "includes.txt");
+			File.WriteAllLines(includes, Read("mail1").names.Concat(Read("mail3").names));
+
+			string dump = Path.Combine(dir, "mail.zip");
+			var backup = Programs.Run("PSAMailBackup", null, "--dump-file=" + dump, "--provider=IMAP4", "--includes-file=" + includes,
+				"--account-file=" + Accounts(dir, "backup.xml", ("mail1", Password), ("mail2", Password), ("mail3", Password)),
+				"--logpath=" + Path.Combine(dir, "logs"));
+			Assert.True(backup.exitCode == 0, backup.output);
+			var zip = new ixvarel.Zipper(dump, true);
+			Assert.Equal(6, zip.readXml("MailMigrator.xml").GetElementsByTagName("MessageFile").Count);
+			zip.Close();
+			foreach (string user in new[] { "mail1", "mail2", "mail3" })
+				Empty(user);
+		}
+
+		/// <summary>
 		/// The listing names the account's folder and each message as account/folder/uid.flags.
 		/// </summary>
 		[Fact]

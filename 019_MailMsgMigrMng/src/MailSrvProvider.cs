@@ -563,7 +563,8 @@ namespace MailMsgMigrMng
                 else
                 {
                     includesEntry = GetEntryBelongMailFolder(mailboxFolder, m_lastUnusedEntry);
-                    m_lastUnusedEntry = null;
+                    if (includesEntry != null)
+                        m_lastUnusedEntry = null;
                 }
 
                 if ((includesEntry == null) || (includesEntry.Length > 0))
