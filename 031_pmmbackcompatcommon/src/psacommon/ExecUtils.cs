@@ -216,18 +216,25 @@ namespace psacommon
             string outputStr = string.Empty;
             string errorStr = string.Empty;
 
-            // Stdout is read fully before stderr. If the child fills the stderr pipe while stdout
-            // is still open, both sides can block.
+            // Stderr is read on a separate thread while stdout is read here, so neither pipe
+            // can fill up and block the child.
+            System.Threading.Thread errThread = new System.Threading.Thread(delegate()
+            {
+                if (utf8Utility)
+                    errorStr = GetReaderString(p.StandardError);
+                else
+                    errorStr = p.StandardError.ReadToEnd();
+            });
+            errThread.Start();
             if (utf8Utility)
             {
                 outputStr = GetReaderString(p.StandardOutput);
-                errorStr = GetReaderString(p.StandardError);
             }
             else
             {
                 outputStr = p.StandardOutput.ReadToEnd();
-                errorStr = p.StandardError.ReadToEnd();
             }
+            errThread.Join();
 
             string outStr = outputStr;
 
@@ -241,8 +248,9 @@ namespace psacommon
             outStr += errorStr;
 
             result.OutputString = outStr;
-            // ReadToEnd has already reached end of stream, but ExitCode is read without
-            // WaitForExit.
+            // ReadToEnd has already reached end of stream; wait for the process to exit
+            // before reading ExitCode.
+            p.WaitForExit();
             result.ExitCode = p.ExitCode;
             return result;
         }
