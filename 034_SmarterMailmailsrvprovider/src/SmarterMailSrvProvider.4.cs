@@ -26,7 +26,7 @@ namespace SmarterMailmailsrvprovider {
 
 			// Path name joins the uid and the raw flag value with a dot, e.g. uid 42 with flags 5
 			// gives "42.5".
-			mailMessage.BodyPath = getMessageBodyPath(mailAccount.UserNameWithoutDomain, imapFolder, string.Concat(mI, ".", msg.Flags.FullValue.ToString()));
+			mailMessage.BodyPath = getMessageBodyPath(mailAccount.UserNameWithoutDomain, imapFolder, string.Concat(mI, ".", (string)msg.Flags?.FullValue.ToString()));
 			dumper.SaveMailMessageBodyFromString(mailMessage.BodyPath, text);
 			// Flag copy failures are logged and swallowed; the message is still returned without
 			// flags.
