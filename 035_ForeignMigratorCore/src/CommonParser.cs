@@ -55,9 +55,11 @@ namespace ForeignMigratorCore
 		}
 		protected override bool isCloseQuota(string data,int startposition, int position)
 		{
-			// A quote preceded by a backslash does not close the string, so escaped quotes stay
-			// inside it.
-			if (data[position] == data[startposition] && data[position - 1] != '\\')
+			// A quote preceded by an odd number of backslashes does not close the string, so escaped
+			// quotes stay inside it.
+			int slashes = 0;
+			while (position - slashes - 1 > startposition && data[position - slashes - 1] == '\\') slashes++;
+			if (data[position] == data[startposition] && slashes % 2 == 0)
 				return true;
 			else
 				return false;
