@@ -535,6 +535,7 @@ namespace TSUSEREXLib
     /// </summary>
     [ComImport]
     [Guid("C4930E79-2989-4462-8A60-2FCF2F2955EF")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [TypeIdentifier]
     public interface IADsTSUserEx
     {
