@@ -149,8 +149,8 @@ namespace psa9dumpagent
                 {
                     m_env.addDebug(string.Format("Backuping mail content to file: {0}", backupFileName));
 
-                    // A handler is added on every run and never removed, so each earlier run's
-                    // handler is also called on later stream errors.
+                    // A handler is added on every run and removed in the finally block, so only
+                    // the current run reports stream errors.
                     PSAMailBackupRestoreStarter.OnReadingStreamError += new PSAMailBackupRestoreStarter.ErrorEventHandler(PSAMailBackupRestoreStarter_OnReadingStreamError);
 
                     PSAMailBackupRestoreStarter.StartMailContentBackup("Mail content saving", GetAccountsStr(), LogDir, backupFileName, null);
@@ -183,6 +183,8 @@ namespace psa9dumpagent
                     {
                         FileUtils.TryDeleteFile(backupFileName);
                     }
+
+                    PSAMailBackupRestoreStarter.OnReadingStreamError -= new PSAMailBackupRestoreStarter.ErrorEventHandler(PSAMailBackupRestoreStarter_OnReadingStreamError);
 
                     // Set in finally so WaitFor returns on both success and failure; the file is
                     // deleted first so waiters never see it left behind.
@@ -277,6 +279,8 @@ namespace psa9dumpagent
                     {
                         FileUtils.TryDeleteFile(backupIndexFileName);
                     }
+
+                    PSAMailBackupRestoreStarter.OnReadingStreamError -= new PSAMailBackupRestoreStarter.ErrorEventHandler(PSAMailBackupRestoreStarter_OnReadingStreamError);
 
                     m_waitObject.Set();
                 }
