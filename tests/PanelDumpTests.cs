@@ -123,6 +123,8 @@ namespace Tests
 
 			XElement client = Load(info("resellers/res1/clients/cl1/")).Element("client");
 			Assert.Equal("res1", (string)client.Attribute("owner-name"));
+			// The business model is upgraded (misc), so the client's limits are dumped.
+			Assert.Equal("2", client.Element("limits-and-permissions").Elements("limit").Single(l => (string)l.Attribute("name") == "max_dom").Value);
 			Assert.Equal("Webmaster", client.Element("users").Element("user").Element("limits-and-permissions").Element("role-ref").Value);
 			Assert.Equal("Webmaster", (string)client.Element("roles").Element("role").Attribute("name"));
 

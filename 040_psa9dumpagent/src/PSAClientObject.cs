@@ -468,9 +468,9 @@ namespace psa9dumpagent
         {
             using (PSASQLRecordSet rs = Db.query("SELECT `val` FROM misc WHERE param = '?'", "buisiness_model_upgraded"))
             {
-                // Returns true only if the misc row exists and its value equals "True" ignoring
-                // case. A missing row or any other value gives false.
-                return rs.next() && string.Compare(rs["val"], bool.TrueString, StringComparison.OrdinalIgnoreCase) == 0;
+                // Returns true only if the misc row exists and its value does not equal "True"
+                // ignoring case. A missing row or a "True" value gives false.
+                return rs.next() && string.Compare(rs["val"], bool.TrueString, StringComparison.OrdinalIgnoreCase) != 0;
             }
         }
         #endregion

@@ -67,10 +67,10 @@ DELETE FROM smb_fileSharingUnlistedFiles WHERE id BETWEEN 9000 AND 9999;
 DELETE FROM externalWebmails WHERE id BETWEEN 9000 AND 9999;
 DELETE FROM smb_apsBundleFilters WHERE id BETWEEN 9000 AND 9999;
 DELETE FROM smb_apsBundleFilterItems WHERE filterId BETWEEN 9000 AND 9999;
-DELETE FROM misc WHERE param IN ('FullHostName', 'default_server_mysql', 'relay', 'dns_recursion', 'soa_serial_format');
+DELETE FROM misc WHERE param IN ('FullHostName', 'default_server_mysql', 'relay', 'dns_recursion', 'soa_serial_format', 'buisiness_model_upgraded');
 -- rows
 INSERT INTO misc (param, val) VALUES ('FullHostName', 'panel.example.test'), ('default_server_mysql', '9951'),
-	('relay', 'auth'), ('dns_recursion', 'on'), ('soa_serial_format', 'UNIXTIMESTAMP');
+	('relay', 'auth'), ('dns_recursion', 'on'), ('soa_serial_format', 'UNIXTIMESTAMP'), ('buisiness_model_upgraded', 'true');
 INSERT INTO accounts (id, type, password) VALUES (9001, 'plain', 'admin-pw'), (9002, 'plain', 'res1-pw'),
 	(9003, 'plain', 'cl1-pw'), (9004, 'plain', 'cl2-pw'), (9011, 'plain', 'alpha-ftp-pw'), (9012, 'plain', 'Mail-Pass1'),
 	(9013, 'plain', 'db-pw'), (9014, 'plain', 'beta-ftp-pw'), (9015, 'plain', 'dev-pw');
