@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 
 using ixvarel;
@@ -970,7 +971,7 @@ namespace psa9dumpagent
 			}
 			// Each section that reports a failure is logged and then removed as a whole, so
 			// embedData never reads partial data from it.
-			foreach (System.Xml.XmlElement embedObjectInfo in failures.SelectNodes("*/failure")) {
+			foreach (System.Xml.XmlElement embedObjectInfo in failures.SelectNodes("*/failure").Cast<System.Xml.XmlElement>().ToList()) {
 				System.Xml.XmlNode messageNode = embedObjectInfo.SelectSingleNode("message");
 				string message;
 				if (messageNode != null)
@@ -979,9 +980,10 @@ namespace psa9dumpagent
 					message = string.Format("Cannot get embedded info from section '{0}' for {1} '{2}'",
 						embedObjectInfo.ParentNode.Name, objectType, objectId);
 				DumpEnv.addWarning(message);
-				// The parent is removed while the node list is being iterated. Because SelectNodes
-				// returns a snapshot, the loop is not disrupted.
-				failures.RemoveChild(embedObjectInfo.ParentNode);
+				// The matches are copied to a list first, so removing a parent does not disrupt the
+				// loop. A section with several failures is removed only once.
+				if (embedObjectInfo.ParentNode.ParentNode == failures)
+					failures.RemoveChild(embedObjectInfo.ParentNode);
 			}
 
 			try {
