@@ -1133,6 +1133,7 @@ namespace psa9dumpagent
                             item.id = rs["id"];
                             item.place = rs["place"];
                             addDirectoryToContent(item, CidType.skin, DumpEnv.GetSkinDir(item.place), Owner, string.Format("skin_{0}", item.id));
+                            result.Add(item);
                         }
                         catch (Exception e)
                         {
