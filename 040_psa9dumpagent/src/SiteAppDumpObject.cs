@@ -30,8 +30,8 @@ namespace psa9dumpagent
         /// </summary>
         private Dictionary<string, string> m_aplicationApscDumps = new Dictionary<string, string>();
         /// <summary>
-        /// Keyed by application registry id, so it holds one database description per application,
-        /// not one per database.
+        /// Keyed by application registry id and database id, so it holds one database description
+        /// per database of each application.
         /// </summary>
         private Dictionary<string, SiteApplicationDatabaseInfo> m_databasesInfo = new Dictionary<string, SiteApplicationDatabaseInfo>();
         private Site m_domain;
@@ -137,7 +137,7 @@ namespace psa9dumpagent
         }
 
         /// <summary>
-        /// Reads the archive as text, stores it base64-encoded and deletes it even when reading
+        /// Reads the archive as bytes, stores it base64-encoded and deletes it even when reading
         /// fails. A missing file leaves apscData unset.
         /// </summary>
         private void dumpSiteAppContent(SappInstalled siteApp)
@@ -149,10 +149,7 @@ namespace psa9dumpagent
             {
                 try
                 {
-                    using (StreamReader sr = new StreamReader(path))
-                    {
-                        siteApp.apscData = Convert.ToBase64String(Encoding.UTF8.GetBytes(sr.ReadToEnd()));
-                    }
+                    siteApp.apscData = Convert.ToBase64String(File.ReadAllBytes(path));
                 }
                 finally
                 {
@@ -405,9 +402,8 @@ namespace psa9dumpagent
             {
                 return null;
             }
-            // Every database of the application gets the same description, because it is stored
-            // per application.
-            var databaseInfo = m_databasesInfo[siteApp.apsRegistryId.Value];
+            // Each database of the application gets its own description.
+            var databaseInfo = m_databasesInfo[siteApp.apsRegistryId.Value + "\0" + dbId];
             currentDb.apsRegistryId = new Types.ApsRegistryId(databaseInfo.apsRegistryId);
             if (!String.IsNullOrEmpty(databaseInfo.dbExistent))
             {
@@ -472,9 +468,9 @@ namespace psa9dumpagent
                     prefix = database.GetAttribute("prefix", ns)
                 };
 
-                // A second database element under one application throws here on the duplicate
+                // The same database id repeated under one application throws here on the duplicate
                 // key.
-                m_databasesInfo.Add(application.apsRegistryId.Value, dbInfo);
+                m_databasesInfo.Add(application.apsRegistryId.Value + "\0" + databaseId, dbInfo);
             }
             addApplicationContext(sappInstalledNavigator, application);
         }
