@@ -152,7 +152,8 @@ namespace psa9dumpagent
 								{
 									if (relativePath.Length >= inc.Length)
 									{
-										return relativePath.StartsWith(inc);
+										writeToOutput = relativePath.StartsWith(inc);
+										return writeToOutput;
 									}
 									writeToOutput = false;
 									// Add all items that are on the way to include paths 
