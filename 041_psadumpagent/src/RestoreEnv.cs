@@ -545,9 +545,9 @@ namespace psadumpagent
                 vdirElement.Attributes.Append(newAttr);
             }
 
-            // AppendChild moves each node out of vhostElement, which changes the collection being
+            // AppendChild moves each node out of vhostElement, so a copy of the child list is
             // iterated.
-            foreach (XmlNode node in vhostElement.ChildNodes)
+            foreach (XmlNode node in vhostElement.ChildNodes.Cast<XmlNode>().ToList())
             {
                 vdirElement.AppendChild(node);
             }
@@ -762,7 +762,7 @@ namespace psadumpagent
                                                                         login, password,
                                                                         sr, this, dbName);
 
-                using (SqlConnection con = GetConnection(host, adminLogin, adminPassword))
+                using (SqlConnection con = GetConnection(SqlUtils.PrepareMsSqlHostName(host), adminLogin, adminPassword))
                 {
                     PSAUtils.GetSQLDataLocations(con, ref dataPath, ref logPath);
 
