@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Threading.Tasks;
 using psacommon;
 using Xunit;
 
@@ -31,6 +33,28 @@ namespace Tests
 		{
 			string output = ExecUtils.execUtil("cat", "", "grüße", null);
 			Assert.Equal("grüße", output);
+		}
+
+		/// <summary>
+		/// A tool that writes more to standard error than a pipe holds before it reads its large
+		/// input and echoes it ends, through psacommon's and ixvarel's ExecUtils, with both outputs.
+		/// </summary>
+		[Fact]
+		public void LargeInputAndErrorOutputBlockNeitherTheToolNorTheCaller()
+		{
+			string tool = Path.Combine(Programs.TempDir(), "echo.exe");
+			File.WriteAllText(tool, "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' e >&2\ncat\n");
+			System.Diagnostics.Process.Start("chmod", "+x " + tool).WaitForExit();
+			string input = new string('i', 200000);
+
+			foreach (Func<string> exec in new Func<string>[] {
+				() => ExecUtils.execExtUtil(tool, "", input, null).OutputString,
+				() => ixvarel.ExecUtils.execExtUtil(tool, "", input, null).OutputString })
+			{
+				var run = Task.Run(exec);
+				Assert.True(run.Wait(60000), "the tool and the caller wait for each other");
+				Assert.Equal(input + "\n-----\n" + new string('e', 200000), run.Result);
+			}
 		}
 
 		[Fact]

@@ -201,34 +201,42 @@ namespace psacommon
 			proc.Start();
 			if( inputString != null )
 			{
-				// Writes raw UTF-8 bytes, bypassing the encoding of StandardInput.
-				if (utf8Utility)
+				// Input is written on a separate task so that the output is read at the same time.
+				System.Threading.Tasks.Task.Run(() =>
 				{
-					UTF8Encoding utfEncoding = new UTF8Encoding ();
-					byte[] inputBytes = utfEncoding.GetBytes (inputString);
-					proc.StandardInput.BaseStream.Write (inputBytes, 0, inputBytes.Length);
-					proc.StandardInput.Close();
-				}
-				else
-				{
-					proc.StandardInput.Write( inputString );
-					// Closing stdin signals end of input, so the child does not wait for more.
-					proc.StandardInput.Close();
-				}
+					// Writes raw UTF-8 bytes, bypassing the encoding of StandardInput.
+					if (utf8Utility)
+					{
+						UTF8Encoding utfEncoding = new UTF8Encoding ();
+						byte[] inputBytes = utfEncoding.GetBytes (inputString);
+						proc.StandardInput.BaseStream.Write (inputBytes, 0, inputBytes.Length);
+						proc.StandardInput.Close();
+					}
+					else
+					{
+						proc.StandardInput.Write( inputString );
+						// Closing stdin signals end of input, so the child does not wait for more.
+						proc.StandardInput.Close();
+					}
+				});
 			}
 
 			ExecResult res = new ExecResult();
 			string stdoutStr = string.Empty;
 			string stderrStr = String.Empty;
+			// Stderr is read on a separate task while stdout is read here, so that neither pipe
+			// fills up and blocks the child.
 			if (utf8Utility)
 			{
+				System.Threading.Tasks.Task<string> stderrTask = System.Threading.Tasks.Task.Run(() => GetReaderString(proc.StandardError));
 				stdoutStr = GetReaderString(proc.StandardOutput);
-				stderrStr = GetReaderString(proc.StandardError);
+				stderrStr = stderrTask.Result;
 			}
 			else
 			{
+				System.Threading.Tasks.Task<string> stderrTask = proc.StandardError.ReadToEndAsync();
 				stdoutStr = proc.StandardOutput.ReadToEnd();
-				stderrStr = proc.StandardError.ReadToEnd();
+				stderrStr = stderrTask.Result;
 			}
 			string output = stdoutStr;
 			// The separator is added only when both stdout and stderr are non-blank. Stderr always
