@@ -101,6 +101,9 @@ namespace acronismng
                 proc.StartInfo.Arguments = execArgs;
                 proc.StartInfo.CreateNoWindow = true;
                 proc.Start();
+                // Standard error is read on a separate task, so that it cannot fill up and block
+                // the tool while its progress is read from standard output.
+                System.Threading.Tasks.Task<string> procErrTask = proc.StandardError.ReadToEndAsync();
 
                 // Matches a bar such as "[####....]": the "done" group counts '#', the "notdone"
                 // group counts the trailing '.'.
@@ -146,9 +149,8 @@ namespace acronismng
                         }
                         else
                         {
-                            // Standard error is read only after standard output ends, so error
-                            // text reaches the caller only on a failed exit.
-                            string procErr = proc.StandardError.ReadToEnd();
+                            // Error text reaches the caller only on a failed exit.
+                            string procErr = procErrTask.Result;
                             if (procErr == null || procErr.Trim() == "")
                             {
                                 procErr = String.Format("Error code {0}", proc.ExitCode);
