@@ -157,7 +157,8 @@ namespace reconfigurator
 
 				item.Tag = obj;
 				item.Checked = bChecked;
-				checksList.Items.Add(item);
+				// The tasks are loaded on a thread-pool thread, so the item is added on the UI thread.
+				checksList.Invoke((MethodInvoker) delegate { checksList.Items.Add(item); });
 			}
 			else if(bChecked)
 			{
@@ -879,13 +880,17 @@ namespace reconfigurator
 			LoadDelegate ld = (LoadDelegate)((System.Runtime.Remoting.Messaging.AsyncResult)ar).AsyncDelegate;	
 			ld.EndInvoke(ar);
 
+			// This callback runs on a thread-pool thread, so the form is changed on the UI thread.
 			if(isGuiMode())
 			{
-				cancel.Enabled = true;
-				check.Enabled = true;
+				BeginInvoke((MethodInvoker) delegate
+				{
+					cancel.Enabled = true;
+					check.Enabled = true;
 
-				this.Cursor = Cursors.Default;
-				runByTimer();
+					this.Cursor = Cursors.Default;
+					runByTimer();
+				});
 			}
 		}
 
