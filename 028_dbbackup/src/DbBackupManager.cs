@@ -853,7 +853,6 @@ namespace dbbackup
 
         private void dropExecuteAsDboProcedures(string database, SqlConnection connection)
         {
-            // Fix for bug #123716338
             // Get DB === EXECUTE AS 'dbo' === procedures and drop them.
 
             string sqlStr = string.Format(
@@ -886,7 +885,6 @@ DEALLOCATE proc_cursor
 
         private void dropDDLTriggers(string database, SqlConnection connection)
         {
-            // Fix for bug #123718575
             // In MS SQL Server 2016 DB-level DDL-triggers may appear in the restored database.
             // Get DB === DDL === triggers and drop them.
 
@@ -919,7 +917,6 @@ DEALLOCATE trigger_cursor
 
         private void dropExecuteAsDboTriggers(string database, SqlConnection connection)
         {
-            // Fix for bug #142866267
             // Get DB === EXECUTE AS 'dbo' === triggers and drop them.
             string sqlStr = string.Format(
 @"USE [{0}]

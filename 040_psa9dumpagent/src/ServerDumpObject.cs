@@ -104,7 +104,6 @@ namespace psa9dumpagent
         private const string MISC_VISIBILITY_EXTRA_SERVICES_BUTTONS = "extras";
         private const string MISC_VISIBILITY_MAIL_BOUNCING_CONTROLS = "mail_bounce";
 
-        // AB#88750
         private const string MISC_ACTION_LOG_ROTATION_NUM_PERIODS = "actionlog_rot_num_periods";
         private const string MISC_ACTION_LOG_ROTATION_NUM_RECORDS = "actionlog_rot_num_records";
         private const string MISC_ACTION_LOG_ROTATION_PERIOD = "actionlog_rot_period";
@@ -436,7 +435,6 @@ namespace psa9dumpagent
             // ftpSettings
             Server.ftpSettings = dumpFtpSettings();
 
-            // AB#35794
             Server.iisAppPoolSettings = new EmbeddedValue<IisAppPoolGlobalSettings>(null);
 
             // skel content
@@ -446,7 +444,7 @@ namespace psa9dumpagent
                 addDirectoryToContent(Server, CidType.serverSkel, DumpEnv.GetAccountSkeletonDir(c_adminVHostTemplateId), Admin, "skel");
             }
 
-            // AB#45146: ASP.NET necessary global configuration data
+            // ASP.NET necessary global configuration data
             this.dumpAspNetServerWideConfiguration();
 
             dumpInterfacePreferences();
@@ -465,22 +463,22 @@ namespace psa9dumpagent
             // spamassassin
             Server.spamassassin = getSpamassassinSettings(string.Empty);
 
-            // AB#29112: Dump the administrator access restrictions from cp_access.
+            // Dump the administrator access restrictions from cp_access.
             this.dumpAdminAccessRestrictions();
 
             // notifications
             dumpNotifications();
 
-            // AB#55340: Dump the panel certificate
+            // Dump the panel certificate
             dumpPanelCertificate();
 
-            // Dump the users, AB#28133
+            // Dump the users
             dumpUsers(Admin, Admin.Name);
 
-            // Dump the roles, AB#28132
+            // Dump the roles
             dumpRoles(Admin, Admin.Name);
 
-            // Dump the external_id, AB#90796
+            // Dump the external_id
             dumpExternalId();
 
             // Dump drilldowns
@@ -490,7 +488,6 @@ namespace psa9dumpagent
             // call must stay before this line and before dumpAdminAccessRestrictions.
             Server.serverPreferences.panelMode = new PanelModeTypeEntity(isPowerUserMode() ? PanelModeType.power_user : PanelModeType.service_provider);
 
-            // AB#89475
             dumpSiteIsolation();
 
             // Dump Site Builder
@@ -533,7 +530,7 @@ namespace psa9dumpagent
             Admin.properties = new AdminProperties();
             Admin.properties.clParams = DumpAgent.DumpersFactory.ClientDumper.dumpClientParams(DumpAgent.DumpersFactory.ClientDumper.getClientParams(Admin.id));
 
-            // mod_security: AB#54591
+            // mod_security
             string baseDir;
             List<string> ruleSets;
             getModSecurityDirs(out baseDir, out ruleSets);
@@ -549,8 +546,8 @@ namespace psa9dumpagent
         {
             Server.interfacePreferences = new InterfacePreferences();
 
-            // AB#24874: Custom buttons
-            // AB#116970: Custom Buttons of level 'service_node' are replaced by level 'admin'
+            // Custom buttons
+            // Custom Buttons of level 'service_node' are replaced by level 'admin'
             Server.interfacePreferences.customButton = DumpAgent.DumpersFactory.CustomButtonDumper.getCustomButtonsByOwner(
 				Admin, CustomButtonLevel.admin, c_adminVHostTemplateId, null);
 
@@ -564,7 +561,6 @@ namespace psa9dumpagent
             // uiType stays null and no UI mode is set before the check below.
             if (isPowerUserMode())
             {
-                // AB#50174
                 if (serverParams.ContainsKey(MISC_SIMPLE_PANEL_LOCK) &&
                     serverParams[MISC_SIMPLE_PANEL_LOCK] == "true")
                 {
@@ -588,7 +584,7 @@ namespace psa9dumpagent
 
             Server.interfacePreferences.uiMode = uiType;
 
-            // AB#126757, this settings doesn't matter in Power User mode, expcept aboved cases
+            // this settings doesn't matter in Power User mode, expcept aboved cases
             if (!isPowerUserMode())
             {
                 Server.interfacePreferences.uiMode = new UiModeEntity(UiModeType.basic);
@@ -1127,7 +1123,7 @@ namespace psa9dumpagent
 
                         try
                         {
-                            // AB#105250: Don't save any <isSource/> element to XML.
+                            // Don't save any <isSource/> element to XML.
                             Skin item = new Skin();
                             item.name = name;
                             item.id = rs["id"];
