@@ -16,10 +16,7 @@ internal sealed class ApplicationPoolsSection : ConfigurationSection
         {
             if (null == m_applicationPoolsControl)
             {
-                string text1;
-                Type type1 = typeof(ApplicationPoolsControlElement);
-                text1 = "applicationPoolsControl";
-                this.m_applicationPoolsControl = (ApplicationPoolsControlElement)this.GetChildElement(text1, type1);
+                this.m_applicationPoolsControl = (ApplicationPoolsControlElement)this.GetChildElement("applicationPoolsControl", typeof(ApplicationPoolsControlElement));
             }
             return this.m_applicationPoolsControl;
         }

@@ -45,10 +45,7 @@ internal sealed class CachingSection : ConfigurationSection
         {
             if (null == m_profiles)
             {
-                string text1;
-                Type type1 = typeof(CachingProfilesCollection);
-                text1 = "profiles";
-                this.m_profiles = (CachingProfilesCollection)this.GetCollection(text1, type1);
+                this.m_profiles = (CachingProfilesCollection)this.GetCollection("profiles", typeof(CachingProfilesCollection));
             }
             return this.m_profiles;
         }

@@ -16,10 +16,7 @@ internal sealed class FtpCachingSection : ConfigurationSection
         {
             if (null == m_credentialsCache)
             {
-                string text1;
-                Type type1 = typeof(FtpCredentialsCacheElement);
-                text1 = "credentialsCache";
-                this.m_credentialsCache = (FtpCredentialsCacheElement)this.GetChildElement(text1, type1);
+                this.m_credentialsCache = (FtpCredentialsCacheElement)this.GetChildElement("credentialsCache", typeof(FtpCredentialsCacheElement));
             }
             return this.m_credentialsCache;
         }

@@ -59,10 +59,7 @@ internal sealed class HttpCompressionSection : ConfigurationSection
         {
             if (null == m_dynamicTypes)
             {
-                string text1;
-                Type type1 = typeof(HttpCompressionDynamicTypesCollection);
-                text1 = "dynamicTypes";
-                this.m_dynamicTypes = (HttpCompressionDynamicTypesCollection)this.GetCollection(text1, type1);
+                this.m_dynamicTypes = (HttpCompressionDynamicTypesCollection)this.GetCollection("dynamicTypes", typeof(HttpCompressionDynamicTypesCollection));
             }
             return this.m_dynamicTypes;
         }

@@ -16,10 +16,7 @@ internal sealed class ManagementAuthorizationSection : ConfigurationSection
         {
             if (m_authorizationRules == null)
             {
-                string text1;
-                Type type1 = typeof(AuthorizationRuleCollection);
-                text1 = "authorizationRules";
-                this.m_authorizationRules = (AuthorizationRuleCollection)this.GetCollection(text1, type1);
+                this.m_authorizationRules = (AuthorizationRuleCollection)this.GetCollection("authorizationRules", typeof(AuthorizationRuleCollection));
             }
             return this.m_authorizationRules;
         }

@@ -35,9 +35,8 @@ internal sealed class ModSecuritySection : ConfigurationSection
         {
             // Metadata may be absent; null is normalised to an empty string so callers never
             // receive null.
-            string text1 = (string)GetMetadata("lockAttributes");
-            string text2 = (string.IsNullOrEmpty(text1)) ? "" : text1;
-            return text2;
+            string lockAttributes = (string)GetMetadata("lockAttributes");
+            return string.IsNullOrEmpty(lockAttributes) ? "" : lockAttributes;
         }
         set
         {

@@ -17,10 +17,7 @@ internal sealed class RewriteOutboundRuleSection : ConfigurationSection
         {
             if (null == m_preConditions)
             {
-                string text1;
-                Type type1 = typeof(RewriteOutboundRulePreConditionCollection);
-                text1 = "preConditions";
-                this.m_preConditions = (RewriteOutboundRulePreConditionCollection)this.GetCollection(text1, type1);
+                this.m_preConditions = (RewriteOutboundRulePreConditionCollection)this.GetCollection("preConditions", typeof(RewriteOutboundRulePreConditionCollection));
             }
             return this.m_preConditions;
         }
