@@ -375,7 +375,7 @@ namespace reconfigurator
                 byte[] buf;
                 SHA1 sha1;
                 byte[] hash;
-                string str1, pwd;
+                string hashText, pwd;
                 do
                 {
                     rngCsp = new RNGCryptoServiceProvider();
@@ -383,8 +383,8 @@ namespace reconfigurator
                     rngCsp.GetBytes(buf);
                     sha1 = SHA1.Create();
                     hash = sha1.ComputeHash(buf);
-                    str1 = Convert.ToBase64String(hash);
-                    pwd = String.Concat("Aa0$!%^", str1.TrimEnd('='));
+                    hashText = Convert.ToBase64String(hash);
+                    pwd = String.Concat("Aa0$!%^", hashText.TrimEnd('='));
                 }
                 while (pwd.Length < Account.MinPasswordLength);
                 return pwd;
