@@ -14,7 +14,7 @@ internal sealed partial class ServerManagerFactory
     private void destroy()
     {
         --m_refCount;
-        Module1.logmsg("ServerManagerFactory::destroy() called, current count: " + m_refCount);
+        ProviderHelpers.logmsg("ServerManagerFactory::destroy() called, current count: " + m_refCount);
         if (m_refCount == 0)
             invalidate();
     }

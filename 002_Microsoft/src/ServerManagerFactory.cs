@@ -110,7 +110,7 @@ internal sealed partial class ServerManagerFactory : IDisposable
     {
         // The key is built from the normalized path, so inputs that normalize alike share one
         // cache entry.
-        string appPath = Module1.normalizeVirtualPath(path);
+        string appPath = ProviderHelpers.normalizeVirtualPath(path);
 
         string objectKey = string.Format("Application:{0}:{1}", siteName, appPath);
         if (m_objectMap.ContainsKey(objectKey))
@@ -136,7 +136,7 @@ internal sealed partial class ServerManagerFactory : IDisposable
     /// </summary>
     public Application getParentApplicationForPath(string siteName, string path, bool ignoreSelf)
     {
-        string[] parts = path.Trim(Module1.pathSeparatorChars()).Split( Module1.pathSeparatorChars() ); 
+        string[] parts = path.Trim(ProviderHelpers.pathSeparatorChars()).Split( ProviderHelpers.pathSeparatorChars() ); 
         Application found = null;
         // A path of one segment with ignoreSelf set gives a count of 0, so the loop is skipped and
         // only the root application is tried.
@@ -169,7 +169,7 @@ internal sealed partial class ServerManagerFactory : IDisposable
     /// </summary>
     public VirtualDirectory getVirtualDirectory(string siteName, string path)
     {
-        string virtPath = Module1.normalizeVirtualPath(path);
+        string virtPath = ProviderHelpers.normalizeVirtualPath(path);
 
         string objectKey = string.Format("VirtualDirectory:{0}:{1}", siteName, virtPath);
         if (m_objectMap.ContainsKey(objectKey))
@@ -179,7 +179,7 @@ internal sealed partial class ServerManagerFactory : IDisposable
         if (app == null)
             return null;
 
-        string relPath = Module1.getRelativeVirtualDirectoryPath(app.Path, virtPath);
+        string relPath = ProviderHelpers.getRelativeVirtualDirectoryPath(app.Path, virtPath);
         // Null means the path does not lie under the application's path, so no directory can
         // match.
         if (relPath == null)
@@ -200,7 +200,7 @@ internal sealed partial class ServerManagerFactory : IDisposable
     /// </summary>
     public string getParentVirtualDirectoryPath(string siteName, string path)
     {
-        string parentPath = Module1.getVirtualDirectoryParentPath(path);
+        string parentPath = ProviderHelpers.getVirtualDirectoryParentPath(path);
         if (parentPath == null)
             return null;
 
@@ -208,7 +208,7 @@ internal sealed partial class ServerManagerFactory : IDisposable
         if (app == null)
             return null;
 
-        string relPath2 = Module1.getRelativeVirtualDirectoryPath(app.Path, parentPath);
+        string relPath2 = ProviderHelpers.getRelativeVirtualDirectoryPath(app.Path, parentPath);
         if (!String.IsNullOrEmpty(relPath2))
         {
             do
@@ -220,9 +220,9 @@ internal sealed partial class ServerManagerFactory : IDisposable
 
                 VirtualDirectory dir = app.VirtualDirectories[relPath2];
                 if (dir != null)
-                    return Module1.getChildVirtualDirectoryPath(app.Path, dir.Path);
+                    return ProviderHelpers.getChildVirtualDirectoryPath(app.Path, dir.Path);
 
-                relPath2 = Module1.getVirtualDirectoryParentPath(relPath2);
+                relPath2 = ProviderHelpers.getVirtualDirectoryParentPath(relPath2);
             } while (!String.IsNullOrEmpty(relPath2));
         }
         return app.Path;
@@ -235,8 +235,8 @@ internal sealed partial class ServerManagerFactory : IDisposable
     {
         // Trimming the separators leaves no leading separator, so the Path.Combine below cannot
         // treat path as rooted and drop the physical base.
-        string path = virtualPath.Trim(Module1.pathSeparatorChars());
-        string[] parts = path.Split(Module1.pathSeparatorChars());
+        string path = virtualPath.Trim(ProviderHelpers.pathSeparatorChars());
+        string[] parts = path.Split(ProviderHelpers.pathSeparatorChars());
 
         string physical = null;
         int count = parts.Length;
@@ -254,7 +254,7 @@ internal sealed partial class ServerManagerFactory : IDisposable
                 {
                     // Path.Combine returns relPath alone if it is rooted, so it must reach here
                     // without a leading separator.
-                    string relPath = Module1.trimDirectoryPath(Module1.getRelativeVirtualDirectoryPath(virtPath, path));
+                    string relPath = ProviderHelpers.trimDirectoryPath(ProviderHelpers.getRelativeVirtualDirectoryPath(virtPath, path));
                     physical = System.IO.Path.Combine(dir1.PhysicalPath, relPath);
                     break;
                 }
@@ -271,7 +271,7 @@ internal sealed partial class ServerManagerFactory : IDisposable
         }
         // Null is also returned when the mapped folder does not exist on disk, not only when no
         // virtual directory matches.
-        return (Directory.Exists(physical)) ? Module1.normalizePhysicalPath(physical) : null;
+        return (Directory.Exists(physical)) ? ProviderHelpers.normalizePhysicalPath(physical) : null;
     }
 
     /// <summary>
@@ -280,14 +280,14 @@ internal sealed partial class ServerManagerFactory : IDisposable
     public string getVirtualDirPathFromPhysical(string siteName, string physicalPath)
     {
         Site site = getSite(siteName);
-        string absPath = Module1.normalizePhysicalPath(physicalPath);
+        string absPath = ProviderHelpers.normalizePhysicalPath(physicalPath);
         if (!Directory.Exists(absPath))
             return null;
 
         //Search under physical application root
-        foreach (StringPair pair in Module1.getAllVirtualDirectoryPaths(site))
+        foreach (StringPair pair in ProviderHelpers.getAllVirtualDirectoryPaths(site))
         {
-            string relPath = Module1.getRelativePhysicalDirectoryPath(Module1.normalizePhysicalPath(pair.Second), absPath);
+            string relPath = ProviderHelpers.getRelativePhysicalDirectoryPath(ProviderHelpers.normalizePhysicalPath(pair.Second), absPath);
             // Null means absPath lies outside this directory's physical path.
             if (relPath == null)
                 continue;
@@ -300,7 +300,7 @@ internal sealed partial class ServerManagerFactory : IDisposable
 
             VirtualDirectory dir = null;
             
-            string[] parts = relPath.Split(Module1.pathSeparatorChars());
+            string[] parts = relPath.Split(ProviderHelpers.pathSeparatorChars());
             int count = parts.Length;
             if (count > 0)
             {
@@ -308,7 +308,7 @@ internal sealed partial class ServerManagerFactory : IDisposable
                 {
                     //Try to find deepest virtual directory first
                     string virtPath = String.Join("/", parts, 0, count);
-                    string fullPath = Module1.getChildVirtualDirectoryPath(pair.First, virtPath);
+                    string fullPath = ProviderHelpers.getChildVirtualDirectoryPath(pair.First, virtPath);
                     dir = getVirtualDirectory(siteName, fullPath);
                     if (dir != null)
                         break;
@@ -321,7 +321,7 @@ internal sealed partial class ServerManagerFactory : IDisposable
             // next one tried.
             if (dir == null)
             {
-                return Module1.normalizeVirtualPath(Module1.getChildVirtualDirectoryPath(pair.First, relPath));
+                return ProviderHelpers.normalizeVirtualPath(ProviderHelpers.getChildVirtualDirectoryPath(pair.First, relPath));
             }
         }
         //Can't find
@@ -769,13 +769,13 @@ internal sealed partial class ServerManagerFactory : IDisposable
     /// </summary>
     public void removeVirtualDirectoriesInApplication(string siteName, Application app, string parentPath)
     {
-        IEnumerable<VirtualDirectory> vdirs = Module1.getVirtualDirectoriesInApplication(app, parentPath);
+        IEnumerable<VirtualDirectory> vdirs = ProviderHelpers.getVirtualDirectoriesInApplication(app, parentPath);
         foreach (VirtualDirectory vdir in vdirs)
         {
-            Module1.logmsg("removing virtual directory " + vdir.Path + " from application: " + app.Path);
+            ProviderHelpers.logmsg("removing virtual directory " + vdir.Path + " from application: " + app.Path);
             string virtPath = vdir.Path;
-            string locationPath = Module1.getChildVirtualDirectoryPath(app.Path, virtPath);
-            string location = Module1.makeLocation(siteName, locationPath);
+            string locationPath = ProviderHelpers.getChildVirtualDirectoryPath(app.Path, virtPath);
+            string location = ProviderHelpers.makeLocation(siteName, locationPath);
             getManager().GetApplicationHostConfiguration().RemoveLocationPath(location);
             app.VirtualDirectories.Remove(vdir);
         }
@@ -788,12 +788,12 @@ internal sealed partial class ServerManagerFactory : IDisposable
     /// </summary>
     public void removeApplications(Site site, string parentPath)
     {
-        IEnumerable<Application> apps = Module1.getApplicationsInSite(site, parentPath);
+        IEnumerable<Application> apps = ProviderHelpers.getApplicationsInSite(site, parentPath);
         foreach (Application app in apps)
         {
-            Module1.logmsg("removing application " + app.Path);
+            ProviderHelpers.logmsg("removing application " + app.Path);
             string virtPath = app.Path;
-            string location = Module1.makeLocation(site.Name, virtPath);
+            string location = ProviderHelpers.makeLocation(site.Name, virtPath);
             getManager().GetApplicationHostConfiguration().RemoveLocationPath(location);
             string parentPath2 = "/";
             string siteName = site.Name;
@@ -811,7 +811,7 @@ internal sealed partial class ServerManagerFactory : IDisposable
     public void removeKey(string key)
     {
         if (m_objectMap.Remove(key) == true)
-            Module1.logmsg(string.Format("Object with key '{0}' was removed", key));
+            ProviderHelpers.logmsg(string.Format("Object with key '{0}' was removed", key));
     }
 
     /// <summary>
@@ -838,11 +838,11 @@ internal sealed partial class ServerManagerFactory : IDisposable
     /// </summary>
     public void cleanupCache()
     {
-        Module1.logmsg("cleanupCache()");
+        ProviderHelpers.logmsg("cleanupCache()");
         foreach (var entry in m_objectMap)
         {
             string objKey = entry.ToString();
-            Module1.logmsg("Object in cache: " + objKey);
+            ProviderHelpers.logmsg("Object in cache: " + objKey);
         }
         m_objectMap.Clear();
     }
@@ -856,11 +856,11 @@ internal sealed partial class ServerManagerFactory : IDisposable
     {
         if (m_manager != null)
         {
-            Module1.logmsg("ServerManagerFactory::commit()");
+            ProviderHelpers.logmsg("ServerManagerFactory::commit()");
             string appHostConfigBackup = null;
             // A backup is taken only when validation is on. A null backup path turns off
             // validation, restore and backup removal below.
-            if (Module1.isValidateAppHostConfig())
+            if (ProviderHelpers.isValidateAppHostConfig())
             {
                 appHostConfigBackup = backupAppHostConfig();
             }
@@ -876,7 +876,7 @@ internal sealed partial class ServerManagerFactory : IDisposable
                     try
                     {
                         m_manager.CommitChanges();
-                        Module1.logmsg("ServerManagerFactory::commit() changes commited");
+                        ProviderHelpers.logmsg("ServerManagerFactory::commit() changes commited");
                         break; //Success
                     }
                     catch (System.IO.FileLoadException fle)
@@ -888,8 +888,8 @@ internal sealed partial class ServerManagerFactory : IDisposable
                         {
                             throw; //Re-throw
                         }
-                        string s = Module1.getExceptionMessage(retryException);
-                        Module1.logmsg("Exception occured: " + s);
+                        string s = ProviderHelpers.getExceptionMessage(retryException);
+                        ProviderHelpers.logmsg("Exception occured: " + s);
                         Thread.Sleep(300);
                     }
                     ++attempts;
@@ -927,7 +927,7 @@ internal sealed partial class ServerManagerFactory : IDisposable
     {
         if (m_manager != null)
         {
-            Module1.logmsg("ServerManagerFactory::invalidate()");
+            ProviderHelpers.logmsg("ServerManagerFactory::invalidate()");
             if (m_manager != null)
                 m_manager.Dispose();
             m_manager = null;
@@ -939,7 +939,7 @@ internal sealed partial class ServerManagerFactory : IDisposable
             foreach (var entry in m_objectMap)
             {
                 string objKey = entry.ToString();
-                Module1.logmsg("Object in cache: " + objKey);
+                ProviderHelpers.logmsg("Object in cache: " + objKey);
             }
             m_objectMap.Clear();
         }
@@ -964,7 +964,7 @@ internal sealed partial class ServerManagerFactory : IDisposable
     private ServerManagerFactory()
     {
         ++m_refCount;
-        Module1.logmsg("ServerManagerFactory::ServerManagerFactory() called, current count: " + m_refCount);
+        ProviderHelpers.logmsg("ServerManagerFactory::ServerManagerFactory() called, current count: " + m_refCount);
         if (m_objectMap == null)
             m_objectMap = new Dictionary<string, ConfigurationElement>();
     }
@@ -982,7 +982,7 @@ internal sealed partial class ServerManagerFactory : IDisposable
             // stays null and the next call tries again.
             createExclusiveTask();
             m_manager = new ServerManager();
-            Module1.logmsg("Web::Administration::ServerManager constructed");
+            ProviderHelpers.logmsg("Web::Administration::ServerManager constructed");
         }
         return m_manager;
     }
@@ -1058,21 +1058,21 @@ internal sealed partial class ServerManagerFactory : IDisposable
     {
         if ((m_useExclusiveTask == true) && (m_exclusiveTask == null))
         {
-            Module1.logmsg("ServerManagerFactory::createExclusiveTask()");
+            ProviderHelpers.logmsg("ServerManagerFactory::createExclusiveTask()");
 
             // The Global\ prefix makes the name visible across all sessions on the machine, so
             // separate processes serialize on the same mutex.
             m_exclusiveTask = new Mutex(false, @"Global\{84D6D206-3ADB-41de-BD3F-AD3606673FCF}");
-            Module1.logmsg("Exclusive task mutex created");
+            ProviderHelpers.logmsg("Exclusive task mutex created");
 
             try
             {
                 m_exclusiveTask.WaitOne();
-                Module1.logmsg("Exclusive task mutex locked");
+                ProviderHelpers.logmsg("Exclusive task mutex locked");
             }
             catch (AbandonedMutexException)
             {
-                Module1.logmsg("Exclusive task mutex is abandoned");
+                ProviderHelpers.logmsg("Exclusive task mutex is abandoned");
             }
             catch (Exception)
             {
@@ -1088,7 +1088,7 @@ internal sealed partial class ServerManagerFactory : IDisposable
     {
         if (m_exclusiveTask != null)
         {
-            Module1.logmsg("ServerManagerFactory::invalidateExclusiveTask()");
+            ProviderHelpers.logmsg("ServerManagerFactory::invalidateExclusiveTask()");
 
             try
             {
@@ -1096,12 +1096,12 @@ internal sealed partial class ServerManagerFactory : IDisposable
                 // when invalidate() runs on a different thread from the one that called
                 // getManager(). The error is only logged, and the handle is disposed either way.
                 m_exclusiveTask.ReleaseMutex();
-                Module1.logmsg("Exclusive task mutex released");
+                ProviderHelpers.logmsg("Exclusive task mutex released");
             }
             catch (Exception e)
             {
                 string s = e.Message;
-                Module1.logmsg(string.Format("Unable to release exclusive task mutex: {0}", s));
+                ProviderHelpers.logmsg(string.Format("Unable to release exclusive task mutex: {0}", s));
             }
 
             if (m_exclusiveTask != null)
@@ -1127,7 +1127,7 @@ internal sealed partial class ServerManagerFactory : IDisposable
         // An example name is applicationHost.config.<guid>.bak beside the original.
         Guid knownGuid = Guid.NewGuid();
         string dst = string.Format("{0}.{1}.bak", src, knownGuid);
-        Module1.logmsg(string.Format("ServerManagerFactory::backupAppHostConfig({0}, {1})", src, dst));
+        ProviderHelpers.logmsg(string.Format("ServerManagerFactory::backupAppHostConfig({0}, {1})", src, dst));
         File.Copy(src, dst, true);
         return dst;
     }
@@ -1152,13 +1152,13 @@ internal sealed partial class ServerManagerFactory : IDisposable
                 // The broken file is kept beside the original before the restore overwrites it. A
                 // later failure overwrites this same name.
                 string corruptedFileName = string.Format("{0}.corrupted", appHostPath);
-                Module1.logmsg(string.Format("Backup corrupted applicationHost.config to '{0}'", corruptedFileName));
+                ProviderHelpers.logmsg(string.Format("Backup corrupted applicationHost.config to '{0}'", corruptedFileName));
                 File.Copy(appHostPath, corruptedFileName, true);
             }
             catch (Exception copyException)
             {
-                string s = Module1.getExceptionMessage(copyException);
-                Module1.logmsg(string.Format("Unable to backup corrupted applicationHost.config: {0}", s));
+                string s = ProviderHelpers.getExceptionMessage(copyException);
+                ProviderHelpers.logmsg(string.Format("Unable to backup corrupted applicationHost.config: {0}", s));
             }
             // A bare throw keeps the stack trace of the Load failure.
             throw; //Propagate original exception
@@ -1170,7 +1170,7 @@ internal sealed partial class ServerManagerFactory : IDisposable
         if (src != null)
         {
             string dst = getAppHostConfigPath();
-            Module1.logmsg(string.Format("ServerManagerFactory::restoreAppHostConfig({0}, {1})", src, dst));
+            ProviderHelpers.logmsg(string.Format("ServerManagerFactory::restoreAppHostConfig({0}, {1})", src, dst));
             // Same budget as the commit loop, 200 tries about 300 ms apart, with no sleep after
             // the final try. If every copy fails this returns without throwing, and commit() still
             // throws the corruption error.
@@ -1180,13 +1180,13 @@ internal sealed partial class ServerManagerFactory : IDisposable
                 try
                 {
                     File.Copy(src, dst, true);
-                    Module1.logmsg(string.Format("applicationHost.config was successfully restored from backup '{0}'", src));
+                    ProviderHelpers.logmsg(string.Format("applicationHost.config was successfully restored from backup '{0}'", src));
                     break; //Success
                 }
                 catch (Exception ex)
                 {
-                    string s = Module1.getExceptionMessage(ex);
-                    Module1.logmsg(string.Format("Unable to restore applicationHost.config from backup '{0}': {1})", src, s));
+                    string s = ProviderHelpers.getExceptionMessage(ex);
+                    ProviderHelpers.logmsg(string.Format("Unable to restore applicationHost.config from backup '{0}': {1})", src, s));
                     if (attempts > 0)
                     {
                         Thread.Sleep(300);
@@ -1208,14 +1208,14 @@ internal sealed partial class ServerManagerFactory : IDisposable
             {
                 if (File.Exists(src))
                 {
-                    Module1.logmsg(string.Format("ServerManagerFactory::removeAppHostConfigBackup({0})", src));
+                    ProviderHelpers.logmsg(string.Format("ServerManagerFactory::removeAppHostConfigBackup({0})", src));
                     File.Delete(src);
                 }
             }
             catch (Exception ex)
             {
-                string s = Module1.getExceptionMessage(ex);
-                Module1.logmsg(string.Format("Unable to remove applicationHost.config backup '{0}': {1})", src, s));
+                string s = ProviderHelpers.getExceptionMessage(ex);
+                ProviderHelpers.logmsg(string.Format("Unable to remove applicationHost.config backup '{0}': {1})", src, s));
             }
         }
     }

@@ -10,7 +10,7 @@ using Microsoft.Web.Administration;
 /// an application) and physical folders, the walk over a site's applications and virtual
 /// directories, and logging.
 /// </summary>
-internal static class Module1
+internal static class ProviderHelpers
 {
     public static void logmsg(string message)
     {
