@@ -83,6 +83,16 @@ namespace Tests
 			Assert.Equal(300, records[1].TTL);
 			Assert.Equal("mail." + zone, records[2].Name);
 
+			// Deleted and created again in one cycle: the new zone replaces the old one.
+			helper.DeleteZone(zone);
+			helper.CreateZone(zone, Hosting.Primary, null, null, null);
+			helper.CreateRecord(zone, new DNSRec("@", "SOA", 3600, new[] { "ns2." + zone, "hostmaster." + zone }));
+			helper.Commit();
+			Assert.Equal(new[] { "SOA" }, Stored.GetZone(zone).Records.Select(r => r.Type));
+			Assert.Equal("ns2." + zone, Stored.GetZone(zone).Records[0].DataFields[0]);
+
+			// A zone deleted after an edit of its records in the same cycle is deleted.
+			helper.CreateRecord(zone, new DNSRec("www." + zone, "A", 600, new[] { "127.0.0.1" }));
 			helper.DeleteZone(zone);
 			helper.Commit();
 			Assert.Null(Stored.GetZone(zone));

@@ -209,16 +209,12 @@ namespace SimpleProvHelper
         public void CreateZone(String ZoneName, Hosting type, String[] ns_remote, String[] axfr, String[] masters)
         {
             // Existing zones loaded from the server block creation, but staged entries for the
-            // same name are dropped and replaced.
+            // same name are dropped and replaced. A staged delete stays: Commit removes the old
+            // zone before it creates the new one.
             Zone found = FindZone(ZoneName, CurrentZones, Operation.None);
             if(found != null)
             {
                 throw new Exception(String.Format("Zone with the same name {0} already exists", ZoneName));
-            }
-            found = FindZone(ZoneName, zones, Operation.Delete);
-            if(found != null)
-            {
-                zones.Remove(found);
             }
             found = FindZone(ZoneName, zones, Operation.Modify);
             if (found != null)
@@ -267,16 +263,19 @@ namespace SimpleProvHelper
             Zone foundZone = FindZone(ZoneName, zones, Operation.Create);
             if (foundZone == null)
             {
-                // ist es Modify, ändert auch das nichts
+                // ist es Modify, wird die Zone unten zum Löschen vorgemerkt
                 foundZone = FindZone(ZoneName, zones, Operation.Modify);
             }
             // Zone in einem Vorgang angelegt und gelöscht, dann warten wir bis zum "commit", legen die Zone nicht.
             if (foundZone != null)
             {
-                // Dropping the staged entry is enough: a zone created in this same cycle never
-                // reaches the server, and a Modify entry is superseded.
+                // Dropping the staged entry is enough for a zone created in this same cycle, which
+                // never reaches the server. A Modify entry is the server's zone: it is staged for
+                // delete below.
                 zones.Remove(foundZone);
-                return;
+                if (foundZone.Oper == Operation.Create)
+                    return;
+                foundZone.Oper = Operation.None;
             }
 
             // ist die aktuelle Zone vorhanden ?
