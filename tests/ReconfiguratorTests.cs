@@ -138,6 +138,23 @@ namespace Tests
 		/// System32 folder of SystemRoot, on the disk that holds it.
 		/// </summary>
 		[Fact]
+		public void ClipboardSavedBeforeTheReportComesBackWithAllItsFormats()
+		{
+			var data = new DataObject();
+			data.SetData(DataFormats.Text, "user's text");
+			data.SetData("Custom", "user's own");
+			Clipboard.SetDataObject(data, true);
+			using (var checks = new SystemChecks())
+			{
+				var saved = checks.GetClipboardData();
+				Clipboard.SetText("report icon");
+				checks.SetClipboardData(saved);
+			}
+			Assert.Equal("user's text", Clipboard.GetData(DataFormats.Text));
+			Assert.Equal("user's own", Clipboard.GetData("Custom"));
+		}
+
+		[Fact]
 		public void DiskPermissionsSetsTheDisksAndSystem32()
 		{
 			int logged = ToolsLog.Length;

@@ -375,6 +375,8 @@ namespace reconfigurator
 					canceled = true;
 					cancel.Enabled = false;
 				}
+				else
+					return;
 			}
 
 			this.DialogResult = dialogResult();
@@ -405,10 +407,14 @@ namespace reconfigurator
 		}
 		public void SetClipboardData(IDictionary<string, Object> dict)
 		{
+			// Each Clipboard.SetData replaces the whole clipboard, so the formats are put together
+			// into one data object.
+			DataObject data = new DataObject();
 			foreach(KeyValuePair<string, Object> kp in dict)
 			{
-				Clipboard.SetData(kp.Key, kp.Value);
+				data.SetData(kp.Key, kp.Value);
 			}
+			Clipboard.SetDataObject(data, true);
 		}
 
 		private void check_Click(object sender, System.EventArgs e)
