@@ -185,7 +185,7 @@ namespace SpamAssassin
 			foreach (string s in unblacklist)
 				fout.WriteLine("unblacklist_from " + s);
 			
-			if (subject_tag != null)
+			if (rewrite_subject == "1" && subject_tag != null)
 				fout.WriteLine("rewrite_header subject " + subject_tag);
 
 			string l;

@@ -213,6 +213,7 @@ namespace SpamAssassin
 		{
 			if (orig.m_MailMames != null)
 				m_MailMames = (SASpamFilterMailnames)orig.m_MailMames.Clone();
+			m_MaxSpamThreads = orig.m_MaxSpamThreads;
 		}
 
 		public override psainterfaces.Devices.Mail.SpamFilter.ISpamFilterMailnames MailMames 
