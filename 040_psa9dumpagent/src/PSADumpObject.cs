@@ -1147,10 +1147,10 @@ namespace psa9dumpagent
 					}
 				}
 				// Extensions are assigned only when every extension succeeds. One failure drops
-				// them all, and that failure is written only to the debug log.
+				// them all, with a warning.
 				extensionOwner.Extensions = extensions;
 			} catch (Exception e) {
-				DumpEnv.addDebug("Unable to backup extensions", e.Message);
+				DumpEnv.addWarning("Unable to backup extensions", e.Message);
 				DumpEnv.addDebug(string.Format("Unable to backup extensions for {0}", extensionOwner.GetType()), e.ToString());
 			}
 		}
