@@ -1961,7 +1961,7 @@ internal unsafe partial class Module1
                         {
                             // After the large growth fails, this retries with a small one. If this
                             // also throws, the outer catch takes it and nothing below runs.
-                            IntPtr grown = Marshal.ReAllocHGlobal(new IntPtr(begin), new IntPtr((int)(*__pexit_list_size * 4u + 8u)));
+                            IntPtr grown = Marshal.ReAllocHGlobal(new IntPtr(begin), new IntPtr((int)(*__pexit_list_size * 4u + 16u)));
                             end = (delegate*<void>*)((byte*)grown.ToPointer() + used);
                             begin = (delegate*<void>*)grown.ToPointer();
                             *__pexit_list_size = *__pexit_list_size + 4u;
