@@ -133,10 +133,6 @@ namespace Tests
 			}
 		}
 
-		/// <summary>
-		/// The machine's disks (here its root folder) are set, and ApplySecurity is given the
-		/// System32 folder of SystemRoot, on the disk that holds it.
-		/// </summary>
 		[Fact]
 		public void ClipboardSavedBeforeTheReportComesBackWithAllItsFormats()
 		{
@@ -154,6 +150,10 @@ namespace Tests
 			Assert.Equal("user's own", Clipboard.GetData("Custom"));
 		}
 
+		/// <summary>
+		/// The machine's disks (here its root folder) are set, and ApplySecurity is given the
+		/// System32 folder of SystemRoot, on the disk that holds it.
+		/// </summary>
 		[Fact]
 		public void DiskPermissionsSetsTheDisksAndSystem32()
 		{
